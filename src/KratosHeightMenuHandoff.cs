@@ -21,6 +21,7 @@ using Il2CppUltEvents;
 using UnityEngine;
 
 using Avatar = Il2CppSLZ.VRMK.Avatar;
+using Object = UnityEngine.Object;
 
 namespace KratosPunchCompanion;
 

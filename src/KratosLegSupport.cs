@@ -23,7 +23,6 @@ using Il2CppInterop.Runtime.Runtime;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.VRMK;
 using Il2CppSLZ.VRMK.AI;
-using Il2CppSystem.Collections.Generic;
 using Il2CppTMPro;
 using Il2CppUltEvents;
 using MelonLoader;
@@ -37,6 +36,8 @@ using Avatar = Il2CppSLZ.VRMK.Avatar;
 [assembly: MelonGame("Stress Level Zero", "BONELAB_NEW")]
 
 namespace KratosPunchCompanion;
+
+using Il2CppSystem.Collections.Generic;
 
 internal static class KratosLegSupport
 {

@@ -565,6 +565,19 @@ public sealed partial class KratosPunchMod : MelonMod
     }
 
     /// <summary>
+    /// Checks the island's SelfRef or RetainedPhysicsRef record against the instance id. The last
+    /// record, id and result are kept per reference, so an unchanged record is not parsed again.
+    /// </summary>
+    private static bool ReferenceMatches(Transform island, string name, int instanceId)
+    {
+        var value = Record(island, name);
+        ref var last = ref name == "SelfRef" ? ref selfReference : ref physicsReference;
+        if (last.Value != value || last.InstanceId != instanceId)
+            last = new(value, instanceId, value != null && ParseReference(value, instanceId));
+        return last.Matches;
+    }
+
+    /// <summary>
     /// The value is the name of the single child under Variables/name; a missing entry, or zero or
     /// several children, yields null.
     /// </summary>
