@@ -122,6 +122,30 @@ public sealed partial class KratosPunchMod : MelonMod
         KratosHeightMenuHandoff.Install(message => LoggerInstance.Msg(message));
         KratosHeightRequest.Install(message => LoggerInstance.Msg(message));
         KratosHeightMenuPreview.Install(message => LoggerInstance.Msg(message));
+        KratosLegSupport.Install(message => LoggerInstance.Msg(message));
+        KratosCompanionStrength.Install(message => LoggerInstance.Msg(message));
+        KratosLoreDamageProtection.Install(message => LoggerInstance.Msg(message));
+        KratosBoothCompactStrength.Install(message => LoggerInstance.Msg(message));
+        KratosWristCompactStrength.Install(message => LoggerInstance.Msg(message));
+        KratosNpcKnockback.Install(message => LoggerInstance.Msg(message));
+        OlympusTrainingDummy.Install(message => LoggerInstance.Msg(message));
+        OlympusWeatherPointer.Install(message => LoggerInstance.Msg(message));
+        OlympusWeatherSync.Install(message => LoggerInstance.Msg(message));
+        OlympusAvatarBrowser.Install(message => LoggerInstance.Msg(message));
+        OlympusBodyMallStation.Install(message => LoggerInstance.Msg(message));
+        KratosFusionPvpConsent.Install(message => LoggerInstance.Msg(message));
+    }
+
+    /// <summary>
+    /// Runs after every mod has initialized; these four install only on Android.
+    /// </summary>
+    public override void OnLateInitializeMelon()
+    {
+        if (Application.platform != RuntimePlatform.Android) return;
+        KratosFusionPlayerPunch.Install(message => LoggerInstance.Msg(message));
+        KratosChaosBladeDamage.Install(message => LoggerInstance.Msg(message));
+        KratosFusionPlayerKnockback.Install(message => LoggerInstance.Msg(message));
+        KratosUphillProbe.Install(message => LoggerInstance.Msg(message));
     }
 
     /// <summary>
@@ -175,6 +199,15 @@ public sealed partial class KratosPunchMod : MelonMod
         KratosHeightMenuHandoff.Update();
         KratosHeightRequest.Update();
         KratosHeightMenuPreview.Update();
+        KratosCompanionStrength.Update();
+        KratosNpcKnockback.Update();
+        KratosFusionPlayerKnockback.Update();
+        OlympusTrainingDummy.Update();
+        OlympusWeatherPointer.Update();
+        OlympusWeatherSync.Update();
+        OlympusAvatarBrowser.Update();
+        OlympusBodyMallStation.Update();
+        KratosFusionPvpConsent.Tick();
     }
 
     /// <summary>
@@ -199,6 +232,22 @@ public sealed partial class KratosPunchMod : MelonMod
         KratosHeightMenuPreview.Uninstall();
         KratosHeightMenuHandoff.Uninstall();
         KratosHeightRequest.Uninstall();
+        OlympusWeatherSync.Uninstall();
+        OlympusWeatherPointer.Uninstall();
+        OlympusTrainingDummy.Uninstall();
+        KratosChaosBladeDamage.Uninstall();
+        KratosFusionPlayerKnockback.Uninstall();
+        KratosNpcKnockback.Uninstall();
+        KratosUphillProbe.Uninstall();
+        KratosFusionPlayerPunch.Uninstall();
+        KratosWristCompactStrength.Uninstall();
+        KratosBoothCompactStrength.Uninstall();
+        KratosLoreDamageProtection.Uninstall();
+        KratosLegSupport.Uninstall();
+        KratosCompanionStrength.Uninstall();
+        OlympusAvatarBrowser.Uninstall();
+        OlympusBodyMallStation.Uninstall();
+        KratosFusionPvpConsent.Uninstall();
         UninstallPunchHooks(HarmonyInstance);
     }
 

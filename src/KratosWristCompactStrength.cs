@@ -9,6 +9,7 @@
  */
 using System;
 using System.Globalization;
+using BoneLib;
 using HarmonyLib;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Warehouse;

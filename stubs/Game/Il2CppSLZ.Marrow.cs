@@ -27,6 +27,7 @@ namespace Il2CppSLZ.Marrow
         public PhysicsRig physicsRig;
         public ControllerRig controllerRig;
         public RemapRig remapHeptaRig;
+        public GameWorldSkeletonRig virtualHeptaRig;
 
         /// <summary>Queues the avatar; the swap commits through SwapAvatar.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -59,13 +60,17 @@ namespace Il2CppSLZ.Marrow
     public class PhysicsRig : MonoBehaviour
     {
         public enum StepState { Standing, Forward }
+        public StepState stepState;
         public RigManager manager;
         public Avatar avatar;
         public Hand leftHand, rightHand;
         public PhysTorso torso;
         public PhysGrounder physG;
         public Rigidbody rbFeet, rbKnee;
-        public ConfigurableJoint _feetKneeJoint, kneePelvisJoint;
+        public ConfigurableJoint _feetKneeJoint, _kneePelJoint, kneePelvisJoint;
+        public bool ungroundedThisFrame;
+        public Vector3 grounderNormal = Vector3.up;
+        public float footSupported;
         public Servo _kneePelServo;
         public Il2CppSystem.Collections.Generic.HashSet<Rigidbody> selfRbs = new();
 
@@ -79,7 +84,26 @@ namespace Il2CppSLZ.Marrow
         public void SwitchStepState(StepState state) { }
     }
 
-    public class ControllerRig : MonoBehaviour { }
+    public class ControllerRig : MonoBehaviour
+    {
+        public RigManager manager;
+        public Transform m_head;
+        public BaseController leftController, rightController;
+    }
+
+    /// <summary>A hand controller; the host sets the state of its primary interaction button.</summary>
+    public class BaseController : MonoBehaviour
+    {
+        public ControllerRig contRig;
+        public bool PrimaryInteractionButton { get; set; }
+        public bool GetPrimaryInteractionButton() { return PrimaryInteractionButton; }
+    }
+
+    public class GameWorldSkeletonRig : MonoBehaviour
+    {
+        public RigManager manager;
+        public Transform m_chest;
+    }
 
     public class RemapRig : MonoBehaviour
     {
@@ -92,7 +116,7 @@ namespace Il2CppSLZ.Marrow
 
     public class PhysTorso : MonoBehaviour
     {
-        public Rigidbody rbHead;
+        public Rigidbody rbHead, rbPelvis;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetTorsoMass(float mass) { }
@@ -130,14 +154,25 @@ namespace Il2CppSLZ.Marrow
         }
     }
 
-    public class Grip : MonoBehaviour { }
+    public class Grip : MonoBehaviour
+    {
+        public InteractableHost Host;
+    }
+
+    /// <summary>A grabbable object's host: the hands that hold it.</summary>
+    public class InteractableHost : MonoBehaviour
+    {
+        public readonly List<Hand> Hands = new();
+        public int HandCount() { return Hands.Count; }
+        public Hand GetHand(int index) { return Hands[index]; }
+    }
 
     public class Hand : MonoBehaviour
     {
         public RigManager manager;
         public PhysHand physHand;
         public ConfigurableJoint joint;
-        public UnityEngine.Object AttachedReceiver;
+        public Grip AttachedReceiver;
 
         public bool HasAttachedObject() { return joint && joint.connectedBody; }
 
@@ -180,42 +215,52 @@ namespace Il2CppSLZ.Marrow
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool PunchAttack(CollisionCollector.RelevantCollision c, float impulse, float relativeVelocity)
         {
-            if (c == null || !c.collider) return false;
-            var attack = new Attack
-            {
-                damage = impulse, collider = c.collider, attackType = AttackType.Blunt,
-                direction = Vector3.forward, origin = transform.position,
-                proxy = GetComponentInParent<RigManager>() is { } rig ? rig.GetComponent<TriggerRefProxy>() : null,
-            };
-            var receiver = c.collider.GetComponentInParent<PlayerDamageReceiver>();
-            if (receiver) { receiver.ReceiveAttack(attack); return true; }
-            var broadcaster = c.rigidbody ? c.rigidbody.GetComponent<MuscleCollisionBroadcaster>() : null;
-            var nav = broadcaster && broadcaster.puppetMaster ? broadcaster.puppetMaster.GetComponentInParent<BehaviourBaseNav>() : null;
-            if (!nav || nav.health == null) return false;
-            nav.health.TakeDamage(broadcaster.muscleIndex, attack);
-            return true;
+            return c != null && Strike.Hit(this, c.collider, c.rigidbody, AttackType.Blunt, impulse);
         }
     }
 
     public class Health : MonoBehaviour
     {
+        public enum HealthMode { Mortal, Invincible }
+        public HealthMode healthMode;
         public RigManager _rigManager;
         public bool alive = true;
         public bool deathIsImminent;
         public float max_Health = 100f;
         public float curr_Health = 100f;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void OnReceivedDamage(Attack attack, PlayerDamageReceiver.BodyPart part) { TAKEDAMAGE(attack.damage); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void TAKEDAMAGE(float damage)
+        {
+            if (healthMode != HealthMode.Mortal) return;
+            curr_Health -= damage;
+            if (curr_Health <= 0f) alive = false;
+        }
+    }
+
+    /// <summary>The local player's health.</summary>
+    public class Player_Health : Health
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnReceivedDamage(Attack attack, PlayerDamageReceiver.BodyPart part) { base.OnReceivedDamage(attack, part); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void TAKEDAMAGE(float damage) { base.TAKEDAMAGE(damage); }
     }
 
     public class PlayerDamageReceiver : MonoBehaviour
     {
+        public enum BodyPart { Head, Chest }
+        public BodyPart bodyPart;
         public Health health;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ReceiveAttack(Attack attack)
         {
-            if (!health || attack == null) return;
-            health.curr_Health -= attack.damage;
-            if (health.curr_Health <= 0f) health.alive = false;
+            if (health && attack != null) health.OnReceivedDamage(attack, bodyPart);
         }
     }
 
@@ -239,6 +284,112 @@ namespace Il2CppSLZ.Marrow
     {
         public PuppetMaster puppetMaster;
         public SubBehaviourHealth health;
+    }
+
+    /// <summary>A breakable prop: attacks lower its health, and it breaks at zero health or
+    /// after its required hit count.</summary>
+    public class ObjectDestructible : MonoBehaviour
+    {
+        public Rigidbody _rb;
+        public ImpactSFX _impactSfx;
+        public bool damageFromAttack = true, damageFromImpact, _isDead, _bloodied;
+        public float attackMod = 1f, modTypeDamage = 1f, modCrit = 1f, maxHealth = 100f, _health = 100f;
+        public AttackType attackType;
+        public Il2CppReferenceArray<Collider> colCrit = new(0);
+        public UnityEngine.Events.UnityEvent OnDestruct = new();
+        public int reqHitCount = 1, _hits;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ReceiveAttack(Attack attack)
+        {
+            if (!damageFromAttack || _isDead || attack == null) return;
+            var damage = attack.damage * attackMod * ((attackType & attack.attackType) != 0 ? modTypeDamage : 1f);
+            var crit = colCrit.Contains(attack.collider);
+            TakeDamage(attack.normal, crit ? damage * modCrit : damage, crit, attack.attackType);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void TakeDamage(Vector3 normal, float damage, bool crit, AttackType attackType)
+        {
+            if (_isDead) return;
+            _health -= damage;
+            _hits++;
+            if (_health <= 0f || _hits >= reqHitCount) DestroyNoDebris();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DestroyNoDebris()
+        {
+            _isDead = true;
+            OnDestruct?.Invoke();
+            gameObject.SetActive(false);
+        }
+    }
+
+    /// <summary>A held object's impact effect: a blunt collision attacks what it struck.</summary>
+    public class ImpactSFX : MonoBehaviour
+    {
+        public InteractableHost _host;
+        public Il2CppReferenceArray<Collider> altImpactColliders = new(0);
+        public bool bluntAttack = true;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ImpactSound(Collision c)
+        {
+            if (bluntAttack && c != null) Strike.Hit(this, c.collider, c.rigidbody, AttackType.Blunt, c.relativeVelocity.magnitude);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ReceiveAttack(Attack attack) { }
+    }
+
+    /// <summary>A blade's stab points and slash edges: a collision stabs what it struck, and the
+    /// physics step slashes what lies on a blade joint.</summary>
+    public class StabSlash : MonoBehaviour
+    {
+        public class StabJoint : Il2CppSystem.Object { public Collider collider; }
+        public class StabPoint : Il2CppSystem.Object { public Il2CppReferenceArray<StabJoint> stabJoints = new(0); }
+        public class SlashBlade : Il2CppSystem.Object { public Il2CppReferenceArray<StabJoint> bladeJoints = new(0); }
+
+        public InteractableHost _host;
+        public Il2CppReferenceArray<StabPoint> stabPoints = new(0);
+        public Il2CppReferenceArray<SlashBlade> slashBlades = new(0);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ProcessCollision(Collision c, bool isEnter)
+        {
+            if (isEnter && c != null) Strike.Hit(this, c.collider, c.rigidbody, AttackType.Stab, c.relativeVelocity.magnitude);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void FixedUpdate()
+        {
+            foreach (var joint in stabPoints.SelectMany(point => point.stabJoints).Concat(slashBlades.SelectMany(blade => blade.bladeJoints)))
+                if (joint.collider) Strike.Hit(this, joint.collider, joint.collider.attachedRigidbody, AttackType.Swipe, 1f);
+        }
+    }
+
+    /// <summary>The stock damage a hit deals to what it struck: a player's receiver, an NPC's
+    /// muscle or a breakable prop.</summary>
+    internal static class Strike
+    {
+        public static bool Hit(Component source, Collider target, Rigidbody body, AttackType type, float damage)
+        {
+            if (!target) return false;
+            var attack = new Attack
+            {
+                damage = damage, collider = target, attackType = type, direction = source.transform.forward,
+                origin = source.transform.position, proxy = source.GetComponentInParent<TriggerRefProxy>(),
+            };
+            var receiver = target.GetComponentInParent<PlayerDamageReceiver>();
+            if (receiver) { receiver.ReceiveAttack(attack); return true; }
+            var broadcaster = body ? body.GetComponent<MuscleCollisionBroadcaster>() : null;
+            var nav = broadcaster && broadcaster.puppetMaster ? broadcaster.puppetMaster.GetComponentInParent<BehaviourBaseNav>() : null;
+            if (nav && nav.health != null) { nav.health.TakeDamage(broadcaster.muscleIndex, attack); return true; }
+            var prop = target.GetComponentInParent<ObjectDestructible>();
+            if (prop) { prop.ReceiveAttack(attack); return true; }
+            return false;
+        }
     }
 
     public class MuscleCollisionBroadcaster : MonoBehaviour
@@ -288,7 +439,8 @@ namespace Il2CppSLZ.Marrow.Combat
 
 namespace Il2CppSLZ.Marrow.Data
 {
-    public enum AttackType { None, Blunt }
+    [Flags]
+    public enum AttackType { None = 0, Blunt = 1, Stab = 2, Swipe = 4, Smack = 8 }
 }
 
 namespace Il2CppSLZ.Marrow.Warehouse
@@ -298,16 +450,24 @@ namespace Il2CppSLZ.Marrow.Warehouse
         public string ID;
     }
 
-    public class AvatarCrate : Il2CppSystem.Object
+    public class AvatarCrate : UnityEngine.Object
     {
         public Barcode Barcode;
         public string Title;
+    }
+
+    public class SpawnableCrate : UnityEngine.Object
+    {
+        public Barcode Barcode;
     }
 }
 
 namespace Il2CppSLZ.Marrow.Pool
 {
-    public class Poolee : MonoBehaviour { }
+    public class Poolee : MonoBehaviour
+    {
+        public SpawnableCrate SpawnableCrate;
+    }
 }
 
 namespace Il2CppSLZ.Marrow.Interaction
@@ -317,6 +477,11 @@ namespace Il2CppSLZ.Marrow.Interaction
         public bool IsDespawned, IsGhosting, IsHibernating;
         public Il2CppReferenceArray<MarrowBody> Bodies = new(0);
         public MarrowBody AnchorBody;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Awake() { Validate(); }
+
+        public void Validate() { }
     }
 
     public class MarrowBody : MonoBehaviour

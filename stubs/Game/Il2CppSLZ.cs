@@ -5,8 +5,10 @@ using Il2CppSLZ.Data;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
 using Il2CppSLZ.Marrow.Warehouse;
+using Il2CppSLZ.UI;
 using Il2CppTMPro;
 using UnityEngine;
+using Avatar = Il2CppSLZ.VRMK.Avatar;
 
 namespace Il2CppSLZ.VRMK
 {
@@ -38,6 +40,52 @@ namespace Il2CppSLZ.Bonelab
         public bool invulnerable;
     }
 
+    /// <summary>The player's UI rig; the host sets Instance when the rig spawns.</summary>
+    public class UIRig : MonoBehaviour
+    {
+        public static UIRig Instance { get; set; }
+        public PopUpMenuView popUpMenu;
+        public UIControllerInput leftUIController, rightUIController;
+    }
+
+    /// <summary>The pop-up menu a controller opens; its avatars page holds the avatar panel.</summary>
+    public class PopUpMenuView : MonoBehaviour
+    {
+        public bool m_IsActivated;
+        public AvatarsPanelView avatarsPanelView;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Activate(Transform head, Transform chest, UIControllerInput input, BaseController controller)
+        {
+            m_IsActivated = true;
+            gameObject.SetActive(true);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Deactivate()
+        {
+            m_IsActivated = false;
+            if (avatarsPanelView) avatarsPanelView.Deactivate();
+            gameObject.SetActive(false);
+        }
+
+        /// <summary>The avatars button of the menu: opens the avatar panel.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void _AddAvatarsMenu_b__71_0() { if (avatarsPanelView) avatarsPanelView.Activate(); }
+    }
+
+    public class UIControllerInput : MonoBehaviour
+    {
+        public bool isLeft;
+    }
+
+    /// <summary>The body log: the device a player pulls to open the avatar panel.</summary>
+    public class PullCordDevice : MonoBehaviour
+    {
+        public RigManager rm;
+        public AvatarsPanelView apv;
+    }
+
     /// <summary>An NPC that leaps onto a player's face.</summary>
     public class BehaviourCrablet : MonoBehaviour
     {
@@ -54,6 +102,7 @@ namespace Il2CppSLZ.Bonelab
     /// <summary>The booth's stats chart; each step of its update loop repaints the label.</summary>
     public class SpiderChart : MonoBehaviour
     {
+        public Avatar previewAvatar;
         public TextMeshProUGUI statText { get; set; }
 
         public class _UpdateLoop_d__41 : Il2CppSystem.Object
@@ -76,8 +125,27 @@ namespace Il2CppSLZ.UI
         public bool isBodyMall;
         public RigManager rigManager;
         public SpiderChart spiderChart;
-        public GameObject canvas, statsPage;
+        public GameObject canvas, statsPage, bodylogLock;
+        public Transform previewTransform;
         public AvatarCrate avatarSelection;
+        public Avatar previewAvatar;
+        public Il2CppSystem.Collections.Generic.Dictionary<Barcode, Avatar> cachedPreviews = new();
+        public PullCordDevice bodyLog;
+        public bool includeInternalAvatars, includeExternalAvatars, enabledOnStart;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnLevelLoad() { }
+
+        public void DisconnectBodyLog(bool clear) { if (bodyLog && bodyLog.apv == this) bodyLog.apv = null; bodyLog = null; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ConfirmSelection() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SelectSlot(int slot) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void BodyLogSet() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Activate() { if (canvas) canvas.SetActive(true); }
@@ -90,5 +158,11 @@ namespace Il2CppSLZ.UI
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SelectItem(int index) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void BackButton() { if (statsPage) statsPage.SetActive(false); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnDisable() { }
     }
 }

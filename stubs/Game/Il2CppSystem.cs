@@ -85,4 +85,11 @@ namespace Il2CppSystem.Collections.Generic
             public bool MoveNext() { return inner.MoveNext(); }
         }
     }
+
+    public class Dictionary<TKey, TValue> : Object
+    {
+        private readonly System.Collections.Generic.Dictionary<TKey, TValue> items = new();
+        public TValue this[TKey key] { get => items[key]; set => items[key] = value; }
+        public bool TryGetValue(TKey key, out TValue value) { return items.TryGetValue(key, out value); }
+    }
 }

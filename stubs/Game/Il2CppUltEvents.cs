@@ -54,6 +54,12 @@ namespace Il2CppUltEvents
         public void Invoke() { Event?.Invoke(); }
     }
 
+    /// <summary>Invokes its event after a delay; _Wait is the running wait, null when none.</summary>
+    public class DelayedUltEventHolder : MonoBehaviour
+    {
+        public Il2CppSystem.Object _Wait;
+    }
+
     public class UpdateEvents : MonoBehaviour
     {
         public UltEvent UpdateEvent = new(), LateUpdateEvent = new();

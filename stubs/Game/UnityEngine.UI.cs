@@ -13,6 +13,7 @@ namespace UnityEngine
         public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
+        public bool Contains(Vector2 point) { return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax; }
     }
 }
 
@@ -20,6 +21,8 @@ namespace UnityEngine.UI
 {
     public class Graphic : Behaviour
     {
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
     }
 
@@ -33,6 +36,8 @@ namespace UnityEngine.UI
         }
         public int fontSize { get; set; } = 14;
     }
+
+    public class Image : Graphic { }
 
     public class Selectable : Behaviour
     {
@@ -76,7 +81,11 @@ namespace UnityEngine.Events
         public static implicit operator UnityAction<T0>(Action<T0> action) { return action is null ? null : new UnityAction<T0>(action); }
     }
 
-    public class UnityEvent : Il2CppSystem.Object { }
+    /// <summary>An event with no arguments; the game's listeners are not stood in for.</summary>
+    public class UnityEvent : Il2CppSystem.Object
+    {
+        public void Invoke() { }
+    }
 
     public class UnityEvent<T0> : Il2CppSystem.Object
     {

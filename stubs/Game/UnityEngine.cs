@@ -212,7 +212,10 @@ namespace UnityEngine
         public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Behaviour
+    {
+        public void StopAllCoroutines() { }
+    }
 
     public class Transform : Component
     {
@@ -238,6 +241,13 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int index) { return children[index]; }
         public int GetSiblingIndex() { return parentTransform ? parentTransform.children.IndexOf(this) : gameObject.scene.Roots.IndexOf(gameObject); }
+
+        public void SetAsFirstSibling()
+        {
+            if (!parentTransform) return;
+            parentTransform.children.Remove(this);
+            parentTransform.children.Insert(0, this);
+        }
 
         public void SetParent(Transform newParent) { SetParent(newParent, true); }
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -291,6 +301,8 @@ namespace UnityEngine
             get => parentTransform ? parentTransform.TransformPoint(localPosition) : localPosition;
             set => localPosition = parentTransform ? parentTransform.InverseTransformPoint(value) : value;
         }
+        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
 
