@@ -77,8 +77,19 @@ namespace Il2CppSLZ.Marrow
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetAvatar(Avatar newAvatar) { avatar = newAvatar; CalibrateJoints(newAvatar); }
 
+        /// <summary>Calibrates the legs to the avatar's lower strength and mass: the feet body's
+        /// inertia is 0.35 per unit of strength on each axis, the feet joint's slerp force 1000 times
+        /// that, and the knee-pelvis servo's vertical force 100 per kilogram of massTotal.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void CalibrateJoints(Avatar calibrated) { }
+        public void CalibrateJoints(Avatar calibrated)
+        {
+            if (!calibrated) return;
+            var inertia = 0.35f * calibrated._strengthLower;
+            if (rbFeet) rbFeet.inertiaTensor = new Vector3(inertia, inertia, inertia);
+            if (_feetKneeJoint) _feetKneeJoint.slerpDrive = _feetKneeJoint.slerpDrive with { maximumForce = inertia * 1000f };
+            if (_kneePelServo)
+                _kneePelServo.SetYDriveBase(_kneePelServo.yDriveBase.positionSpring, _kneePelServo.yDriveBase.positionDamper, calibrated.massTotal * 100f);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SwitchStepState(StepState state) { }

@@ -1,0 +1,42 @@
+using UnityEngine;
+using Xunit;
+
+namespace KratosPunchCompanion.Tests;
+
+public sealed class CompanionStrengthTests : ModTest
+{
+    public CompanionStrengthTests() : base(RuntimePlatform.Android) { }
+
+    [Fact]
+    public void LevelFiveStrengthIsWrittenAndWrittenAgainAfterACalibration()
+    {
+        var player = new PlayerRig();
+        Start();
+
+        Frame();
+
+        Assert.Equal((2E9f, 2E9f), (player.Avatar._strengthUpper, player.Avatar._strengthLower));
+
+        player.Avatar._strengthUpper = player.Avatar._strengthLower = 100f;
+        player.Physics.CalibrateJoints(player.Avatar);
+        Thread.Sleep(300); // the poll runs four times a second
+        Frame();
+
+        Assert.Equal((2E9f, 2E9f), (player.Avatar._strengthUpper, player.Avatar._strengthLower));
+    }
+
+    [Theory]
+    [InlineData(" 3", true)]
+    [InlineData("3", false)]
+    public void UnparsedLevelOrDeadPlayerWritesNothing(string level, bool alive)
+    {
+        var player = new PlayerRig(level: level);
+        player.Rig.health.alive = alive;
+        player.Avatar._strengthUpper = player.Avatar._strengthLower = 100f;
+        Start();
+
+        Frame();
+
+        Assert.Equal((100f, 100f), (player.Avatar._strengthUpper, player.Avatar._strengthLower));
+    }
+}

@@ -1,0 +1,88 @@
+using Il2CppUltEvents;
+using UnityEngine;
+using Xunit;
+
+namespace KratosPunchCompanion.Tests;
+
+public sealed class LegSupportTests : ModTest
+{
+    private readonly PlayerRig player = new();
+    private readonly Legs legs;
+
+    public LegSupportTests() : base(RuntimePlatform.Android)
+    {
+        legs = new Legs(player);
+        player.Avatar._strengthLower = 500f;
+    }
+
+    /// <summary>The island's own foot-drive lifecycle: enabling applies, disabling restores.</summary>
+    private LifeCycleEvents FootDriveLifecycle()
+    {
+        var drive = Build.Path(player.Island, "NativeLoreStockMass/NativeLoreFootDrive");
+        var apply = Build.Component<UltEventHolder>("ApplyFootDriveOnlyAfterVerifiedPhysicalMass", drive);
+        var restore = Build.Component<UltEventHolder>("RestoreOwnedFootDrive", drive);
+        Build.Object("OwnedFootDriveNeedsRestore", drive, active: false);
+        var lifetime = Build.Path(player.Island, "NativeLoreStockMass/StockMassApplied/FootDriveOnlyWhilePhysicalMassVerified")
+            .gameObject.AddComponent<LifeCycleEvents>();
+        lifetime._EnableEvent._PersistentCalls.Add(new PersistentCall { Target = apply, MethodName = "Invoke" });
+        lifetime._DisableEvent._PersistentCalls.Add(new PersistentCall { Target = restore, MethodName = "Invoke" });
+        return lifetime;
+    }
+
+    private static void AssertDrive(JointDrive drive, float spring, float damper, float force)
+    {
+        Assert.Equal((spring, damper, force), (drive.positionSpring, drive.positionDamper, drive.maximumForce));
+    }
+
+    [Fact]
+    public void HeavyKratosEquipCalibratesLowThenScalesSupportAndFootTorqueUntilUninstall()
+    {
+        var lifetime = FootDriveLifecycle();
+        Start();
+
+        player.Rig.SwitchAvatar(player.Avatar);
+
+        Assert.Equal(500f, player.Avatar._strengthLower);
+        Assert.Equal(new Vector3(0.35f, 0.35f, 0.35f), legs.Feet.inertiaTensor);
+        AssertDrive(legs.Servo.yDriveBase, 1500f, 150f, 12000f);
+        Assert.Equal(420f, legs.FeetJoint.slerpDrive.maximumForce, 0.001f);
+        Assert.False(lifetime.enabled);
+        Assert.Contains("Kratos vertical support mass=120, raw mass=80, spring=1500, damper=150, force=12000.", Log);
+        Assert.Contains("Kratos foot torque mass=120, baseline=350, force=420.", Log);
+
+        Stop();
+
+        AssertDrive(legs.Servo.yDriveBase, 1000f, 100f, 8000f);
+        Assert.Equal(350f, legs.FeetJoint.slerpDrive.maximumForce);
+        Assert.True(lifetime.enabled);
+    }
+
+    [Fact]
+    public void LevelOneHandsTheFootDriveBackOnTheNextMassChange()
+    {
+        var lifetime = FootDriveLifecycle();
+        Start();
+        player.Rig.SwitchAvatar(player.Avatar);
+
+        Build.Record(player.Island, "SelectedLevel", "1");
+        player.Physics.torso.SetTorsoMass(10f);
+
+        Assert.Equal(350f, legs.FeetJoint.slerpDrive.maximumForce);
+        Assert.True(lifetime.enabled);
+        AssertDrive(legs.Servo.yDriveBase, 1500f, 150f, 12000f);
+    }
+
+    [Fact]
+    public void WithoutTheReleaseMarkerNothingIsBoundOrWritten()
+    {
+        UnityEngine.Object.Destroy(player.Avatar.transform.Find("KratosNativeRelease").gameObject);
+        Start();
+
+        player.Rig.SwitchAvatar(player.Avatar);
+
+        Assert.Equal(new Vector3(175f, 175f, 175f), legs.Feet.inertiaTensor);
+        AssertDrive(legs.Servo.yDriveBase, 1000f, 100f, 8000f);
+        Assert.DoesNotContain("Kratos legs", Log);
+        Assert.DoesNotContain("Kratos vertical support", Log);
+    }
+}
