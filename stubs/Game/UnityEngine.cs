@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's object model: objects that compare equal to null once destroyed,
 // game objects with components and active flags, the transform hierarchy with '/' path lookup
-// and world-space placement, Instantiate of a whole hierarchy, and the host clock and platform.
+// and world-space placement, Instantiate of a whole hierarchy, and the host clock and platform;
+// also the canvas and the parent constraint, which the mod finds only by type name.
 using System.Reflection;
 using System.Threading;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -344,4 +345,13 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; set; }
         public static int frameCount { get; set; }
     }
+
+    /// <summary>A UI canvas; drawn while enabled.</summary>
+    public class Canvas : Behaviour { }
+}
+
+namespace UnityEngine.Animations
+{
+    /// <summary>Makes its object follow a source while enabled.</summary>
+    public class ParentConstraint : Behaviour { }
 }
