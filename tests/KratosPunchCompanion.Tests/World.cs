@@ -29,8 +29,6 @@ public abstract class ModTest : IDisposable
     {
         Console.SetOut(log);
         Application.platform = platform;
-        Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
-        Time.frameCount = 0;
         scene = SceneManager.CreateScene("Test");
     }
 
@@ -66,7 +64,7 @@ public abstract class ModTest : IDisposable
         Application.platform = RuntimePlatform.WindowsPlayer;
     }
 
-    /// <summary>Deinitialises the mod as MelonLoader does when the game quits.</summary>
+    /// <summary>Deinitialises the mod now, as MelonLoader does at shutdown; Dispose then skips it.</summary>
     protected void Stop()
     {
         Mod.OnDeinitializeMelon();
