@@ -336,7 +336,7 @@ namespace Il2CppSLZ.Marrow
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ImpactSound(Collision c)
         {
-            if (bluntAttack && c != null) Strike.Hit(this, c.collider, c.rigidbody, AttackType.Blunt, c.relativeVelocity.magnitude);
+            if (bluntAttack && c != null) Strike.Hit(this, c.collider, c.rigidbody, AttackType.Blunt, c.relativeVelocity.magnitude, _host);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -358,28 +358,31 @@ namespace Il2CppSLZ.Marrow
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ProcessCollision(Collision c, bool isEnter)
         {
-            if (isEnter && c != null) Strike.Hit(this, c.collider, c.rigidbody, AttackType.Stab, c.relativeVelocity.magnitude);
+            if (isEnter && c != null) Strike.Hit(this, c.collider, c.rigidbody, AttackType.Stab, c.relativeVelocity.magnitude, _host);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void FixedUpdate()
         {
             foreach (var joint in stabPoints.SelectMany(point => point.stabJoints).Concat(slashBlades.SelectMany(blade => blade.bladeJoints)))
-                if (joint.collider) Strike.Hit(this, joint.collider, joint.collider.attachedRigidbody, AttackType.Swipe, 1f);
+                if (joint.collider) Strike.Hit(this, joint.collider, joint.collider.attachedRigidbody, AttackType.Swipe, 1f, _host);
         }
     }
 
     /// <summary>The stock damage a hit deals to what it struck: a player's receiver, an NPC's
-    /// muscle or a breakable prop.</summary>
+    /// muscle or a breakable prop. A held object's attack carries the proxy of the rig whose hand
+    /// holds it.</summary>
     internal static class Strike
     {
-        public static bool Hit(Component source, Collider target, Rigidbody body, AttackType type, float damage)
+        public static bool Hit(Component source, Collider target, Rigidbody body, AttackType type, float damage,
+            InteractableHost host = null)
         {
             if (!target) return false;
+            Component holder = host && host.HandCount() > 0 && host.GetHand(0) ? host.GetHand(0) : source;
             var attack = new Attack
             {
                 damage = damage, collider = target, attackType = type, direction = source.transform.forward,
-                origin = source.transform.position, proxy = source.GetComponentInParent<TriggerRefProxy>(),
+                origin = source.transform.position, proxy = holder.GetComponentInParent<TriggerRefProxy>(),
             };
             var receiver = target.GetComponentInParent<PlayerDamageReceiver>();
             if (receiver) { receiver.ReceiveAttack(attack); return true; }
