@@ -79,7 +79,7 @@ static class OlympusAvatarBrowser
             var scene = SceneManager.GetActiveScene();
             int count = SceneManager.sceneCount;
             bool changed = activeScene != scene.handle || sceneCount != count;
-            bool dead = station != null && !Alive(station) || button != null && !Alive(button);
+            bool dead = station is not null && !Alive(station) || button is not null && !Alive(button);
             // due is true only while retries remain and the one-second wait has passed.
             long now = Environment.TickCount64; bool due = retries > 0 && now >= nextRetry;
             if (changed || dead || due)

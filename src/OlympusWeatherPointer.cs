@@ -117,7 +117,7 @@ namespace KratosPunchCompanion
                 bool sceneChanged = activeScene != scene.handle || sceneCount != count;
                 // Only true once a bind has succeeded, because station is set only at the end of a
                 // complete bind.
-                bool stationLost = station != null && !BindingsAlive();
+                bool stationLost = station is not null && !BindingsAlive();
                 long sceneTicks = Environment.TickCount64;
                 bool retry = retries > 0 && sceneTicks >= nextRetry;
                 if (sceneChanged || stationLost || retry)
@@ -365,7 +365,7 @@ namespace KratosPunchCompanion
         {
             // Timer and cycle are checked only when they were set at bind, since a console without
             // them still binds.
-            if (!Alive(station) || !Alive(weather) || !Alive(nativePointers) || (nativeTimer != null && !Alive(nativeTimer)) || (nativeCycle != null && !Alive(nativeCycle)) || !Alive(leftBeam) || !Alive(rightBeam) || pads.Length != Names.Length || pulses.Length != Names.Length)
+            if (!Alive(station) || !Alive(weather) || !Alive(nativePointers) || (nativeTimer is not null && !Alive(nativeTimer)) || (nativeCycle is not null && !Alive(nativeCycle)) || !Alive(leftBeam) || !Alive(rightBeam) || pads.Length != Names.Length || pulses.Length != Names.Length)
                 return false;
             for (int i = 0; i < pads.Length; i++)
                 if (!Alive(pads[i]) || !Alive(pulses[i]))

@@ -138,8 +138,9 @@ namespace Il2CppSLZ.UI
 
         public void DisconnectBodyLog(bool clear) { if (bodyLog && bodyLog.apv == this) bodyLog.apv = null; bodyLog = null; }
 
+        /// <summary>Confirms the selected avatar: the panel's rig takes the selected crate.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ConfirmSelection() { }
+        public void ConfirmSelection() { if (rigManager && avatarSelection) rigManager.AvatarCrate = avatarSelection; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SelectSlot(int slot) { }

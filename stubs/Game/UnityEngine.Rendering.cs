@@ -65,7 +65,19 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Il2CppReferenceArray<Material> sharedMaterials { get; set; } = new(0);
-        public Bounds bounds { get; set; }
+        /// <summary>The world box around the vertices the renderer draws; a renderer with no
+        /// mesh has an empty box at its position.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var points = DrawnPoints().ToArray();
+                var box = new Bounds(points.Length > 0 ? points[0] : transform.position, Vector3.zero);
+                foreach (var point in points) box.Encapsulate(point);
+                return box;
+            }
+        }
+        internal virtual IEnumerable<Vector3> DrawnPoints() { return []; }
         public bool isPartOfStaticBatch { get; private set; }
         public int subMeshStartIndex { get; private set; }
         public Transform staticBatchRootTransform { get; set; }
@@ -84,6 +96,19 @@ namespace UnityEngine
     {
         public Mesh additionalVertexStreams { get; set; }
         public Mesh enlightenVertexStream { get; set; }
+
+        /// <summary>Its filter's mesh through its transform; as part of a static batch, the
+        /// vertices of its submeshes in the combined mesh, which lie in its batch root's space
+        /// (world space when it has none).</summary>
+        internal override IEnumerable<Vector3> DrawnPoints()
+        {
+            var mesh = GetComponent<MeshFilter>()?.sharedMesh;
+            if (!mesh) return [];
+            if (!isPartOfStaticBatch) return mesh.vertices.Select(transform.TransformPoint);
+            var space = staticBatchRootTransform ? staticBatchRootTransform.localToWorldMatrix : Matrix4x4.identity;
+            return Enumerable.Range(subMeshStartIndex, sharedMaterials.Length)
+                .SelectMany(submesh => mesh.GetTriangles(submesh, true)).Select(index => space.MultiplyPoint3x4(mesh.vertices[index]));
+        }
     }
 
     public class SkinnedMeshRenderer : Renderer
