@@ -29,25 +29,26 @@ namespace Il2CppSLZ.Marrow
         public RemapRig remapHeptaRig;
         public GameWorldSkeletonRig virtualHeptaRig;
 
-        /// <summary>Queues the avatar; the swap commits through SwapAvatar.</summary>
+        /// <summary>The stock switch: commits the avatar at once through SwapAvatar.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool SwitchAvatar(Avatar newAvatar)
         {
             if (!newAvatar) return false;
-            _avatarOnDeck = newAvatar;
-            _avatarDirty = true;
             SwapAvatar(newAvatar);
             return true;
         }
 
-        /// <summary>Wears the avatar on the physics rig and ends the pending swap.</summary>
+        /// <summary>Queues the avatar on deck and marks the rig dirty, then wears it: activated, on
+        /// the rig and on the physics rig. The rig stays dirty with the avatar on deck until the
+        /// host's next step settles it (a test clears _avatarDirty and _avatarOnDeck).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SwapAvatar(Avatar newAvatar)
         {
+            _avatarOnDeck = newAvatar;
+            _avatarDirty = true;
             avatar = newAvatar;
+            newAvatar.gameObject.SetActive(true);
             if (physicsRig) physicsRig.SetAvatar(newAvatar);
-            _avatarOnDeck = null;
-            _avatarDirty = false;
         }
     }
 

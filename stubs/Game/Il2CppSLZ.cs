@@ -14,11 +14,20 @@ namespace Il2CppSLZ.VRMK
 {
     public class Avatar : MonoBehaviour
     {
-        public float height = 1.8f, massTotal = 80f, agility, speed, vitality, intelligence;
+        private float unscaledHeight = 1.8f;
+        public float massTotal = 80f, agility, speed, vitality, intelligence;
         public float _strengthUpper, _strengthLower;
         public float strengthUpper => _strengthUpper;
         public float strengthLower => _strengthLower;
         public AudioVarianceData highFallOntoFeet;
+
+        /// <summary>Height in metres; it follows the avatar's world scale, so a copy scaled by s
+        /// stands s times as tall. Setting it gives the height at the current scale.</summary>
+        public float height
+        {
+            get => unscaledHeight * transform.lossyScale.y;
+            set => unscaledHeight = value / transform.lossyScale.y;
+        }
     }
 }
 

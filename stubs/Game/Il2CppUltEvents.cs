@@ -18,6 +18,22 @@ namespace Il2CppUltEvents
             foreach (var call in _PersistentCalls?.ToArray() ?? []) call.Invoke();
             _DynamicCalls?.Invoke();
         }
+
+        /// <summary>The copy Instantiate saves: the persistent calls, with targets inside the copied
+        /// hierarchy pointing at their copies; dynamic calls are not saved.</summary>
+        internal UltEvent CopyFor(IReadOnlyDictionary<UnityEngine.Object, UnityEngine.Object> copies)
+        {
+            UnityEngine.Object Map(UnityEngine.Object target) => target is not null && copies.TryGetValue(target, out var copy) ? copy : target;
+            return new UltEvent
+            {
+                _PersistentCalls = _PersistentCalls is null ? null : new(_PersistentCalls.Select(call => new PersistentCall
+                {
+                    Target = Map(call.Target), MethodName = call.MethodName,
+                    PersistentArguments = call.PersistentArguments is null ? null : new(call.PersistentArguments
+                        .Select(argument => new PersistentArgument { Bool = argument.Bool, String = argument.String }).ToArray()),
+                })),
+            };
+        }
     }
 
     public class PersistentCall : Il2CppSystem.Object

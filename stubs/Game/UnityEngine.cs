@@ -45,8 +45,8 @@ namespace UnityEngine
             if (root) root.MoveToScene(SceneManager.DontDestroyOnLoadScene);
         }
 
-        /// <summary>Copies the whole hierarchy; references between objects inside it point at
-        /// the copies, the copy's root is placed under parent.</summary>
+        /// <summary>Copies the whole hierarchy; references between objects inside it, saved UltEvent
+        /// targets included, point at the copies, the copy's root is placed under parent.</summary>
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             var source = original is Component component ? component.gameObject : original as GameObject;
@@ -74,6 +74,8 @@ namespace UnityEngine
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (field.GetValue(copy) is Object value && copies.TryGetValue(value, out var mapped))
                         field.SetValue(copy, mapped);
+                    else if (field.GetValue(copy) is Il2CppUltEvents.UltEvent saved)
+                        field.SetValue(copy, saved.CopyFor(copies));
         }
     }
 
@@ -190,6 +192,15 @@ namespace UnityEngine
 
         internal void Unroot() { owner.Roots.Remove(this); }
         internal void Reroot() { if (!owner.Roots.Contains(this)) owner.Roots.Add(this); }
+
+        /// <summary>Stand-in only: an object as the host loads it from an asset (a prefab), which
+        /// belongs to no scene.</summary>
+        public static GameObject Asset(string name)
+        {
+            var asset = new GameObject(name);
+            asset.MoveToScene(default);
+            return asset;
+        }
     }
 
     public class Component : Object

@@ -65,6 +65,13 @@ public abstract class ModTest : IDisposable
         Player.RigManager = null;
         Application.platform = RuntimePlatform.WindowsPlayer;
     }
+
+    /// <summary>Deinitialises the mod as MelonLoader does at quit; Dispose then leaves it be.</summary>
+    protected void Stop()
+    {
+        Mod.OnDeinitializeMelon();
+        started = false;
+    }
 }
 
 internal static class Build
