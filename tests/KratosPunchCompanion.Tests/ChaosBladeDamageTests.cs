@@ -8,7 +8,7 @@ using Xunit;
 
 namespace KratosPunchCompanion.Tests;
 
-public sealed class ChaosBladeDamageTests : ModTest
+public sealed partial class ChaosBladeDamageTests : ModTest
 {
     public ChaosBladeDamageTests() : base(RuntimePlatform.Android) { }
 

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace KratosPunchCompanion.Tests;
 
-public sealed class LoreDamageProtectionTests : ModTest
+public sealed partial class LoreDamageProtectionTests : ModTest
 {
     public LoreDamageProtectionTests() : base(RuntimePlatform.Android) { }
 

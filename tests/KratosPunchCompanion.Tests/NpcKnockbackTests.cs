@@ -102,7 +102,7 @@ public sealed class NpcKnockbackTests : ModTest
     /// event first marks the press unconsumed and then records the forward plane hit, and the menu
     /// state objects a press needs.
     /// </summary>
-    private sealed class PowerMenu
+    internal sealed class PowerMenu
     {
         public readonly Text Label;
         private readonly RectTransform button;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace KratosPunchCompanion.Tests;
 
-public sealed class TrainingDummyTests : ModTest
+public sealed partial class TrainingDummyTests : ModTest
 {
     private const string Authored = "ZEUS";
 
