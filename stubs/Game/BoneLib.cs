@@ -18,7 +18,6 @@ namespace BoneLib
         public static event Action<LevelInfo> OnLevelLoaded;
         public static event Action OnLevelUnloaded;
         public static void LevelLoaded(LevelInfo level) { OnLevelLoaded?.Invoke(level); }
-        public static void LevelUnloaded() { OnLevelUnloaded?.Invoke(); }
     }
 }
 
@@ -60,8 +59,8 @@ namespace BoneLib.BoneMenu
     {
         protected Element(string name) { ElementName = name; }
         public string ElementName { get; }
-        public string ElementTooltip { get; private set; }
-        public void SetTooltip(string tooltip) { ElementTooltip = tooltip; }
+        /// <summary>The tooltip shows only in the menu's display.</summary>
+        public void SetTooltip(string tooltip) { }
         /// <summary>The player presses the element.</summary>
         public abstract void Invoke();
     }

@@ -10,7 +10,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         private static long nextPointer;
         public IntPtr Pointer { get; } = (IntPtr)Interlocked.Increment(ref nextPointer);
         public T TryCast<T>() where T : Il2CppObjectBase { return this as T; }
-        public T Cast<T>() where T : Il2CppObjectBase { return (T)this; }
     }
 }
 

@@ -108,7 +108,8 @@ namespace Il2CppSLZ.Bonelab
         }
     }
 
-    /// <summary>The booth's stats chart; each step of its update loop repaints the label.</summary>
+    /// <summary>The booth's stats chart. Its update loop runs a step while the chart lives; the
+    /// stock numbers in its label are the host's (a test writes them).</summary>
     public class SpiderChart : MonoBehaviour
     {
         public Avatar previewAvatar;

@@ -61,11 +61,6 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => items.Count;
         public T this[int index] { get => items[index]; set => items[index] = value; }
         public void Add(T item) { items.Add(item); }
-        public void Clear() { items.Clear(); }
-        public bool Remove(T item) { return items.Remove(item); }
-        public void RemoveAt(int index) { items.RemoveAt(index); }
-        public void Insert(int index, T item) { items.Insert(index, item); }
-        public bool Contains(T item) { return items.Contains(item); }
         public System.Collections.Generic.IEnumerator<T> GetEnumerator() { return items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
     }

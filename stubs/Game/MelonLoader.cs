@@ -45,8 +45,6 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer, string name) { Developer = developer; Name = name; }
-        public string Developer { get; }
-        public string Name { get; }
+        public MelonGameAttribute(string developer, string name) { }
     }
 }

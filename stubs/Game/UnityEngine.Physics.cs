@@ -15,13 +15,12 @@ namespace UnityEngine
         public RigidbodyConstraints constraints { get; set; }
         public Vector3 velocity { get; set; }
 
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            velocity += mode == ForceMode.VelocityChange ? force : force / mass;
-        }
+        /// <summary>A velocity change, the one mode the mod uses, adds to the velocity whatever
+        /// the mass.</summary>
+        public void AddForce(Vector3 force, ForceMode mode) { velocity += force; }
     }
 
-    public enum ForceMode { Impulse = 1, VelocityChange = 2 }
+    public enum ForceMode { VelocityChange = 2 }
 
     public class Collider : Component
     {

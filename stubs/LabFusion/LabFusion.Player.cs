@@ -77,9 +77,6 @@ namespace LabFusion.Player
         public static event Action OnApplyInitialMetadata;
         /// <summary>The local player's own metadata.</summary>
         public static PlayerMetadata Metadata => PlayerIDManager.LocalID?.Metadata;
-        /// <summary>Raises OnApplyInitialMetadata, as LabFusion does when it applies the local
-        /// player's initial metadata.</summary>
-        public static void ApplyInitialMetadata() { OnApplyInitialMetadata?.Invoke(); }
     }
 
     public static class LocalControls
