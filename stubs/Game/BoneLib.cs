@@ -16,7 +16,9 @@ namespace BoneLib
     public static class Hooking
     {
         public static event Action<LevelInfo> OnLevelLoaded;
+#pragma warning disable CS0067 // raised by the host when a level unloads; no test plays that
         public static event Action OnLevelUnloaded;
+#pragma warning restore CS0067
         public static void LevelLoaded(LevelInfo level) { OnLevelLoaded?.Invoke(level); }
     }
 }

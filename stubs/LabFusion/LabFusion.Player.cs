@@ -74,7 +74,9 @@ namespace LabFusion.Player
 
     public static class LocalPlayer
     {
+#pragma warning disable CS0067 // raised by the network when it applies initial metadata; no test plays that
         public static event Action OnApplyInitialMetadata;
+#pragma warning restore CS0067
         /// <summary>The local player's own metadata.</summary>
         public static PlayerMetadata Metadata => PlayerIDManager.LocalID?.Metadata;
     }
