@@ -1,5 +1,5 @@
 // Stand-in for the game's other Il2CppSLZ namespaces: the avatar (VRMK) and its audio data,
-// Bonelab's NPC types and the avatar booth's panel and stats chart.
+// Il2CppSLZ.Bonelab's NPC types, UI rig and pop-up menu, and the avatar booth's panel and stats chart.
 using System.Runtime.CompilerServices;
 using Il2CppSLZ.Data;
 using Il2CppSLZ.Marrow;
