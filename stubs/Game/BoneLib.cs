@@ -1,6 +1,7 @@
 // Stand-in for BoneLib: the local player's rig, which the host sets when the player spawns (the
-// example and tests set it here), the level load hooks the host raises, and BoneMenu's pages with
-// their toggle and button elements, which the player presses through Invoke.
+// example and tests set it here), the level load and unload hooks the host raises (the example
+// and tests raise them here), and BoneMenu's pages with their toggle and button elements, which
+// the player presses through Invoke.
 using Il2CppSLZ.Marrow;
 using UnityEngine;
 
@@ -16,10 +17,9 @@ namespace BoneLib
     public static class Hooking
     {
         public static event Action<LevelInfo> OnLevelLoaded;
-#pragma warning disable CS0067 // raised by the host when a level unloads; no test plays that
         public static event Action OnLevelUnloaded;
-#pragma warning restore CS0067
         public static void LevelLoaded(LevelInfo level) { OnLevelLoaded?.Invoke(level); }
+        public static void LevelUnloaded() { OnLevelUnloaded?.Invoke(); }
     }
 }
 

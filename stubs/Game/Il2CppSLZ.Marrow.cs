@@ -338,17 +338,19 @@ namespace Il2CppSLZ.Marrow
         }
     }
 
-    /// <summary>A held object's impact effect: a blunt collision attacks what it struck.</summary>
+    /// <summary>A held object's impact effect: a collision attacks what it struck, with the attack
+    /// type the scene sets (Blunt when unset).</summary>
     public class ImpactSFX : MonoBehaviour
     {
         public InteractableHost _host;
         public Il2CppReferenceArray<Collider> altImpactColliders = new(0);
         public bool bluntAttack = true;
+        public AttackType attackType = AttackType.Blunt;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ImpactSound(Collision c)
         {
-            if (bluntAttack && c != null) Strike.Hit(this, c.collider, c.rigidbody, AttackType.Blunt, c.relativeVelocity.magnitude, _host);
+            if (bluntAttack && c != null) Strike.Hit(this, c.collider, c.rigidbody, attackType, c.relativeVelocity.magnitude, _host);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

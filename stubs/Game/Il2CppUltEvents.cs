@@ -1,6 +1,6 @@
 // Stand-in for UltEvents as the game ships it: events whose persistent calls (a method name on a
 // target object, with stored arguments) can be read, edited and invoked by reflection, and whose
-// dynamic callbacks run after them.
+// dynamic callbacks run after them; a lifecycle component raises its enable and disable events.
 using System.Reflection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
@@ -81,8 +81,11 @@ namespace Il2CppUltEvents
         public UltEvent UpdateEvent = new(), LateUpdateEvent = new();
     }
 
+    /// <summary>Raises its enable and disable events as it is enabled and disabled.</summary>
     public class LifeCycleEvents : MonoBehaviour
     {
         public UltEvent _AwakeEvent = new(), _StartEvent = new(), _EnableEvent = new(), _DisableEvent = new(), _DestroyEvent = new();
+
+        private protected override void EnabledChanged() { (enabled ? _EnableEvent : _DisableEvent)?.Invoke(); }
     }
 }

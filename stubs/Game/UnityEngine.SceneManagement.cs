@@ -25,7 +25,8 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        private static readonly List<Scene.Loaded> scenes = new() { new("Untitled", 1) };
+        private static int lastHandle = 1;
+        private static readonly List<Scene.Loaded> scenes = new() { new("Untitled", lastHandle) };
         private static Scene.Loaded active = scenes[0];
         internal static readonly Scene DontDestroyOnLoadScene = new(new("DontDestroyOnLoad", -1));
 
@@ -33,10 +34,10 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneAt(int index) { return new Scene(scenes[index]); }
         public static Scene GetActiveScene() { return new Scene(active); }
 
-        /// <summary>Adds an empty loaded scene and makes it the active one.</summary>
+        /// <summary>Adds an empty loaded scene and makes it the active one; no handle is given twice.</summary>
         public static Scene CreateScene(string name)
         {
-            var scene = new Scene.Loaded(name, scenes.Max(loaded => loaded.Handle) + 1);
+            var scene = new Scene.Loaded(name, ++lastHandle);
             scenes.Add(scene);
             active = scene;
             return new Scene(scene);
@@ -51,7 +52,7 @@ namespace UnityEngine.SceneManagement
             foreach (var root in loaded.Roots.ToArray()) Object.Destroy(root);
             loaded.Unloaded = true;
             scenes.Remove(loaded);
-            if (scenes.Count == 0) scenes.Add(new("Untitled", loaded.Handle + 1));
+            if (scenes.Count == 0) scenes.Add(new("Untitled", ++lastHandle));
             if (active == loaded) active = scenes[0];
         }
     }

@@ -81,13 +81,17 @@ namespace UnityEngine.Events
         public static implicit operator UnityAction<T0>(Action<T0> action) { return action is null ? null : new UnityAction<T0>(action); }
     }
 
+    /// <summary>What the events share; Instantiate gives each copy its own, without the run-time
+    /// listeners.</summary>
+    public abstract class UnityEventBase : Il2CppSystem.Object { }
+
     /// <summary>An event with no arguments; the game's listeners are not stood in for.</summary>
-    public class UnityEvent : Il2CppSystem.Object
+    public class UnityEvent : UnityEventBase
     {
         public void Invoke() { }
     }
 
-    public class UnityEvent<T0> : Il2CppSystem.Object
+    public class UnityEvent<T0> : UnityEventBase
     {
         private readonly List<UnityAction<T0>> listeners = new();
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }

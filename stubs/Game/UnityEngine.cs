@@ -1,7 +1,9 @@
 // Stand-in for UnityEngine's object model: objects that compare equal to null once destroyed,
-// game objects with components and active flags, the transform hierarchy with '/' path lookup
-// and world-space placement, Instantiate of a whole hierarchy, and the host clock and platform;
-// also the canvas and the parent constraint, which the mod finds only by type name.
+// game objects with components and active flags, behaviours whose enable and disable steps run
+// as they are turned on and off, the transform hierarchy with '/' path lookup and world-space
+// placement, rect transforms placed at their anchored position, Instantiate of a whole hierarchy,
+// and the host clock and platform; also the canvas and the parent constraint, which the mod finds
+// only by type name.
 using System.Reflection;
 using System.Threading;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -47,7 +49,8 @@ namespace UnityEngine
         }
 
         /// <summary>Copies the whole hierarchy; references between objects inside it, saved UltEvent
-        /// targets included, point at the copies, the copy's root is placed under parent.</summary>
+        /// targets included, point at the copies, each UnityEvent is a new one without the listeners
+        /// added at run time, and the copy's root is placed under parent.</summary>
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             var source = original is Component component ? component.gameObject : original as GameObject;
@@ -77,6 +80,8 @@ namespace UnityEngine
                         field.SetValue(copy, mapped);
                     else if (field.GetValue(copy) is Il2CppUltEvents.UltEvent saved)
                         field.SetValue(copy, saved.CopyFor(copies));
+                    else if (field.GetValue(copy) is Events.UnityEventBase unityEvent)
+                        field.SetValue(copy, Activator.CreateInstance(unityEvent.GetType()));
         }
     }
 
@@ -220,7 +225,21 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
+        private bool isEnabled = true;
+
+        /// <summary>Turning it on or off while its object is active runs its enable or disable step.</summary>
+        public bool enabled
+        {
+            get => isEnabled;
+            set
+            {
+                if (isEnabled == value) return;
+                isEnabled = value;
+                if (gameObject.activeInHierarchy) EnabledChanged();
+            }
+        }
+
+        private protected virtual void EnabledChanged() { }
     }
 
     public class MonoBehaviour : Behaviour
@@ -330,7 +349,15 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public Rect rect => new(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
-        public Vector2 anchoredPosition { get; set; }
+        /// <summary>The pivot's place from the anchor point in the parent's rect (both anchors at
+        /// one point); setting it moves the object there.</summary>
+        public Vector2 anchoredPosition
+        {
+            get { var anchor = AnchorPoint; return new Vector2(localPosition.x - anchor.x, localPosition.y - anchor.y); }
+            set { var anchor = AnchorPoint; localPosition = new Vector3(anchor.x + value.x, anchor.y + value.y, localPosition.z); }
+        }
+        private Vector2 AnchorPoint => parent is RectTransform frame
+            ? new Vector2(frame.rect.x + frame.rect.width * anchorMin.x, frame.rect.y + frame.rect.height * anchorMin.y) : default;
         public Vector2 anchorMin { get; set; }
         public Vector2 anchorMax { get; set; }
         public Vector2 sizeDelta { get; set; }

@@ -17,7 +17,8 @@ namespace LabFusion.Patching
         /// <summary>The player damage this client has sent, oldest first.</summary>
         public static readonly List<PlayerDamage> Sent = new();
 
-        // The host loads LabFusion as a library, and the stand-in installs its patch as it loads.
+        // The host loads LabFusion as a library; the stand-in installs its patch from a module
+        // initializer, which runs at the first use of a LabFusion type.
 #pragma warning disable CA2255
         [ModuleInitializer]
 #pragma warning restore CA2255

@@ -1,5 +1,6 @@
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
+using Il2CppSLZ.Marrow.Data;
 using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.PuppetMasta;
 using Il2CppSLZ.Marrow.Warehouse;
@@ -61,6 +62,23 @@ public sealed partial class ChaosBladeDamageTests : ModTest
         Assert.Equal(PuppetMaster.State.Alive, npc.Puppet.state);
     }
 
+    [Fact]
+    public void AHeldBladesSmackAtLevelThreeDealsEightTimesTheStockDamageAndAnUnheldOnesIsStock()
+    {
+        var player = new PlayerRig(level: "3");
+        var held = new Blade(player, held: true);
+        var loose = new Blade(player, held: false);
+        var npc = new Npc();
+        var other = new Npc("Ford 2");
+        Start();
+
+        held.Smack(npc.LimbCollider, 0.1f);
+        loose.Smack(other.LimbCollider, 0.1f);
+
+        Assert.Equal(0.2f, npc.Health.cur_hp, 0.0001f);
+        Assert.Equal(0.9f, other.Health.cur_hp, 0.0001f);
+    }
+
     /// <summary>A breakable prop with 100 health that breaks after ten hits.</summary>
     private static ObjectDestructible Prop()
     {
@@ -73,12 +91,13 @@ public sealed partial class ChaosBladeDamageTests : ModTest
 
     /// <summary>
     /// The left chaos blade spawnable: a poolee named by its crate, with the KratosChaosBlade marker,
-    /// a grab host and the blade's stab and slash component; held, it sits in the player's right
-    /// hand, which carries the rig's trigger proxy.
+    /// a grab host, the blade's stab and slash component and its impact, which smacks; held, it
+    /// sits in the player's right hand, which carries the rig's trigger proxy.
     /// </summary>
     private sealed class Blade
     {
         private readonly StabSlash edge;
+        private readonly ImpactSFX impact;
 
         public Blade(PlayerRig player, bool held)
         {
@@ -95,6 +114,9 @@ public sealed partial class ChaosBladeDamageTests : ModTest
             Build.Object("KratosChaosBlade", root.transform);
             edge = Build.Component<StabSlash>("Edge", root.transform);
             edge._host = host;
+            impact = edge.gameObject.AddComponent<ImpactSFX>();
+            impact._host = host;
+            impact.attackType = AttackType.Smack;
             if (!held) return;
             var hand = player.Physics.rightHand;
             hand.joint = hand.gameObject.AddComponent<ConfigurableJoint>();
@@ -108,6 +130,12 @@ public sealed partial class ChaosBladeDamageTests : ModTest
         {
             collider = target, rigidbody = target.attachedRigidbody, relativeVelocity = new Vector3(0, 0, speed),
         }, true);
+
+        /// <summary>The blade's flat strikes the collider at the given speed.</summary>
+        public void Smack(Collider target, float speed) => impact.ImpactSound(new Collision
+        {
+            collider = target, rigidbody = target.attachedRigidbody, relativeVelocity = new Vector3(0, 0, speed),
+        });
 
         /// <summary>A physics step with the collider lying on the blade's edge.</summary>
         public void Slash(Collider target)

@@ -73,6 +73,48 @@ public sealed class LegSupportTests : ModTest
     }
 
     [Fact]
+    public void AFootDriveTheIslandAppliedIsTakenOverAndItsLifecycleGivenBack()
+    {
+        var lifetime = FootDriveLifecycle();
+        lifetime.enabled = false;
+        var drive = player.Island.Find("NativeLoreStockMass/NativeLoreFootDrive");
+        var dirty = drive.Find("OwnedFootDriveNeedsRestore").gameObject;
+        // The island's records of its own write: the native force, the joint and the force it writes.
+        Build.Path(drive, "OriginalMaximumForce").localPosition = new Vector3(350f, 0, 0);
+        Build.Object(legs.FeetJoint.GetInstanceID().ToString(System.Globalization.CultureInfo.InvariantCulture), Build.Path(drive, "FeetKneeJointId"));
+        Build.Object("400", Build.Path(drive, "LastActualMaximumForce"));
+        int applies = 0, restores = 0;
+        HeightWorld.On(drive.Find("ApplyFootDriveOnlyAfterVerifiedPhysicalMass").GetComponent<UltEventHolder>(), () =>
+        {
+            applies++;
+            legs.FeetJoint.slerpDrive = new JointDrive { maximumForce = 400f };
+            dirty.SetActive(true);
+        });
+        HeightWorld.On(drive.Find("RestoreOwnedFootDrive").GetComponent<UltEventHolder>(), () =>
+        {
+            restores++;
+            legs.FeetJoint.slerpDrive = new JointDrive { maximumForce = 350f };
+            dirty.SetActive(false);
+        });
+        Build.Record(player.Island, "SelectedLevel", "1");
+        Start();
+        player.Rig.SwitchAvatar(player.Avatar);
+        lifetime.enabled = true;
+        Assert.Equal(400f, legs.FeetJoint.slerpDrive.maximumForce);
+
+        Build.Record(player.Island, "SelectedLevel", "5");
+        player.Physics.torso.SetTorsoMass(10f);
+
+        Assert.Equal((false, 1), (lifetime.enabled, restores));
+        Assert.Equal(420f, legs.FeetJoint.slerpDrive.maximumForce, 0.001f);
+        Assert.Contains("Kratos foot torque mass=120, baseline=350, force=420.", Log);
+
+        Stop();
+
+        Assert.Equal((true, 2), (lifetime.enabled, applies));
+    }
+
+    [Fact]
     public void WithoutTheReleaseMarkerNothingIsBoundOrWritten()
     {
         UnityEngine.Object.Destroy(player.Avatar.transform.Find("KratosNativeRelease").gameObject);

@@ -45,4 +45,22 @@ public sealed class LorePunchTests : ModTest
         Assert.Equal(PuppetMaster.State.Alive, npc.Puppet.state);
         Assert.Contains("Lore punch unavailable: Lore has no unique owned profile for this physics rig", Log);
     }
+
+    [Fact]
+    public void AProfileThatNamesAnotherAvatarGatesThePunchUntilItNamesTheWornOne()
+    {
+        var player = new PlayerRig();
+        var npc = new Npc();
+        Build.Record(player.Island, "SelfRef", Build.Reference(npc.Puppet));
+        Start();
+
+        player.Punch(npc.LimbCollider, 0.2f);
+        Assert.Equal(PuppetMaster.State.Alive, npc.Puppet.state);
+        Assert.Contains("Lore punch unavailable: Lore has no unique owned profile for this physics rig", Log);
+
+        Build.Record(player.Island, "SelfRef", Build.Reference(player.Avatar));
+        player.Punch(npc.LimbCollider, 0.2f);
+
+        Assert.Equal(PuppetMaster.State.Dead, npc.Puppet.state);
+    }
 }
