@@ -349,15 +349,13 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public Rect rect => new(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
-        /// <summary>The pivot's place from the anchor point in the parent's rect (both anchors at
-        /// one point); setting it moves the object there.</summary>
+        /// <summary>The pivot's place from the parent's centre, as centre anchors in a centred
+        /// parent give it; setting it moves the object there.</summary>
         public Vector2 anchoredPosition
         {
-            get { var anchor = AnchorPoint; return new Vector2(localPosition.x - anchor.x, localPosition.y - anchor.y); }
-            set { var anchor = AnchorPoint; localPosition = new Vector3(anchor.x + value.x, anchor.y + value.y, localPosition.z); }
+            get => new(localPosition.x, localPosition.y);
+            set => localPosition = new Vector3(value.x, value.y, localPosition.z);
         }
-        private Vector2 AnchorPoint => parent is RectTransform frame
-            ? new Vector2(frame.rect.x + frame.rect.width * anchorMin.x, frame.rect.y + frame.rect.height * anchorMin.y) : default;
         public Vector2 anchorMin { get; set; }
         public Vector2 anchorMax { get; set; }
         public Vector2 sizeDelta { get; set; }

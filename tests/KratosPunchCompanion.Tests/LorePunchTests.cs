@@ -47,7 +47,7 @@ public sealed class LorePunchTests : ModTest
     }
 
     [Fact]
-    public void AProfileThatNamesAnotherAvatarGatesThePunchUntilItNamesTheWornOne()
+    public void AProfileThatNamesAnotherObjectGatesThePunchUntilItNamesTheWornOne()
     {
         var player = new PlayerRig();
         var npc = new Npc();
