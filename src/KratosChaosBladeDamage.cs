@@ -19,6 +19,7 @@ using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.PuppetMasta;
 using Il2CppSLZ.VRMK;
 using UnityEngine;
+using Avatar = Il2CppSLZ.VRMK.Avatar;
 
 namespace KratosPunchCompanion;
 

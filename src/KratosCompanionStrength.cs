@@ -15,6 +15,7 @@ using HarmonyLib;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.VRMK;
 using UnityEngine;
+using Avatar = Il2CppSLZ.VRMK.Avatar;
 
 namespace KratosPunchCompanion;
 
@@ -27,10 +28,12 @@ internal static class KratosCompanionStrength
     private static RigManager? appliedRig;
     private static Avatar? appliedAvatar;
     private static PhysicsRig? appliedPhysics, failedPhysics;
+    private static float nativeUpper, nativeLower;
     private static bool warned;
     /// <summary>
     /// Levels 2 to 5 map to fixed strengths, for example level 3 gives 5E8f. Level 1 and every
-    /// other value give 0, which Reconcile takes to mean the native strength is left as it is.
+    /// other value give 0, which Reconcile takes to mean the avatar keeps, or gets back, its native
+    /// strength.
     /// </summary>
     internal static float StrengthForLevel(int level) => level switch { 2 => 2.5E8f, 3 => 5E8f, 4 => 1E9f, 5 => 2E9f, _ => 0f };
     /// <summary>
@@ -155,10 +158,14 @@ internal static class KratosCompanionStrength
             // Nothing has changed since the last write, so the method returns without touching the
             // avatar.
             if (rig == appliedRig && avatar == appliedAvatar && physics == appliedPhysics && level == appliedLevel && calibrationRevision == appliedRevision) return;
-            float value = StrengthForLevel(level);
-            // Level 1 writes nothing, but its state is still recorded below, so it is not checked
-            // again on every poll.
+            float value = StrengthForLevel(level), written = avatar == appliedAvatar ? StrengthForLevel(appliedLevel) : 0f;
+            // While a boost written here is still on the avatar, its native strength is the one
+            // remembered before that boost; level 1 puts it back, and otherwise writes nothing.
+            // Its state is still recorded below, so it is not checked again on every poll.
+            bool boosted = written > 0 && avatar._strengthUpper == written && avatar._strengthLower == written;
+            if (value > 0 && !boosted) { nativeUpper = avatar._strengthUpper; nativeLower = avatar._strengthLower; }
             if (value > 0) avatar._strengthUpper = avatar._strengthLower = value;
+            else if (boosted) { avatar._strengthUpper = nativeUpper; avatar._strengthLower = nativeLower; }
             appliedRig = rig; appliedAvatar = avatar; appliedPhysics = physics; appliedLevel = level; appliedRevision = calibrationRevision;
         }
         catch (Exception exception)

@@ -308,6 +308,7 @@ internal static class KratosFusionPlayerKnockback
                     sender.AvatarCrate?.Barcode?.ID ?? ""), nonce + "-" + (++sequence)
                 .ToString(CultureInfo.InvariantCulture),
                 level, fingerprint);
+            pending.Sequence = sequence;
         }
         catch (Exception error)
         {
@@ -342,9 +343,9 @@ internal static class KratosFusionPlayerKnockback
             }
 
             // Hints rotate through four keys, so the last four stay readable at once. For example,
-            // sequence 6 writes slot 2. IsHintKey accepts only slots 0 to 3.
+            // the hint of sequence 6 writes slot 2. IsHintKey accepts only slots 0 to 3.
             if (api.Write(
-                pending.Connection, KeyPrefix + (sequence % 4)
+                pending.Connection, KeyPrefix + (pending.Sequence % 4)
                     .ToString(CultureInfo.InvariantCulture),
                 pending.Hint.Encode()))
             {
@@ -734,6 +735,7 @@ internal static class KratosFusionPlayerKnockback
         internal readonly int Level;
         internal Hint Hint;
         internal Connection Connection;
+        internal int Sequence;
 
         public Punch(
             HandSFX source, Collider own, Collider target, RigManager rig, int level)

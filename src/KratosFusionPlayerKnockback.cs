@@ -108,6 +108,7 @@ internal static class KratosFusionPlayerKnockback
         internal readonly int Level;
         internal Hint Hint;
         internal Connection Connection;
+        internal int Sequence;
 
         public Punch(HandSFX source, Collider own, Collider target, RigManager rig, int level)
         {
@@ -555,6 +556,7 @@ internal static class KratosFusionPlayerKnockback
             // The sender, victim and avatar fields are hashes; the third hint of a session gets a
             // token made of the nonce followed by "-3".
             active.Hint = new Hint(connection.Lobby, connection.LocalTag, api.Tag(id), Hash(source.AvatarCrate?.Barcode?.ID ?? ""), nonce + "-" + ++sequence, level, fingerprint);
+            active.Sequence = sequence;
         }
         catch (Exception ex) { Warn("sender hint skipped after " + ex.GetType().Name); }
     }
@@ -573,9 +575,9 @@ internal static class KratosFusionPlayerKnockback
             Connection current = api.ReadConnection();
             if (!SameConnection(originalConnection, current) || !SameConnection(originalConnection, connection) || !KratosNpcKnockback.OwnFist(active.Source, active.Own, out RigManager source, out _, out int level) ||
                 source != active.Rig || level != hint.Level) return;
-            // The slot is sequence modulo 4, so hints 1, 2, 3, 4 and 5 land in keys ending 1, 2,
-            // 3, 0 and 1, and each slot is overwritten four hints later.
-            if (api.Write(originalConnection, KeyPrefix + (sequence % (MaxPending / 4)).ToString(CultureInfo.InvariantCulture), hint.Encode()))
+            // The slot is the hint's sequence modulo 4, so hints 1, 2, 3, 4 and 5 land in keys
+            // ending 1, 2, 3, 0 and 1, and each slot is overwritten four hints later.
+            if (api.Write(originalConnection, KeyPrefix + (active.Sequence % (MaxPending / 4)).ToString(CultureInfo.InvariantCulture), hint.Encode()))
                 published = true;
         }
         catch (Exception ex) { Warn("confirmed hit publication skipped after " + ex.GetType().Name); }

@@ -222,13 +222,13 @@ namespace KratosPunchCompanion
                 ? readMetadata.Invoke(store, [key]) as string : null;
             internal bool WriteLocalMetadata(Connection owner, string key, string value)
             {
-                object? store;
+                object? store; bool written = false;
                 if (!hasServer() || local.GetValue(null) != owner.Local || localMetadata.GetValue(null) is not { } connection ||
                     metadata.GetValue(connection) is not { } current) return false;
                 store = current;
-                // The finally block makes the local removal run after every write attempt, whether
-                // the write succeeds, fails or throws.
-                try { return writeMetadata.Invoke(store, [key, value]) is true; } finally { removeLocalMetadata.Invoke(store, [key]); }
+                // The finally block makes the local removal run after every write attempt that
+                // fails or throws; a value just written stays for this client to read.
+                try { return written = writeMetadata.Invoke(store, [key, value]) is true; } finally { if (!written) removeLocalMetadata.Invoke(store, [key]); }
             }
             private void Attach(Type owner, string name, Action callback)
             {

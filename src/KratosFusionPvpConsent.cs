@@ -241,15 +241,16 @@ internal static class KratosFusionPvpConsent
                 localMetadata.GetValue(null) is not { } value2 ||
                 metadata.GetValue(value2) is not { } values)
                 return false;
+            bool written = false;
             try
             {
-                return writeMetadata.Invoke(values, [key, value]) is true;
+                return written = writeMetadata.Invoke(values, [key, value]) is true;
             }
             finally
             {
-                // This runs in finally, so the removal follows every write attempt, including one
-                // that returns false or throws.
-                removeLocalMetadata.Invoke(values, [key]);
+                // This runs in finally, so the removal follows every write attempt that returns
+                // false or throws; a value just written stays for this client to read.
+                if (!written) removeLocalMetadata.Invoke(values, [key]);
             }
         }
 

@@ -5,6 +5,7 @@ using System.Reflection;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.VRMK;
 using UnityEngine;
+using Avatar = Il2CppSLZ.VRMK.Avatar;
 
 // Only attempted local Fusion sessions are accessed by Fusion 1.14.2's narrow, namespace-derived, no-argument
 // HasServer/ActiveGamemode property pair.

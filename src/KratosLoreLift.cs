@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using Avatar = Il2CppSLZ.VRMK.Avatar;
 
 namespace KratosPunchCompanion
 {
@@ -278,7 +279,8 @@ namespace KratosPunchCompanion
                 joint.xMotion == ConfigurableJointMotion.Free && joint.yMotion == ConfigurableJointMotion.Free &&
                 joint.zMotion == ConfigurableJointMotion.Free && joint.angularXMotion == ConfigurableJointMotion.Free &&
                 joint.angularYMotion == ConfigurableJointMotion.Free && joint.angularZMotion == ConfigurableJointMotion.Free &&
-                NoDrive(joint.xDrive) && NoDrive(joint.yDrive) && NoDrive(joint.zDrive);
+                NoDrive(joint.xDrive) && NoDrive(joint.yDrive) && NoDrive(joint.zDrive) &&
+                NoDrive(joint.angularXDrive) && NoDrive(joint.angularYZDrive) && NoDrive(joint.slerpDrive);
         }
 
         /// <summary>

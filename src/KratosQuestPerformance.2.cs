@@ -6,6 +6,7 @@ using Il2CppSLZ.Marrow.Warehouse;
 using Il2CppSLZ.VRMK;
 using Il2CppUltEvents;
 using UnityEngine;
+using Avatar = Il2CppSLZ.VRMK.Avatar;
 
 namespace KratosPunchCompanion;
 
@@ -306,6 +307,10 @@ internal static class KratosQuestPerformance
         mutedConstraint = null;
         menuChecked = false;
         constraintChecked = false;
+        // Forgetting the rig and avatar gives the next poll a fresh budget, also after Uninstall or
+        // a failure.
+        currentRig = null;
+        currentAvatar = null;
         // A destroyed readout tree fails these checks, so nothing is restored
         // on objects that no longer exist.
         try { if (activeSampler) activeSampler.SetActive(true); }

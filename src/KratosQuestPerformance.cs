@@ -373,6 +373,10 @@ internal static class KratosQuestPerformance
         mutedConstraint = null;
         menuChecked = false;
         constraintChecked = false;
+        // Forgetting the rig and avatar gives the next poll a fresh budget, also after Uninstall or
+        // a failure.
+        currentRig = null;
+        currentAvatar = null;
         try
         {
             if (sampler)

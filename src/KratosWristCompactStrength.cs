@@ -16,6 +16,7 @@ using Il2CppSLZ.Marrow.Warehouse;
 using Il2CppSLZ.VRMK;
 using UnityEngine;
 using UnityEngine.UI;
+using Avatar = Il2CppSLZ.VRMK.Avatar;
 using static KratosPunchCompanion.KratosPunchMod;
 
 namespace KratosPunchCompanion;

@@ -171,10 +171,10 @@ namespace KratosPunchCompanion
             }
             catch (Exception e)
             {
-                // Any failure tears down the binding and grants 10 retries, one second apart. Only
-                // the first failure after Install is logged.
+                // Any failure tears down the binding and grants 10 retries, one second apart; a
+                // failed retry uses one of those left. Only the first failure after Install is logged.
                 StopRays(); ResetEdges(); Warn(e);
-                ReleaseStation(); retries = 10;
+                ReleaseStation(); retries = retries > 0 ? retries - 1 : 10;
                 nextRetry = Environment.TickCount64 + 1000L;
             }
         }

@@ -201,12 +201,12 @@ namespace KratosPunchCompanion
             catch (Exception error)
             {
                 // Any failure warns once, drops the binding and schedules ten retries one second
-                // apart.
+                // apart; a failed retry uses one of those left.
                 StopRays();
                 ResetEdges();
                 Warn(error);
                 ReleaseStation();
-                retries = 10;
+                retries = retries > 0 ? retries - 1 : 10;
                 nextRetry = Environment.TickCount64 + 1000L;
             }
         }

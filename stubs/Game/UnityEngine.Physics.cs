@@ -105,6 +105,8 @@ namespace UnityEngine
         public JointDrive xDrive { get; set; }
         public JointDrive yDrive { get; set; }
         public JointDrive zDrive { get; set; }
+        public JointDrive angularXDrive { get; set; }
+        public JointDrive angularYZDrive { get; set; }
         public JointDrive slerpDrive { get; set; }
     }
 

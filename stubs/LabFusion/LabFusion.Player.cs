@@ -1,6 +1,6 @@
 // Stand-in for LabFusion.Player: player ids, each the same object for as long as the player is in
-// the session, with metadata that every client reads; the local player's id, controls and health;
-// and who may attack whom. The network (a test) sets the local and host ids.
+// the session, with metadata that every client reads and the player's own client can drop its copy
+// of; the local player's id, controls and health; and who may attack whom. The network (a test) sets the local and host ids.
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Combat;
 using Il2CppSLZ.Marrow.Data;
@@ -38,15 +38,21 @@ namespace LabFusion.Player
         public NetworkMetadata Metadata { get; }
     }
 
-    /// <summary>One player's key-value metadata as the network holds it for every client.</summary>
+    /// <summary>One player's key-value metadata as the network holds it for every client; the
+    /// player's own client drops its local copy of a key through ForceRemoveLocalMetadata.</summary>
     public class NetworkMetadata
     {
         private readonly PlayerID player;
         private readonly Dictionary<string, string> values = new();
+        private readonly HashSet<string> dropped = new();
 
         public NetworkMetadata(PlayerID player) { this.player = player; }
 
-        public string GetMetadata(string key) { return values.GetValueOrDefault(key); }
+        /// <summary>The value as the local client (PlayerIDManager.LocalID) holds it.</summary>
+        public string GetMetadata(string key)
+        {
+            return player == PlayerIDManager.LocalID && dropped.Contains(key) ? null : values.GetValueOrDefault(key);
+        }
 
         /// <summary>Sends the value while a server runs. In this one-process session the network
         /// applies it at once: every client reads it and OnMetadataChangedEvent is raised.</summary>
@@ -54,13 +60,14 @@ namespace LabFusion.Player
         {
             if (!NetworkInfo.HasServer) return false;
             values[key] = value;
+            dropped.Remove(key);
             PlayerID.MetadataChanged(player, key, value);
             return true;
         }
 
-        /// <summary>Drops this client's local copy of a value it sent. The stand-in applies each
-        /// value at once and keeps no local copy, so what peers read stays.</summary>
-        public void ForceRemoveLocalMetadata(string key) { }
+        /// <summary>Drops the player's own client's local copy of a value; other clients keep
+        /// theirs.</summary>
+        public void ForceRemoveLocalMetadata(string key) { dropped.Add(key); }
     }
 
     public static class PlayerIDManager

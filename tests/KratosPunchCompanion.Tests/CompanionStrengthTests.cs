@@ -25,6 +25,22 @@ public sealed class CompanionStrengthTests : ModTest
         Assert.Equal((2E9f, 2E9f), (player.Avatar._strengthUpper, player.Avatar._strengthLower));
     }
 
+    [Fact]
+    public void DroppingToLevelOneGivesTheAvatarBackItsNativeStrength()
+    {
+        var player = new PlayerRig();
+        player.Avatar._strengthUpper = 300f;
+        player.Avatar._strengthLower = 200f;
+        Start();
+        Frame();
+
+        Build.Record(player.Island, "SelectedLevel", "1");
+        Thread.Sleep(300);
+        Frame();
+
+        Assert.Equal((300f, 200f), (player.Avatar._strengthUpper, player.Avatar._strengthLower));
+    }
+
     [Theory]
     [InlineData(" 3", true)]
     [InlineData("3", false)]

@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
 using LabFusion.Network;
+using LabFusion.Player;
 using UnityEngine;
 using Xunit;
 
@@ -63,14 +64,17 @@ public sealed class FusionPlayerKnockbackTests : ModTest
     }
 
     /// <summary>The attacker turns knockback on in its power menu and punches the victim's chest;
-    /// returns the hint the attacker's metadata then holds.</summary>
+    /// returns the hint the victim's client then reads in the attacker's metadata.</summary>
     private string Attack()
     {
         Start();
         Frame();
         menu.Press();
         Assert.True(attacker.Punch(chest, 5f));
-        return Assert.IsType<string>(session.LocalId.Metadata.Metadata.GetMetadata(Slot));
+        PlayerIDManager.LocalID = session.RemoteId;
+        var hint = session.LocalId.Metadata.Metadata.GetMetadata(Slot);
+        PlayerIDManager.LocalID = session.LocalId;
+        return Assert.IsType<string>(hint);
     }
 
     /// <summary>The victim's client: its companion takes up the new connection on its next tick,
