@@ -1043,7 +1043,7 @@ internal static class KratosFusionPlayerKnockback
                 || !manager || manager._avatarDirty || !manager.avatar
                 || !manager.avatar.gameObject.activeInHierarchy
                 || !KratosPunchMod.IsSupportedAvatar(manager.AvatarCrate?.Barcode?.ID)
-                || manager.avatar.transform.Find("KratosNativeRelease"))
+                || !manager.avatar.transform.Find("KratosNativeRelease"))
             {
                 return false;
             }

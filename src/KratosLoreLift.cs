@@ -130,7 +130,8 @@ namespace KratosPunchCompanion
             if (existing >= 0)
             {
                 var current = holds[existing];
-                if (current.Joint == joint && current.Target == target) return;
+                // A re-grip of the same target on the same joint keeps its hold.
+                if (current.Joint == joint && current.Target == target) { holds[existing] = current with { Released = false }; return; }
                 Release(existing);
             }
             // Two held objects are the ordinary hand limit. Do not exceed two independent load changes.

@@ -44,6 +44,23 @@ public sealed class LoreLiftTests : ModTest
         Assert.Contains("Lore lift released 40 kg.", Log);
     }
 
+    [Fact]
+    public void AReGripBeforeTheNextStepKeepsTheBodyLight()
+    {
+        var crate = Build.Component<Rigidbody>("Crate");
+        crate.mass = 40f;
+        Start();
+        grip.connectedBody = crate;
+        Frame(0.2f);
+
+        hand.DetachJoint(false, null);
+        grip.connectedBody = crate;
+        Frame(0.2f);
+        Frame(0.2f);
+
+        Assert.Equal((0.25f, false), (crate.mass, crate.useGravity));
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
