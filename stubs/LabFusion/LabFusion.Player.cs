@@ -1,6 +1,7 @@
 // Stand-in for LabFusion.Player: player ids, each the same object for as long as the player is in
 // the session, with metadata that every client reads and the player's own client can drop its copy
-// of; the local player's id, controls and health; and who may attack whom. The network (a test) sets the local and host ids.
+// of; the local player's id, controls and health; and who may attack whom. The network (a test)
+// sets the local and host ids.
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Combat;
 using Il2CppSLZ.Marrow.Data;
