@@ -359,18 +359,18 @@
 
           private static bool Flag(Transform island, string name, bool expected)
           {
-              Transform? value = island.Find("State/" + name);
+              Transform? child = island.Find("State/" + name);
               // A missing child returns false, so an absent flag fails validation even where false
               // is expected.
-              return value && value.gameObject.activeSelf == expected;
+              return child && child.gameObject.activeSelf == expected;
           }
 
           private static string? Record(Transform island, string name)
           {
-              Transform? value = island.Find("Variables/" + name);
+              Transform? child = island.Find("Variables/" + name);
               // The variable's value is the name of the single child of "Variables/<name>"; zero
               // or several children give null.
-              return value && value.childCount == 1 ? value.GetChild(0).name : null;
+              return child && child.childCount == 1 ? child.GetChild(0).name : null;
           }
 
           private static string? FormatStockRows(string? stock, LiveStats stats)
@@ -412,13 +412,13 @@
               // and floor(0.906 * 12) gives inches 10. Otherwise the height row is left unchanged.
               if (float.IsFinite(stats.Height))
               {
-                  float centimetres = stats.Height;
-                  if (centimetres > 0 && centimetres < 100)
+                  float metres = stats.Height;
+                  if (metres > 0 && metres < 100)
                   {
                       float exactCentimetres = stats.Height * 100;
-                      float exactInches = exactCentimetres * 0.39370078f / 12;
-                      float feet = MathF.Floor(exactInches);
-                      float inches = MathF.Floor((exactInches - feet) * 12);
+                      float totalFeet = exactCentimetres * 0.39370078f / 12;
+                      float feet = MathF.Floor(totalFeet);
+                      float inches = MathF.Floor((totalFeet - feet) * 12);
                       // Written in, ft, cm, from right to left within the first row, for the same
                       // index reason as above.
                       WholeRow("in", inches);

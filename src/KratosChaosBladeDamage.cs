@@ -10,7 +10,6 @@
  */
 using System;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Combat;
@@ -451,8 +450,7 @@ static class KratosChaosBladeDamage
         puppet = null;
         // Targets under any RigManager are players and never count as NPCs here; the muscle index
         // must also fall inside health.muscles.
-        if (health == null || ((Il2CppObjectBase)health).Pointer
-                == IntPtr.Zero ||
+        if (health == null || health.Pointer == IntPtr.Zero ||
             !contact.Body ||
             contact.Target.GetComponentInParent<RigManager>() ||
             health.muscles == null ||
@@ -473,9 +471,8 @@ static class KratosChaosBladeDamage
             behaviour == null ||
             !behaviour.gameObject.activeInHierarchy ||
             behaviour.puppetMaster != puppet ||
-            behaviour.health is not { } core ||
-            ((Il2CppObjectBase)core).Pointer
-                != ((Il2CppObjectBase)health).Pointer ||
+            behaviour.health is not { } navHealth ||
+            navHealth.Pointer != health.Pointer ||
             behaviour.GetComponentInParent<RigManager>())
             return false;
         return !Invulnerable(behaviour) && !Invulnerable(puppet) &&

@@ -169,10 +169,10 @@ internal static class KratosGrabGuard
                     {
                         // Re-read protected health/session truth immediately if a
                         // native press races the next scheduled menu check.
-                        bool no = KratosPunchMod.NoFusionSession();
+                        bool noFusion = KratosPunchMod.NoFusionSession();
                         var health = rig.health;
-                        bool canEnable = current.On && no && health && health.alive && !health.deathIsImminent;
-                        SetMode(current, canEnable, no);
+                        bool canEnable = current.On && noFusion && health && health.alive && !health.deathIsImminent;
+                        SetMode(current, canEnable, noFusion);
                     }
                     // A live binding never falls through to TryBind.
                     return;
@@ -281,10 +281,10 @@ internal static class KratosGrabGuard
             // If both pointers fire on the same frame, only the first toggles.
             if (current.LastPressFrame == frame) return;
             current.LastPressFrame = frame;
-            bool no = KratosPunchMod.NoFusionSession();
+            bool noFusion = KratosPunchMod.NoFusionSession();
             // Toggles only in solo. With On false and solo, SetMode(true, true) shows OnLabel;
             // outside solo it forces off with SoloLabel.
-            SetMode(current, no && !current.On, no);
+            SetMode(current, noFusion && !current.On, noFusion);
         }
         catch (Exception error)
         {

@@ -24,12 +24,12 @@ internal static class KratosLoreDamageProtection
         var h = new HarmonyLib.Harmony("norletec.kratos.loredamageprotection");
         try
         {
-            MethodInfo? marrow = HarmonyLib.AccessTools.DeclaredMethod(typeof(Health), "TAKEDAMAGE", new[] { typeof(float) });
-            MethodInfo? plugin = HarmonyLib.AccessTools.DeclaredMethod(typeof(Player_Health), "TAKEDAMAGE", new[] { typeof(float) });
+            MethodInfo? healthTakeDamage = HarmonyLib.AccessTools.DeclaredMethod(typeof(Health), "TAKEDAMAGE", new[] { typeof(float) });
+            MethodInfo? playerHealthTakeDamage = HarmonyLib.AccessTools.DeclaredMethod(typeof(Player_Health), "TAKEDAMAGE", new[] { typeof(float) });
             // A missing method yields null, which fails the void check and aborts both patches.
-            if (marrow?.ReturnType != typeof(void) || plugin?.ReturnType != typeof(void)) throw new MissingMethodException("Expected both stock player damage methods.");
+            if (healthTakeDamage?.ReturnType != typeof(void) || playerHealthTakeDamage?.ReturnType != typeof(void)) throw new MissingMethodException("Expected both stock player damage methods.");
             var prefix = new HarmonyLib.HarmonyMethod(typeof(KratosLoreDamageProtection), nameof(BeforeDamage));
-            h.Patch(marrow, prefix: prefix); h.Patch(plugin, prefix: prefix);
+            h.Patch(healthTakeDamage, prefix: prefix); h.Patch(playerHealthTakeDamage, prefix: prefix);
             hooks = h; Emit("Kratos Lore Accurate local solo/Fusion sandbox damage protection is ready.");
         }
         catch (Exception e) { hooks = null; h.UnpatchSelf(); Emit("Kratos Lore Accurate damage protection is unavailable: " + e.GetBaseException().Message); }

@@ -34,20 +34,20 @@ namespace KratosPunchCompanion
                 return;
 
             log = logger;
-            var installed = new Harmony("norletec.kratos.loredamageprotection");
+            var harmony = new Harmony("norletec.kratos.loredamageprotection");
             try
             {
-                var natural = AccessTools.DeclaredMethod(typeof(Health), "TAKEDAMAGE", new[] { typeof(float) });
-                var playerPath = AccessTools.DeclaredMethod(typeof(Player_Health), "TAKEDAMAGE", new[] { typeof(float) });
+                var healthTakeDamage = AccessTools.DeclaredMethod(typeof(Health), "TAKEDAMAGE", new[] { typeof(float) });
+                var playerHealthTakeDamage = AccessTools.DeclaredMethod(typeof(Player_Health), "TAKEDAMAGE", new[] { typeof(float) });
                 // A missing method gives null, and null never equals typeof(void), so a missing or
                 // changed method also throws here.
-                if (natural?.ReturnType != typeof(void) || playerPath?.ReturnType != typeof(void))
+                if (healthTakeDamage?.ReturnType != typeof(void) || playerHealthTakeDamage?.ReturnType != typeof(void))
                     throw new MissingMethodException("Expected both stock player damage methods.");
 
                 var before = new HarmonyMethod(typeof(KratosLoreDamageProtection), nameof(BeforeDamage));
-                installed.Patch(natural, prefix: before);
-                installed.Patch(playerPath, prefix: before);
-                hooks = installed;
+                harmony.Patch(healthTakeDamage, prefix: before);
+                harmony.Patch(playerHealthTakeDamage, prefix: before);
+                hooks = harmony;
                 Emit("Kratos Lore Accurate local solo/Fusion sandbox damage protection is ready.");
             }
             catch (Exception error)
@@ -55,18 +55,18 @@ namespace KratosPunchCompanion
                 // If the first patch worked and the second failed, UnpatchSelf removes the
                 // half-applied patch so no hook is left behind.
                 hooks = null;
-                installed.UnpatchSelf();
+                harmony.UnpatchSelf();
                 Emit("Kratos Lore Accurate damage protection is unavailable: " + error.GetBaseException().Message);
             }
         }
 
         internal static void Uninstall()
         {
-            var installed = hooks;
+            var harmony = hooks;
             // The field is cleared before unpatching, so a prefix still running sees null and lets
             // stock damage through.
             hooks = null;
-            installed?.UnpatchSelf();
+            harmony?.UnpatchSelf();
             attemptedFusion = null;
             fusionApi = null;
             // Resetting the flags lets each fallback message be logged again after a later

@@ -211,8 +211,8 @@ namespace KratosPunchCompanion
                 bool grouped = source.Contains(',');
                 // The comma is read as the decimal point, so "12,5" parses as 12.5.
                 if (float.TryParse(grouped ? source.Replace(',', '.') : source,
-                        NumberStyles.Float, CultureInfo.InvariantCulture, out float stock)
-                    && KratosPunchMod.CompactStrength(stock) is string compact)
+                        NumberStyles.Float, CultureInfo.InvariantCulture, out float strength)
+                    && KratosPunchMod.CompactStrength(strength) is string compact)
                 {
                     // Keep the group separator without spending a character.
                     return match.Groups["label"].Value +

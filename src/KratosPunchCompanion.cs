@@ -43,13 +43,13 @@ internal static class KratosWristCompactStrength
             hooks = adapter;
             logger("Kratos compact wrist strength display is ready.");
         }
-        catch (Exception cleanup)
+        catch (Exception error)
         {
             hooks = null;
             // Removes any patch that was applied before the failure, so nothing is left
             // half-installed.
             adapter.UnpatchSelf();
-            logger("Kratos compact wrist strength display is unavailable: " + cleanup.GetBaseException().Message);
+            logger("Kratos compact wrist strength display is unavailable: " + error.GetBaseException().Message);
         }
     }
 

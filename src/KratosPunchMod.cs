@@ -309,12 +309,12 @@ public sealed partial class KratosPunchMod : MelonMod
             if (!broadcaster || broadcaster.muscleIndex < 0) return;
             var puppet = broadcaster.puppetMaster;
             if (!LivingNpc(puppet) || !TryLocalLore(__instance, source, out var rig, out var avatar)) return;
-            object? fusion;
+            object? fusionEntity;
             // Offline, the entity is null; in an online session, only an NPC owned by this player
             // yields an entity, and any other case logs its reason.
-            if (!TryGetPunchSession(puppet, out fusion, out var reason)) { TracePunchGate(reason); return; }
+            if (!TryGetPunchSession(puppet, out fusionEntity, out var reason)) { TracePunchGate(reason); return; }
             activePunch = new(__instance, source, rig, avatar, target, body,
-                broadcaster, puppet, fusion);
+                broadcaster, puppet, fusionEntity);
         }
         catch (Exception error)
         {
@@ -349,10 +349,10 @@ public sealed partial class KratosPunchMod : MelonMod
             {
                 punch.Stage = "NPC identity or main HP changed before death could be queued"; return;
             }
-            object? fusion;
+            object? fusionEntity;
             // Ownership must resolve to the very same entity object captured at the start of the
             // punch.
-            if (!TryGetPunchSession(punch.Puppet, out fusion) || fusion != punch.FusionEntity)
+            if (!TryGetPunchSession(punch.Puppet, out fusionEntity) || fusionEntity != punch.FusionEntity)
             {
                 punch.Stage = "Fusion session or NPC ownership changed before the punch boost"; return;
             }
@@ -367,7 +367,7 @@ public sealed partial class KratosPunchMod : MelonMod
             }
             // The native pending-hit cleanup runs only offline, when no session entity is
             // involved.
-            if (fusion is null) ClearMatchingNativeBonus(punch);
+            if (fusionEntity is null) ClearMatchingNativeBonus(punch);
             punch.NativeDefeatQueued = true;
             punch.Stage = $"native NPC death queued after stock main HP {punch.BeforeHp:0.####} to {punch.AfterHp:0.####}";
         }
@@ -404,9 +404,9 @@ public sealed partial class KratosPunchMod : MelonMod
     /// The saved instance ID is the name of the only child; a leading sign is allowed, so a child
     /// named "-1234" matches an object whose GetInstanceID returns -1234.
     /// </summary>
-    private static bool MatchesSavedContact(Transform bonus, string name, Object target)
+    private static bool MatchesSavedContact(Transform saved, string name, Object target)
     {
-        var child = bonus.Find(name);
+        var child = saved.Find(name);
         return child && child.childCount == 1
             && int.TryParse(child.GetChild(0).name, NumberStyles.AllowLeadingSign,
                 CultureInfo.InvariantCulture, out var id) && id == target.GetInstanceID();
@@ -737,21 +737,20 @@ public sealed partial class KratosPunchMod : MelonMod
             || source._physHand.physBody != rig.physicsRig
             || !avatar.transform.Find(PublicReleaseMarker)
             || !IsSupportedAvatar(rig.AvatarCrate?.Barcode?.ID)) return;
-        var wasLore
-            = rig.AvatarCrate?.Barcode?.ID == LoreAvatarBarcode;
+        var isLore = rig.AvatarCrate?.Barcode?.ID == LoreAvatarBarcode;
         var physics = rig.physicsRig;
         var island = physics
             ? FindOwnedCleanupIsland(rig, avatar, physics)
             : null;
         if (!island)
         {
-            if (wasLore)
+            if (isLore)
                 TracePunchGate("Lore has no unique owned profile for this physics rig");
             return;
         }
         if (Record(island, "SelectedLevel") != "5")
         {
-            if (wasLore)
+            if (isLore)
                 TracePunchGate("Lore profile has not selected level five");
             return;
         }

@@ -129,22 +129,22 @@ internal static class KratosWristCompactStrength
     /// </summary>
     private static string? FormatRows(string value)
     {
-        int first = UpperLabel.Length;
+        int upperStart = UpperLabel.Length;
         // The search starts right after the upper label, which the caller has already matched.
-        int second = value.IndexOf('\n', first);
-        if (second < 0 || !value.AsSpan(second + 1).StartsWith(LowerLabel, StringComparison.Ordinal)) { return null; }
-        int secondValue = second + 1 + LowerLabel.Length;
-        int third = value.IndexOf('\n', secondValue);
-        if (third < 0 || !value.AsSpan(third + 1).StartsWith(GripLabel, StringComparison.Ordinal)) { return null; }
+        int upperEnd = value.IndexOf('\n', upperStart);
+        if (upperEnd < 0 || !value.AsSpan(upperEnd + 1).StartsWith(LowerLabel, StringComparison.Ordinal)) { return null; }
+        int lowerStart = upperEnd + 1 + LowerLabel.Length;
+        int lowerEnd = value.IndexOf('\n', lowerStart);
+        if (lowerEnd < 0 || !value.AsSpan(lowerEnd + 1).StartsWith(GripLabel, StringComparison.Ordinal)) { return null; }
 
-        var upper = value.AsSpan(first, second - first);
-        var lower = value.AsSpan(secondValue, third - secondValue);
+        var upper = value.AsSpan(upperStart, upperEnd - upperStart);
+        var lower = value.AsSpan(lowerStart, lowerEnd - lowerStart);
         string? upperCompact = ParseStrength(upper);
         string? lowerCompact = ParseStrength(lower);
         // When neither row parses, null leaves the original string in place.
         if (upperCompact == null && lowerCompact == null) { return null; }
         return UpperLabel + (upperCompact ?? upper.ToString()) + "\n" + LowerLabel
-            + (lowerCompact ?? lower.ToString()) + value[third..];
+            + (lowerCompact ?? lower.ToString()) + value[lowerEnd..];
     }
 
     /// <summary>

@@ -302,17 +302,17 @@ public sealed partial class KratosPunchMod : MelonMod
 
             var self = c.colliderSelf;
             var other = c.collider;
-            var over = c.rigidbody;
+            var body = c.rigidbody;
             // The contact collider must belong to the reported rigidbody. Mismatched pairs are
             // ignored.
-            if (!other || !over || other.attachedRigidbody != over)
+            if (!other || !body || other.attachedRigidbody != body)
             {
                 return;
             }
             // Anything under a RigManager is a player and never becomes an NPC context. A player
             // context is recorded only while the Fusion player punch module is installed.
             var player = other.GetComponentInParent<RigManager>()
-                || over.GetComponentInParent<RigManager>();
+                || body.GetComponentInParent<RigManager>();
             if (player)
             {
                 if (KratosFusionPlayerPunch.IsInstalled
@@ -322,7 +322,7 @@ public sealed partial class KratosPunchMod : MelonMod
                 return;
             }
 
-            var broadcaster = over.GetComponent<MuscleCollisionBroadcaster>();
+            var broadcaster = body.GetComponent<MuscleCollisionBroadcaster>();
             // A negative muscle index means the body is not a puppet muscle.
             if (!broadcaster || broadcaster.muscleIndex < 0)
                 return;
@@ -338,7 +338,7 @@ public sealed partial class KratosPunchMod : MelonMod
                 return;
             }
             activePunch = new PunchContext(
-                __instance, self, localRig, localAvatar!, other, over, broadcaster, puppet,
+                __instance, self, localRig, localAvatar!, other, body, broadcaster, puppet,
                 fusionEntity);
         }
         catch (Exception exception)
