@@ -112,7 +112,7 @@ internal static class KratosFusionNpcPunch
             // The links are checked in both directions. The puppet extender must wrap this exact
             // puppet, and the prop's MarrowEntity must exist and not be destroyed.
             if (puppetExtender is not { } || puppetComponent.GetValue(puppetExtender) as Il2CppSLZ.Marrow.PuppetMasta.PuppetMaster != puppet
-                || prop is not { } || propMarrowEntity.GetValue(prop) as Il2CppSLZ.Marrow.Interaction.MarrowEntity is not { } marrow || !marrow) return false;
+                || prop is not { } || propMarrowEntity.GetValue(prop) is not Il2CppSLZ.Marrow.Interaction.MarrowEntity marrow || !marrow) return false;
             Il2CppSLZ.Marrow.Pool.Poolee? poolee = marrow.GetComponentInParent<Il2CppSLZ.Marrow.Pool.Poolee>();
             reason = "NPC pool and network entity do not match";
             // The reverse lookup from the Poolee found above the MarrowEntity must return the very

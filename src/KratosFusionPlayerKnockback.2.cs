@@ -458,7 +458,7 @@ internal static class KratosFusionPlayerKnockback
             }
 
             // The sender must resolve to a valid, attackable remote rig on a supported avatar.
-            if (!api.TrySender(sender, out var platformRig, out _))
+            if (!api.TrySender(sender, out _, out _))
             {
                 return;
             }
@@ -578,7 +578,7 @@ internal static class KratosFusionPlayerKnockback
     {
         var physics = hit.Physics;
         if (!physics || !physics.gameObject.activeInHierarchy
-            || !hit.Rig.avatar || ((Rig)physics).avatar != hit.Rig.avatar
+            || !hit.Rig.avatar || physics.avatar != hit.Rig.avatar
             || physics.GetComponentInParent<RigManager>() != hit.Rig)
         {
             return;
@@ -1027,13 +1027,13 @@ internal static class KratosFusionPlayerKnockback
             rig = null;
             player = null;
             if (!Rules() || valid.GetValue(id) is not true
-                || small.GetValue(id) is not byte platform
+                || small.GetValue(id) is not byte smallId
                 || local.GetValue(null) is not { } localId || localId == id)
             {
                 return false;
             }
 
-            var args = new object[] { platform, null };
+            var args = new object[] { smallId, null };
             if (byId.Invoke(null, args) is not true || args[1] == null
                 || !ValidPlayer(args[1], false)
                 || playerId.GetValue(args[1]) != id

@@ -400,12 +400,12 @@ internal static class KratosFusionPlayerKnockback
             if (!IsFinite || !other.IsFinite || Part != other.Part) return false;
             // The two origins must lie within 0.02 units of each other, compared squared against
             // 0.0004.
-            float origin = LengthSquared(Ox - other.Ox, Oy - other.Oy, Oz - other.Oz);
+            float distanceSquared = LengthSquared(Ox - other.Ox, Oy - other.Oy, Oz - other.Oz);
             float left = MathF.Sqrt(LengthSquared(Dx, Dy, Dz)), right = MathF.Sqrt(LengthSquared(other.Dx, other.Dy, other.Dz));
             // This is the cosine of the angle between the two directions, and 0.999 allows roughly
             // 2.6 degrees: (1,0,0) matches (1,0.04,0) at 0.9992 but not (1,0.05,0) at 0.9988.
-            float angle = (Dx * other.Dx + Dy * other.Dy + Dz * other.Dz) / (left * right);
-            return float.IsFinite(origin) && origin <= 0.02f * 0.02f && float.IsFinite(angle) && angle >= 0.999f;
+            float cosine = (Dx * other.Dx + Dy * other.Dy + Dz * other.Dz) / (left * right);
+            return float.IsFinite(distanceSquared) && distanceSquared <= 0.02f * 0.02f && float.IsFinite(cosine) && cosine >= 0.999f;
         }
     }
 
@@ -712,12 +712,12 @@ internal static class KratosFusionPlayerKnockback
         var rigidbodies = rig.selfRbs;
         // Only 1 to 24 bodies are accepted.
         if (rigidbodies == null || rigidbodies.Count is < 1 or > 24) return;
-        List<Rigidbody> active = new(rigidbodies.Count); HashSet<int> target = new();
+        List<Rigidbody> active = new(rigidbodies.Count); HashSet<int> seen = new();
         foreach (Rigidbody candidate in rigidbodies)
         {
             if (!candidate || !candidate.transform.IsChildOf(rig.transform) || candidate.GetComponentInParent<RigManager>() != hit.Rig ||
                 !candidate.gameObject.activeInHierarchy || !Finite(candidate.velocity.x, candidate.velocity.y, candidate.velocity.z) ||
-                !float.IsFinite(candidate.mass) || candidate.mass <= 0f || candidate.velocity.sqrMagnitude > 2500f || !target.Add(candidate.GetInstanceID())) return;
+                !float.IsFinite(candidate.mass) || candidate.mass <= 0f || candidate.velocity.sqrMagnitude > 2500f || !seen.Add(candidate.GetInstanceID())) return;
             if (!candidate.isKinematic) active.Add(candidate);
         }
         if (active.Count == 0) return;

@@ -292,8 +292,7 @@ internal static class KratosFusionPlayerPunch
             registered = Property(NetworkEntity, "IsRegistered");
             destroyed = Property(NetworkEntity, "IsDestroyed");
             isOwner = Property(NetworkEntity, "IsOwner");
-            var NetworkInfo = FusionType("Network.NetworkInfo");
-            hasServer = ReadBool(NetworkInfo, "HasServer");
+            hasServer = ReadBool(FusionType("Network.NetworkInfo"), "HasServer");
             isLevelNetworked = ReadBool(FusionType("Scene.NetworkSceneManager"), "IsLevelNetworked");
             isLoading = FusionType("Scene.FusionSceneManager").GetMethod("IsLoading", Type.EmptyTypes)
                 .CreateDelegate<Func<bool>>();
@@ -321,36 +320,36 @@ internal static class KratosFusionPlayerPunch
             reason = "lobby settings are unavailable";
             var lobby = lobbyInfo.GetValue(null); if (lobby == null) return false;
             reason = "host friendly fire is disabled";
-            var allowed = friendlyFire.GetValue(lobby); if (!(allowed is bool f && f)) return false;
+            var value = friendlyFire.GetValue(lobby); if (!(value is bool f && f)) return false;
             reason = "host mortality is disabled";
-            allowed = mortality.GetValue(lobby); if (!(allowed is bool m && m)) return false;
+            value = mortality.GetValue(lobby); if (!(value is bool m && m)) return false;
             reason = "host knockout is enabled";
             // Knockout must be off, in addition to friendly fire and mortality being on.
-            allowed = knockout.GetValue(lobby); if (!(allowed is bool k && !k)) return false;
+            value = knockout.GetValue(lobby); if (!(value is bool k && !k)) return false;
             var arguments = new object[] { target, null };
             reason = "contacted rig is not a registered Fusion player";
-            allowed = tryGetPlayer.Invoke(null, arguments);
+            value = tryGetPlayer.Invoke(null, arguments);
             // Reflection returns the out parameter through the arguments array, so the player is
             // read from slot 1 after the call.
-            if (!(allowed is bool found && found) || !(arguments[1] is object candidate)) return false;
+            if (!(value is bool found && found) || !(arguments[1] is object candidate)) return false;
             reason = "remote rig is not ready";
-            allowed = hasRig.GetValue(candidate); if (!(allowed is bool rig && rig)) return false;
+            value = hasRig.GetValue(candidate); if (!(value is bool rig && rig)) return false;
             reason = "remote player pose has not arrived";
-            allowed = receivedPose.GetValue(candidate); if (!(allowed is bool pose && pose)) return false;
+            value = receivedPose.GetValue(candidate); if (!(value is bool pose && pose)) return false;
             reason = "remote player has no network entity";
             var entity = networkEntity.GetValue(candidate); if (entity == null) return false;
             reason = "remote player entity is unregistered";
-            allowed = registered.GetValue(entity); if (!(allowed is bool active && active)) return false;
+            value = registered.GetValue(entity); if (!(value is bool isRegistered && isRegistered)) return false;
             reason = "remote player entity is destroyed";
-            allowed = destroyed.GetValue(entity); if (!(allowed is bool alive && !alive)) return false;
+            value = destroyed.GetValue(entity); if (!(value is bool isDestroyed && !isDestroyed)) return false;
             reason = "target representation is locally owned";
             // A locally owned representation is refused, so only a remote player's entity is
             // boosted.
-            allowed = isOwner.GetValue(entity); if (!(allowed is bool owned && !owned)) return false;
+            value = isOwner.GetValue(entity); if (!(value is bool owned && !owned)) return false;
             // Fusion's own combat check has the final say.
             reason = "Fusion CanAttack denied this target";
-            allowed = canAttack.Invoke(null, new[] { candidate });
-            if (!(allowed is bool permitted && permitted)) return false;
+            value = canAttack.Invoke(null, new[] { candidate });
+            if (!(value is bool permitted && permitted)) return false;
             player = candidate; reason = "";
             return true;
         }

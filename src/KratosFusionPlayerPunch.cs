@@ -285,23 +285,22 @@ internal static class KratosFusionPlayerPunch
             Assembly = assembly;
             // GetType with throwOnError set to true raises an exception for a missing type instead
             // of returning null.
-            static Type Ex(string name, Assembly assembly) => assembly.GetType("LabFusion." + name, true);
-            var playerType = Ex("Entities.NetworkPlayer", assembly);
-            var entityType = Ex("Entities.NetworkEntity", assembly);
-            tryGetPlayer = Ex("Entities.NetworkPlayerManager", assembly).GetMethod("TryGetPlayer", new[] { typeof(RigManager), playerType.MakeByRefType() });
-            canAttack = Ex("Player.NetworkCombatManager", assembly).GetMethod("CanAttack", new[] { playerType });
+            static Type FusionType(string name, Assembly assembly) => assembly.GetType("LabFusion." + name, true);
+            var playerType = FusionType("Entities.NetworkPlayer", assembly);
+            var entityType = FusionType("Entities.NetworkEntity", assembly);
+            tryGetPlayer = FusionType("Entities.NetworkPlayerManager", assembly).GetMethod("TryGetPlayer", new[] { typeof(RigManager), playerType.MakeByRefType() });
+            canAttack = FusionType("Player.NetworkCombatManager", assembly).GetMethod("CanAttack", new[] { playerType });
             networkEntity = Property(playerType, "NetworkEntity");
             hasRig = Property(playerType, "HasRig");
             receivedPose = Property(playerType, "HasReceivedPose");
             registered = Property(entityType, "IsRegistered");
             destroyed = Property(entityType, "IsDestroyed");
             isOwner = Property(entityType, "IsOwner");
-            var networkInfo = Ex("Network.NetworkInfo", assembly);
-            hasServer = ReadBool(networkInfo, "HasServer");
-            isLevelNetworked = ReadBool(Ex("Scene.NetworkSceneManager", assembly), "IsLevelNetworked");
-            isLoading = Ex("Scene.FusionSceneManager", assembly).GetMethod("IsLoading", Type.EmptyTypes).CreateDelegate<Func<bool>>();
-            interactionDisabled = ReadBool(Ex("Player.LocalControls", assembly), "DisableInteraction");
-            lobbyInfo = Property(Ex("Network.LobbyInfoManager", assembly), "LobbyInfo");
+            hasServer = ReadBool(FusionType("Network.NetworkInfo", assembly), "HasServer");
+            isLevelNetworked = ReadBool(FusionType("Scene.NetworkSceneManager", assembly), "IsLevelNetworked");
+            isLoading = FusionType("Scene.FusionSceneManager", assembly).GetMethod("IsLoading", Type.EmptyTypes).CreateDelegate<Func<bool>>();
+            interactionDisabled = ReadBool(FusionType("Player.LocalControls", assembly), "DisableInteraction");
+            lobbyInfo = Property(FusionType("Network.LobbyInfoManager", assembly), "LobbyInfo");
             // The lobby setting properties are looked up on whatever type the LobbyInfo property
             // declares.
             friendlyFire = Property(lobbyInfo.PropertyType, "FriendlyFire");
