@@ -175,24 +175,24 @@ namespace KratosPunchCompanion
 
             internal FusionApi(Assembly assembly)
             {
-                Assembly = assembly; Type network = Type("Network.NetworkInfo");
+                Assembly = assembly; Type network = FusionType("Network.NetworkInfo");
                 hasServer = Property(network, "HasServer").GetMethod!.CreateDelegate<Func<bool>>();
                 isHost = Property(network, "IsHost").GetMethod!.CreateDelegate<Func<bool>>();
-                Type lobbyType = Type("Network.LobbyInfoManager"); lobby = Property(lobbyType, "LobbyInfo"); privacy = Property(lobby.PropertyType, "Privacy");
+                Type lobbyType = FusionType("Network.LobbyInfoManager"); lobby = Property(lobbyType, "LobbyInfo"); privacy = Property(lobby.PropertyType, "Privacy");
                 privateLobby = Enum.Parse(privacy.PropertyType, "PRIVATE"); lobbyId = Property(lobby.PropertyType, "LobbyID");
                 lobbyCode = Property(lobby.PropertyType, "LobbyCode"); lobbyHostId = Property(lobby.PropertyType, "LobbyHostID");
-                Type idManager = Type("Player.PlayerIDManager"); this.local = Property(idManager, "LocalID"); getHost = Method(idManager, "GetHostID", []);
+                Type idManager = FusionType("Player.PlayerIDManager"); this.local = Property(idManager, "LocalID"); getHost = Method(idManager, "GetHostID", []);
                 validId = Property(this.local.PropertyType, "IsValid"); platformId = Property(this.local.PropertyType, "PlatformID"); smallId = Property(this.local.PropertyType, "SmallID");
-                Type player = Type("Entities.NetworkPlayer"); lookupPlayer = Method(Type("Entities.NetworkPlayerManager"), "TryGetPlayer", [typeof(byte), player.MakeByRefType()]);
+                Type player = FusionType("Entities.NetworkPlayer"); lookupPlayer = Method(FusionType("Entities.NetworkPlayerManager"), "TryGetPlayer", [typeof(byte), player.MakeByRefType()]);
                 playerId = Property(player, "PlayerID"); hasRig = Property(player, "HasRig"); entity = Property(player, "NetworkEntity");
                 registered = Property(entity.PropertyType, "IsRegistered"); queued = Property(entity.PropertyType, "IsQueued"); destroyed = Property(entity.PropertyType, "IsDestroyed");
-                Type local = Type("Player.LocalPlayer"); localMetadata = Property(local, "Metadata"); playerMetadata = Property(this.local.PropertyType, "Metadata");
+                Type localPlayer = FusionType("Player.LocalPlayer"); localMetadata = Property(localPlayer, "Metadata"); playerMetadata = Property(this.local.PropertyType, "Metadata");
                 metadata = Property(playerMetadata.PropertyType, "Metadata"); readMetadata = Method(metadata.PropertyType, "GetMetadata", [typeof(string)]);
                 writeMetadata = Method(metadata.PropertyType, "TrySetMetadata", [typeof(string), typeof(string)]);
                 removeLocalMetadata = Method(metadata.PropertyType, "ForceRemoveLocalMetadata", [typeof(string)]);
                 // If any hook fails, the hooks already added are removed before the exception
                 // propagates.
-                try { Attach(Type("Utilities.MultiplayerHooking"), "OnDisconnected", ResetConnection); Attach(local, "OnApplyInitialMetadata", ResetConnection); Attach(lobbyType, "OnLobbyInfoChanged", LobbyChanged); }
+                try { Attach(FusionType("Utilities.MultiplayerHooking"), "OnDisconnected", ResetConnection); Attach(localPlayer, "OnApplyInitialMetadata", ResetConnection); Attach(lobbyType, "OnLobbyInfoChanged", LobbyChanged); }
                 catch { Detach(); throw; }
             }
             internal Connection? ReadConnection()
@@ -213,8 +213,8 @@ namespace KratosPunchCompanion
                 // A player counts only if its entity is registered and live, and if looking it up
                 // by its small ID returns this same object. A stale or replaced player object
                 // therefore yields null.
-                return target.GetType() == playerId.DeclaringType && hasRig.GetValue(target) is true && entity.GetValue(target) is { } network &&
-                    registered.GetValue(network) is true && queued.GetValue(network) is false && destroyed.GetValue(network) is false &&
+                return target.GetType() == playerId.DeclaringType && hasRig.GetValue(target) is true && entity.GetValue(target) is { } networkEntity &&
+                    registered.GetValue(networkEntity) is true && queued.GetValue(networkEntity) is false && destroyed.GetValue(networkEntity) is false &&
                     playerId.GetValue(target) is { } targetId && validId.GetValue(targetId) is true && smallId.GetValue(targetId) is byte small &&
                     lookupPlayer.Invoke(null, arguments = [small, null]) is true && arguments[1] == target ? targetId : null;
             }
@@ -223,8 +223,8 @@ namespace KratosPunchCompanion
             internal bool WriteLocalMetadata(Connection owner, string key, string value)
             {
                 object? store; bool written = false;
-                if (!hasServer() || local.GetValue(null) != owner.Local || localMetadata.GetValue(null) is not { } connection ||
-                    metadata.GetValue(connection) is not { } current) return false;
+                if (!hasServer() || local.GetValue(null) != owner.Local || localMetadata.GetValue(null) is not { } localPlayerMetadata ||
+                    metadata.GetValue(localPlayerMetadata) is not { } current) return false;
                 store = current;
                 // The finally block makes the local removal run after every write attempt that
                 // fails or throws; a value just written stays for this client to read.
@@ -241,7 +241,7 @@ namespace KratosPunchCompanion
             internal void Detach() { foreach ((EventInfo eventInfo, Delegate handler) in attached) eventInfo.RemoveEventHandler(null, handler); attached.Clear(); }
             private static PropertyInfo Property(Type type, string name) => type.GetProperty(name) ?? throw new MissingMemberException(type.FullName, name);
             private static MethodInfo Method(Type type, string name, Type[] signature) => type.GetMethod(name, signature) ?? throw new MissingMethodException(type.FullName, name);
-            internal Type Type(string name) => Assembly.GetType($"LabFusion.{name}", true)!;
+            internal Type FusionType(string name) => Assembly.GetType($"LabFusion.{name}", true)!;
         }
     }
 }

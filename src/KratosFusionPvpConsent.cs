@@ -107,9 +107,9 @@ internal static class KratosFusionPvpConsent
             lobbyCode = Property(lobby.PropertyType, "LobbyCode");
             lobbyHostId = Property(lobby.PropertyType, "LobbyHostID");
 
-            var playerId = FusionType("Player.PlayerIDManager");
-            local = Property(playerId, "LocalID");
-            getHost = Method(playerId, "GetHostID", Type.EmptyTypes);
+            var idManager = FusionType("Player.PlayerIDManager");
+            local = Property(idManager, "LocalID");
+            getHost = Method(idManager, "GetHostID", Type.EmptyTypes);
             validId = Property(local.PropertyType, "IsValid");
             platformId = Property(local.PropertyType, "PlatformID");
             smallId = Property(local.PropertyType, "SmallID");
@@ -119,7 +119,7 @@ internal static class KratosFusionPvpConsent
             // TryGetPlayer(byte, out NetworkPlayer) is matched by its exact signature, including
             // the by-ref player type.
             lookupPlayer = Method(players, "TryGetPlayer", typeof(byte), networkPlayer.MakeByRefType());
-            this.playerId = Property(networkPlayer, "PlayerID");
+            playerId = Property(networkPlayer, "PlayerID");
             hasRig = Property(networkPlayer, "HasRig");
             entity = Property(networkPlayer, "NetworkEntity");
             registered = Property(entity.PropertyType, "IsRegistered");
@@ -204,10 +204,10 @@ internal static class KratosFusionPvpConsent
         {
             if (target.GetType() != playerId.DeclaringType ||
                 hasRig.GetValue(target) is not true ||
-                entity.GetValue(target) is not { } id ||
-                registered.GetValue(id) is not true ||
-                queued.GetValue(id) is not false ||
-                destroyed.GetValue(id) is not false ||
+                entity.GetValue(target) is not { } networkEntity ||
+                registered.GetValue(networkEntity) is not true ||
+                queued.GetValue(networkEntity) is not false ||
+                destroyed.GetValue(networkEntity) is not false ||
                 playerId.GetValue(target) is not { } targetId ||
                 validId.GetValue(targetId) is not true ||
                 smallId.GetValue(targetId) is not byte small)
@@ -238,8 +238,8 @@ internal static class KratosFusionPvpConsent
             if (!hasServer() ||
                 local.GetValue(null) is not { } player ||
                 !ReferenceEquals(player, owner.Local) ||
-                localMetadata.GetValue(null) is not { } value2 ||
-                metadata.GetValue(value2) is not { } values)
+                localMetadata.GetValue(null) is not { } localPlayerMetadata ||
+                metadata.GetValue(localPlayerMetadata) is not { } values)
                 return false;
             bool written = false;
             try

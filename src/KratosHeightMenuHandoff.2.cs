@@ -64,7 +64,7 @@ internal static class KratosHeightMenuHandoff
                 || __0.gameObject.activeSelf || __0.transform.parent != rig.transform) return;
             var menu = source.transform.Find(MenuPath);
             if ((menu ? menu.Find("MenuOpenState") : null) is not { } open || !open || !open.gameObject.activeInHierarchy
-                || !TryFindMenuCommand(menu, out var command, out var panel)
+                || !TryFindMenuCommand(menu, out _, out var panel)
                 || !panel.activeInHierarchy) return;
             var island = KratosPunchMod.FindOwnedCleanupIsland(rig, source, physics);
             var level = island ? KratosPunchMod.Record(island, "SelectedLevel") : null;
@@ -167,7 +167,7 @@ internal static class KratosHeightMenuHandoff
                          System.Globalization.CultureInfo.InvariantCulture, out var index)
             || index is < 0 or > 44 || !float.TryParse(KratosPunchMod.Record(island, "RequestedMeters"),
                          System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out height)
-            || !float.IsFinite(height) || System.MathF.Abs(height - (76 + index) * 0.0254f) > HeightTolerance
+            || !float.IsFinite(height) || System.MathF.Abs(height - (KratosHeightRequest.MinimumInches + index) * KratosHeightRequest.MetersPerInch) > HeightTolerance
             || !float.TryParse(KratosPunchMod.Record(island, "Expiry"), System.Globalization.NumberStyles.Float,
                                System.Globalization.CultureInfo.InvariantCulture, out expires)
             || !float.IsFinite(expires) || !float.IsFinite(now) || expires <= now) return false;
@@ -190,7 +190,7 @@ internal static class KratosHeightMenuHandoff
     internal static bool TryFindMenuCommand(Transform menu, out Il2CppUltEvents.UltEventHolder open, out GameObject panel)
     {
         open = menu.Find("OpenMenu")?.GetComponent<Il2CppUltEvents.UltEventHolder>(); panel = null;
-        var calls = open ? ((Il2CppUltEvents.UltEventBase)open.Event)?._PersistentCalls : null;
+        var calls = open ? open.Event?._PersistentCalls : null;
         // An empty event or one with more than 32 persistent calls is not treated as the menu
         // command.
         if (calls == null || calls.Count == 0 || calls.Count > 32) return false;

@@ -395,8 +395,8 @@ internal static class KratosHeightMenuHandoff
                 CultureInfo.InvariantCulture,
                 out height) ||
             !float.IsFinite(height) ||
-            System.MathF.Abs(height - (76 + index) * 0.0254f) >
-                HeightTolerance ||
+            System.MathF.Abs(height - (KratosHeightRequest.MinimumInches + index)
+                * KratosHeightRequest.MetersPerInch) > HeightTolerance ||
             !float.TryParse(
                 KratosPunchMod.Record(island, "Expiry"),
                 NumberStyles.Float,
@@ -411,7 +411,7 @@ internal static class KratosHeightMenuHandoff
 
         // The expiry is capped at five seconds from now. With now = 100 and a requested expiry of
         // 120, the result is 105.
-        expires = System.MathF.Min(requestedExpires, now + 5f);
+        expires = System.MathF.Min(requestedExpires, now + Timeout);
         return true;
     }
 

@@ -108,7 +108,7 @@ internal static class KratosHeightMenuPreview
     private static void Bind(RigManager rig, Avatar avatar)
     {
         var menu = avatar.transform.Find(MenuPath);
-        if (!menu || !KratosHeightMenuHandoff.TryFindMenuCommand(menu, out var holder, out var panel) ||
+        if (!menu || !KratosHeightMenuHandoff.TryFindMenuCommand(menu, out _, out var panel) ||
             !TryMeasuredInches(avatar, out var measured)) return;
         var panelTransform = panel.transform;
         var slider = Part<Slider>(panelTransform, "HeightSlider");
@@ -155,7 +155,7 @@ internal static class KratosHeightMenuPreview
         // With whole numbers, one slider unit is 2 inches below the midpoint and 3.5 inches above
         // it. Fractional values let every inch be reached, for example 93 in sits at 8.286.
         slider.wholeNumbers = false;
-        current.SliderChanged = (UnityAction<float>)new Action<float>(raw =>
+        current.SliderChanged = new Action<float>(raw =>
         {
             if (!float.IsFinite(raw)) return;
             var inches = FromSlider(raw);
@@ -166,7 +166,7 @@ internal static class KratosHeightMenuPreview
         {
             // Each closure captures its own loop pointer, so a press is checked against the
             // pointer that fired.
-            pointer.Callback = (Il2CppSystem.Action)new Action(() => PressApply(current, pointer));
+            pointer.Callback = new Action(() => PressApply(current, pointer));
             pointer.Event.DynamicCalls += pointer.Callback;
         }
         minimum.text = Format(Minimum) + "  MIN";
@@ -183,8 +183,7 @@ internal static class KratosHeightMenuPreview
         var available = pointer.Find("UnconsumedPress");
         var hit = pointer.Find("FiniteForwardPlaneHit");
         var point = pointer.Find("PlanePoint");
-        var holder = Part<UltEventHolder>(pointer, "HitCandidatesOnPressOnly");
-        var ultEvent = holder?.Event;
+        var ultEvent = Part<UltEventHolder>(pointer, "HitCandidatesOnPressOnly")?.Event;
         var calls = ultEvent?._PersistentCalls;
         // The pointer is accepted only if its first persistent call is SetActive(true) on the
         // press marker, which PressApply later clears.
@@ -228,10 +227,10 @@ internal static class KratosHeightMenuPreview
         var downBorder = RequireRect(panel, "HeightDownBorder");
         var downLabel = RequireRect(panel, "HeightDownLabel");
         var centre = heading.anchoredPosition.x;
-        var height6Width = MathF.Max(upBorder.rect.width, downBorder.rect.width);
+        var arrowWidth = MathF.Max(upBorder.rect.width, downBorder.rect.width);
         // The step buttons move to the right of the slider. For example, a 400 wide slider, 80
         // wide buttons and a 14 gap put them at centre + 254.
-        var height6Centre = centre + (slider.rect.width + height6Width) / 2f + gap;
+        var arrowCenter = centre + (slider.rect.width + arrowWidth) / 2f + gap;
         var sliderLeft = centre - slider.rect.width / 2f - gap;
         var left = centre - heading.rect.width / 2f + gap;
         var sourceStats = panel.Find("KratosLiveStats")?.TryCast<RectTransform>();
@@ -239,12 +238,12 @@ internal static class KratosHeightMenuPreview
             left = MathF.Max(left, sourceStats.anchoredPosition.x + sourceStats.rect.xMax + 8f);
         // Apply needs at least 135 units between the left edge and the slider. The exception is
         // caught by Update and disables binding for this avatar.
-        if (height6Centre + height6Width / 2f > centre + heading.rect.width / 2f - gap || sliderLeft - left < 135f)
+        if (arrowCenter + arrowWidth / 2f > centre + heading.rect.width / 2f - gap || sliderLeft - left < 135f)
             throw new InvalidOperationException("The saved height panel has no space for the Apply control.");
 
         MoveX(current, slider, centre);
         foreach (var rect in new[] { up, upBorder, upLabel, down, downBorder, downLabel })
-            MoveX(current, rect, height6Centre);
+            MoveX(current, rect, arrowCenter);
         var position = new Vector2((left + sliderLeft) / 2f, slider.anchoredPosition.y);
         var width = sliderLeft - left;
         Clone(downBorder, "ApplyHeightBorder", new Vector2(width, height));
@@ -338,8 +337,8 @@ internal static class KratosHeightMenuPreview
         if (snap) current.Slider.SetValueWithoutNotify(SliderValue(inches));
         if (!changed && !snap) return;
         var differs = inches != current.Applied;
-        var normal = current.Applied == Normal ? "NORMAL HEIGHT" : "CURRENT HEIGHT";
-        current.Heading.text = differs ? normal + " " + Format(current.Applied) : normal;
+        var title = current.Applied == Normal ? "NORMAL HEIGHT" : "CURRENT HEIGHT";
+        current.Heading.text = differs ? title + " " + Format(current.Applied) : title;
         // The font is capped at 30 while "PREVIEW " is prefixed.
         current.Value.fontSize = differs ? Math.Min(current.OriginalFontSize, 30) : current.OriginalFontSize;
         current.Value.text = (differs ? "PREVIEW " : "") + Format(inches);
@@ -375,7 +374,7 @@ internal static class KratosHeightMenuPreview
         // The height is in metres divided by 0.0254 m per inch, so 2.0 m gives 78.74, which rounds
         // to 79. The bounds make rounding land in 76..120, with 75.5 rounding to 76 and 120.49 to
         // 120.
-        var measured = avatar.height / 0.0254f;
+        var measured = avatar.height / KratosHeightRequest.MetersPerInch;
         if (!float.IsFinite(measured) || measured < 75.5f || measured > 120.49f) return false;
         inches = (int)MathF.Round(measured, MidpointRounding.AwayFromZero);
         return inches >= Minimum && inches <= Maximum;

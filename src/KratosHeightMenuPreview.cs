@@ -91,10 +91,10 @@ internal static class KratosHeightMenuPreview
                 // Applied is adopted and shown. A menu that has just closed falls back to the
                 // applied height. While the menu is open and no native slider drag holds the
                 // lease, a slider that has drifted from Preview is put back.
-                if (TryMeasuredInches(current.Avatar, out int picked) && picked != current.Applied)
+                if (TryMeasuredInches(current.Avatar, out int measured) && measured != current.Applied)
                 {
-                    current.Applied = picked;
-                    Preview(current, picked, snap: true);
+                    current.Applied = measured;
+                    Preview(current, measured, snap: true);
                 }
                 else if (current.WasOpen && !open)
                     Preview(current, current.Applied, snap: true);
@@ -258,7 +258,7 @@ internal static class KratosHeightMenuPreview
     /// <summary>
     /// Every rect must be centre-anchored, so anchoredPosition is measured from the panel centre.
     /// Example: heading width 700 at x 0, slider width 300, arrow width 60. Then arrowCenter is
-    /// 194, applyLeft is -164 and headingLeft is -336, which leaves the Apply control 172 units
+    /// 194, applyRight is -164 and headingLeft is -336, which leaves the Apply control 172 units
     /// wide, centred at -250.
     /// </summary>
     private static void AddApplyControls(Binding current, Transform panel)
@@ -275,7 +275,7 @@ internal static class KratosHeightMenuPreview
         const float gap = 14;
         float arrowWidth = MathF.Max(upBorder.rect.width, downBorder.rect.width);
         float arrowCenter = centerX + (slider.rect.width + arrowWidth) / 2 + gap;
-        float applyLeft = centerX - slider.rect.width / 2 - gap;
+        float applyRight = centerX - slider.rect.width / 2 - gap;
         float headingLeft = centerX - heading.rect.width / 2 + gap;
         // The left edge is pushed to 8 units right of a live stats panel when one sits under the
         // same parent.
@@ -283,13 +283,13 @@ internal static class KratosHeightMenuPreview
             headingLeft = MathF.Max(headingLeft, stats.anchoredPosition.x + stats.rect.xMax + 8);
         // Throws if the arrows would pass the heading's right edge or the Apply area is under 135
         // units wide.
-        if (arrowCenter + arrowWidth / 2 > centerX + heading.rect.width / 2 - gap || applyLeft - headingLeft < 135f)
+        if (arrowCenter + arrowWidth / 2 > centerX + heading.rect.width / 2 - gap || applyRight - headingLeft < 135f)
             throw new InvalidOperationException("The saved height panel has no space for the Apply control.");
         MoveX(current, slider, centerX);
         foreach (RectTransform rect in new[] { up, upBorder, upLabel, down, downBorder, downLabel })
             MoveX(current, rect, arrowCenter);
 
-        Vector2 position = new((headingLeft + applyLeft) / 2, slider.anchoredPosition.y);
+        Vector2 position = new((headingLeft + applyRight) / 2, slider.anchoredPosition.y);
         RectTransform Clone(RectTransform template, string name, Vector2 size)
         {
             GameObject copy = UnityEngine.Object.Instantiate(template.gameObject, panel, false);
@@ -301,7 +301,7 @@ internal static class KratosHeightMenuPreview
             return rect;
         }
 
-        float width = applyLeft - headingLeft;
+        float width = applyRight - headingLeft;
         Clone(downBorder, "ApplyHeightBorder", new Vector2(width, 70f));
         RectTransform apply = Clone(down, "ApplyHeight", new Vector2(width - 6f, 64f));
         Button button = apply.GetComponent<Button>();
@@ -417,15 +417,15 @@ internal static class KratosHeightMenuPreview
     /// </summary>
     internal static float SliderValue(int inches)
         => inches > Normal
-            ? SliderMidpoint + 8 * (inches - Normal) / 28f
-            : 8 * (inches - Minimum) / SliderMaximum;
+            ? SliderMidpoint + SliderMidpoint * (inches - Normal) / 28f
+            : SliderMidpoint * (inches - Minimum) / SliderMaximum;
 
     private static bool TryMeasuredInches(Avatar avatar, out int inches)
     {
         inches = 0;
         // Converts metres to inches. Example: 2.0 gives 78.74, which rounds to 79. The range check
         // keeps only values that round to 76 through 120.
-        float measured = avatar.height / 0.0254f;
+        float measured = avatar.height / KratosHeightRequest.MetersPerInch;
         if (!float.IsFinite(measured) || measured < 75.5f || measured > 120.49f) return false;
         inches = (int)MathF.Round(measured, MidpointRounding.AwayFromZero);
         return inches is >= Minimum and <= Maximum;

@@ -77,14 +77,14 @@ internal static class KratosHeightRequest
             return false;
 
         applying = true;
-        Transform? cleanupPolling = null;
+        Transform? pollWhilePending = null;
         GameObject? pending = null;
         UltEventHolder? cancel = null;
         GameObject? clone = null;
         Avatar? incomingAvatar = null;
         Transform? coordinator = null;
         Transform? island = null;
-        Transform? islandHandoff = null;
+        Transform? staging = null;
         bool recordsChanged = false;
         bool accepted = false;
         try
@@ -110,21 +110,21 @@ internal static class KratosHeightRequest
             UltEventHolder? prepareCommand = FindCommand(phases, "InspectRenameAndPrepareInactiveIncoming");
             UltEventHolder? dispatchCommand = FindCommand(phases, "DispatchPreparedIndex");
             UltEventHolder? pollCommand = FindCommand(phases, "PollRetainedRigAlive");
-            cleanupPolling = island.Find("PollWhilePending");
+            pollWhilePending = island.Find("PollWhilePending");
             PhysicsRig physicsRig = rig!.physicsRig;
             Transform? cleanupIsland = KratosPunchMod.FindOwnedCleanupIsland(rig, avatar, physicsRig);
             UltEventHolder? releaseCommand = FindCommand(
                 cleanupIsland, "Entries/ReleaseAfterInternalHeight");
             cancel = FindCommand(island, "CancelPendingHeight");
             pending = island.Find("Pending")?.gameObject;
-            islandHandoff = island.Find("InactiveIncomingStaging");
+            staging = island.Find("InactiveIncomingStaging");
             Transform? requestedIndex = FindRecord(island, "RequestedIndex");
             Transform? requestedMeters = FindRecord(island, "RequestedMeters");
             // Dispatch must have no persistent calls, Pending must be off, and staging must be
             // empty.
             if (!seedSource || !inspectCommand || !prepareCommand || !dispatchCommand || !pollCommand ||
-                !cleanupPolling || !releaseCommand || !cancel || !pending ||
-                pending!.activeSelf || !islandHandoff || islandHandoff!.childCount != 0 ||
+                !pollWhilePending || !releaseCommand || !cancel || !pending ||
+                pending!.activeSelf || !staging || staging!.childCount != 0 ||
                 !requestedIndex || !requestedMeters ||
                 dispatchCommand!.Event?._PersistentCalls is { Count: > 0 })
                 return false;
@@ -157,16 +157,16 @@ internal static class KratosHeightRequest
             // rig, the avatar or the island layout.
             if (BoneLib.Player.RigManager != rig || rig!.avatar != avatar ||
                 rig._avatarDirty || island.parent != rig.transform ||
-                islandHandoff.parent != island || islandHandoff.childCount != 0 ||
+                staging.parent != island || staging.childCount != 0 ||
                 !MatchesReference(island, "SourceAvatarRef", avatar) ||
                 !MatchesReference(island, "RigReference", rig))
                 return false;
 
             // The seed asset is inactive, so the clone starts inactive under the staging
             // transform. It must then be that transform's only child.
-            clone = UnityEngine.Object.Instantiate(seedSource, islandHandoff, false);
-            if (!clone || clone.activeSelf || clone.transform.parent != islandHandoff ||
-                islandHandoff.childCount != 1)
+            clone = UnityEngine.Object.Instantiate(seedSource, staging, false);
+            if (!clone || clone.activeSelf || clone.transform.parent != staging ||
+                staging.childCount != 1)
                 return false;
             // Scales the seed by the ratio to the normal height: 120 in gives 120/92 ≈ 1.304, 76
             // in gives ≈ 0.826, and 92 in keeps the seed scale.
@@ -178,7 +178,7 @@ internal static class KratosHeightRequest
 
             // This stays off while Update drives the island through the transaction's Poll
             // command.
-            cleanupPolling!.gameObject.SetActive(false);
+            pollWhilePending!.gameObject.SetActive(false);
             // The transaction is stored before the prepare command runs, so a SwitchAvatar postfix
             // raised during that command can already find it.
             pendingSwap = new Transaction(rig, physicsRig, avatar, incomingAvatar!, coordinator,
@@ -210,7 +210,7 @@ internal static class KratosHeightRequest
                         cancel!.Invoke();
                     // The clone is destroyed only while it is still parked inactive in staging and
                     // is not the rig's avatar.
-                    if (clone && islandHandoff && clone!.transform.parent == islandHandoff &&
+                    if (clone && staging && clone!.transform.parent == staging &&
                         !clone.activeInHierarchy &&
                         !(rig && rig!.avatar && rig.avatar.gameObject == clone))
                         UnityEngine.Object.Destroy(clone);

@@ -304,15 +304,15 @@ namespace KratosPunchCompanion {
             var island = KratosPunchMod.FindOwnedCleanupIsland(rig, avatar, rig.physicsRig);
             // The cleanup island must report a valid, ready, active session that is not busy and
             // not already in a height transition, with a selected level from 1 to 5.
-            bool current = island && KratosPunchMod.Flag(island, "OwnerValid", true)
+            bool ready = island && KratosPunchMod.Flag(island, "OwnerValid", true)
                 && KratosPunchMod.Flag(island, "Ready", true) && KratosPunchMod.Flag(island, "SessionActive", true)
                 && KratosPunchMod.Flag(island, "SessionValid", true) && KratosPunchMod.Flag(island, "Busy", false)
                 && KratosPunchMod.Flag(island, "InternalHeightTransition", false);
-            if (current) {
+            if (ready) {
                 string level = KratosPunchMod.Record(island, "SelectedLevel");
-                current = level is "1" or "2" or "3" or "4" or "5";
+                ready = level is "1" or "2" or "3" or "4" or "5";
             }
-            return current;
+            return ready;
         }
 
         private static GameObject FindSeed(Transform coordinator, Avatar avatar) {
