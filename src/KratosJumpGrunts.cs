@@ -194,8 +194,8 @@ internal static class KratosJumpGrunts
         }
         try
         {
-            return !TryLocalKratos(out RigManager? _, out Avatar? _, out PhysGrounder? jumping) ||
-                jumping != __instance;
+            return !TryLocalKratos(out RigManager? _, out Avatar? _, out PhysGrounder? grounder) ||
+                grounder != __instance;
         }
         catch (Exception error)
         {
@@ -218,18 +218,18 @@ internal static class KratosJumpGrunts
         try
         {
             if (__instance.isGrounded ||
-                !TryLocalKratos(out RigManager? _, out Avatar? _, out PhysGrounder? notLanding) ||
-                notLanding != __instance)
+                !TryLocalKratos(out RigManager? _, out Avatar? _, out PhysGrounder? grounder) ||
+                grounder != __instance)
             {
                 return;
             }
-            float voice = notLanding.highFallVolumeMult;
-            if (voice == 0f)
+            float volume = grounder.highFallVolumeMult;
+            if (volume == 0f)
             {
                 return;
             }
-            __state = voice;
-            notLanding.highFallVolumeMult = 0f;
+            __state = volume;
+            grounder.highFallVolumeMult = 0f;
         }
         catch (Exception error)
         {
@@ -279,8 +279,8 @@ internal static class KratosJumpGrunts
         {
             return false;
         }
-        AudioVarianceData overlay = avatar.highFallOntoFeet;
-        return overlay && overlay.name == "KratosLandingGrunts";
+        AudioVarianceData landingSound = avatar.highFallOntoFeet;
+        return landingSound && landingSound.name == "KratosLandingGrunts";
     }
 
     /// <summary>

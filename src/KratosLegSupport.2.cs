@@ -182,7 +182,7 @@ namespace KratosPunchCompanion
             // gives 1, 9000 gives 64. Any missing, foreign or non-positive body falls back to 1.
             return total <= 0f || total > MaxSupportedMass
                 ? CalibrationStrength
-                : Math.Clamp(total / ReferenceRigMass, 1f, StairCalibrationCeiling);
+                : Math.Clamp(total / ReferenceRigMass, CalibrationStrength, StairCalibrationCeiling);
         }
 
         private static void AfterCalibration(LowerStrengthScope __state) => Restore(__state);
@@ -191,26 +191,26 @@ namespace KratosPunchCompanion
         {
             // Read before Restore, because afterwards the avatar holds its original strength above
             // 64, which CaptureFoot would reject. Without a scope the live strength is used.
-            float read = __state != null ? __state.Applied :
+            float appliedStrength = __state != null ? __state.Applied :
                 __instance && __instance.avatar ? __instance.avatar._strengthLower : float.NaN;
             Restore(__state);
             try
             {
-                CaptureFoot(__instance, read);
+                CaptureFoot(__instance, appliedStrength);
                 ApplyMeasuredSupport(__instance);
                 // The readback runs once, after a traced equip.
                 if (!equipReadbackPending) return;
                 equipReadbackPending = false;
                 if (!__instance || !__instance.rbFeet || !__instance._feetKneeJoint) return;
-                string rig = TryReadRigMass(__instance, out float mass) ? mass.ToString("G6") : "unavailable";
+                string massText = TryReadRigMass(__instance, out float mass) ? mass.ToString("G6") : "unavailable";
                 var owned = support;
                 string yBase = owned != null && owned.Physics == __instance ?
                     owned.Servo.yDriveBase.maximumForce.ToString("G6") : "uncaptured";
                 Emit($"Kratos legs equip readback feet inertia={__instance.rbFeet.inertiaTensor}, " +
                      $"foot torque={__instance._feetKneeJoint.slerpDrive.maximumForce:G6}, " +
-                     $"calibration lower={read:G6}, foot captured={foot != null && foot.Physics == __instance}, " +
+                     $"calibration lower={appliedStrength:G6}, foot captured={foot != null && foot.Physics == __instance}, " +
                      $"native locomotion={NativeAvatarOwnsLocomotion(__instance.avatar)}, " +
-                     $"mass={rig}, Y base={yBase}.");
+                     $"mass={massText}, Y base={yBase}.");
             }
             catch (Exception error) { Report(error); }
         }
@@ -371,11 +371,11 @@ namespace KratosPunchCompanion
             // Binds only when the feet inertia is 0.35 × the calibration strength on every axis
             // and the foot force is 1000 × that. Example: strength 8.5 expects inertia 2.975 and
             // force 2975.
-            float value = 0.35f * calibratedLower;
-            float native = value * 1000f;
-            if (!ValidFootDrive(drive) || !Near(feetInertia.x, value) ||
-                !Near(feetInertia.y, value) || !Near(feetInertia.z, value) ||
-                !Near(drive.maximumForce, native)) return;
+            float expectedInertia = 0.35f * calibratedLower;
+            float expectedTorque = expectedInertia * 1000f;
+            if (!ValidFootDrive(drive) || !Near(feetInertia.x, expectedInertia) ||
+                !Near(feetInertia.y, expectedInertia) || !Near(feetInertia.z, expectedInertia) ||
+                !Near(drive.maximumForce, expectedTorque)) return;
             foot = new FootBinding(manager, physics, physics.avatar, joint, drive);
         }
 
@@ -500,12 +500,12 @@ namespace KratosPunchCompanion
                 .GetComponent<UltEventHolder>();
             var dirty = island.Find(LegacyFootRoot + "/OwnedFootDriveNeedsRestore");
             if (!lifetime || !apply || !restore || !dirty) return false;
-            var owners = lifetime.GetComponents<LifeCycleEvents>();
+            var components = lifetime.GetComponents<LifeCycleEvents>();
             // Exactly one LifeCycleEvents component is accepted.
-            if (owners.Length != 1) return false;
-            LifeCycleEvents owner = owners[0];
+            if (components.Length != 1) return false;
+            LifeCycleEvents legacyLifetime = components[0];
             var candidate = new LegacyPermit(
-                island, owner, apply, restore, dirty.gameObject, owner.enabled);
+                island, legacyLifetime, apply, restore, dirty.gameObject, legacyLifetime.enabled);
             if (!LegacyMatches(candidate)) return false;
             var current = saved.Joint.slerpDrive;
             // Besides the native and last written tuples, a drive written by the avatar's own
@@ -523,8 +523,8 @@ namespace KratosPunchCompanion
             // Disabling the lifetime component is expected to raise its disable event, which
             // LegacyMatches pinned to one call of the restore holder. The return then requires the
             // dirty marker to be off and the joint to hold the native or last written drive.
-            owner.enabled = false;
-            return !owner.enabled && !dirty.gameObject.activeSelf &&
+            legacyLifetime.enabled = false;
+            return !legacyLifetime.enabled && !dirty.gameObject.activeSelf &&
                    (SameDrive(saved.Joint.slerpDrive, saved.Native) ||
                     SameDrive(saved.Joint.slerpDrive, saved.LastWritten));
         }

@@ -309,15 +309,15 @@ internal static class KratosLegSupport
     /// </summary>
     private static float StairStrength(PhysicsRig physics)
     {
-        HashSet<Rigidbody> masses = physics.selfRbs;
-        if (masses == null || masses.Count is < 1 or > 24) return CalibrationStrength;
+        HashSet<Rigidbody> bodies = physics.selfRbs;
+        if (bodies == null || bodies.Count is < 1 or > 24) return CalibrationStrength;
 
         float total = 0f;
         Transform rigTransform = physics.transform;
-        HashSet<Rigidbody>.Enumerator rigidbodies = masses.GetEnumerator();
-        while (rigidbodies.MoveNext())
+        HashSet<Rigidbody>.Enumerator enumerator = bodies.GetEnumerator();
+        while (enumerator.MoveNext())
         {
-            Rigidbody rigidbody = rigidbodies.Current;
+            Rigidbody rigidbody = enumerator.Current;
             if (rigidbody == null || !rigidbody.transform.IsChildOf(rigTransform))
                 return CalibrationStrength;
             if (rigidbody.isKinematic) continue;
@@ -948,10 +948,10 @@ internal static class KratosLegSupport
     private static bool TryReadRigMass(PhysicsRig physics, out float mass)
     {
         mass = 0f;
-        HashSet<Rigidbody> masses = physics.selfRbs;
-        if (masses == null || masses.Count is < 1 or > 24) return false;
+        HashSet<Rigidbody> bodies = physics.selfRbs;
+        if (bodies == null || bodies.Count is < 1 or > 24) return false;
 
-        HashSet<Rigidbody>.Enumerator enumerator = masses.GetEnumerator();
+        HashSet<Rigidbody>.Enumerator enumerator = bodies.GetEnumerator();
         while (enumerator.MoveNext())
         {
             Rigidbody rigidbody = enumerator.Current;

@@ -148,7 +148,7 @@ namespace KratosPunchCompanion
             // Apply runs before the hold is added. If it throws, it has already rolled back and
             // the exception reaches FixedUpdate's handler.
             Apply(load); holds.Add(hold);
-            float carried = (float)load.Changes.Sum(change => change.Carried);
+            float carried = load.Changes.Sum(change => change.Carried);
             log?.Invoke($"Lore lift supported {load.OriginalKg:0.##} kg at {carried:0.##} kg held.");
         }
 
@@ -161,7 +161,7 @@ namespace KratosPunchCompanion
             var puppet = broadcaster ? broadcaster.puppetMaster : null;
             var body = target.GetComponent<MarrowBody>(); var entity = body ? body.Entity : null;
             Rigidbody npcAnchor = null;
-            List<(int Owner, int Other)> npcLinks = null;
+            List<(int Owner, int Other)> internalLinks = null;
             if (puppet != null && puppet)
             {
                 // An NPC's load is its complete puppet muscle set.
@@ -176,16 +176,16 @@ namespace KratosPunchCompanion
                 npcAnchor = muscles[0]?.marrowBody?._rigidbody;
                 for (int index = 0; index < muscles.Length; index++)
                 {
-                    var xf = muscles[index]?.marrowBody?._rigidbody;
-                    if (xf == null || !xf) return false;
-                    if (!bodies.Contains(xf)) bodies.Add(xf);
+                    var rigidbody = muscles[index]?.marrowBody?._rigidbody;
+                    if (rigidbody == null || !rigidbody) return false;
+                    if (!bodies.Contains(rigidbody)) bodies.Add(rigidbody);
                 }
             }
             else if (entity != null && entity)
             {
                 if (entity.IsDespawned || entity.IsGhosting || entity.IsHibernating) return false;
-                var inventory = entity.Bodies;
-                if (inventory == null || inventory.Length < 1 || inventory.Length > MaxAssemblyBodies)
+                var entityBodies = entity.Bodies;
+                if (entityBodies == null || entityBodies.Length < 1 || entityBodies.Length > MaxAssemblyBodies)
                     return false;
                 var brain = entity.GetComponent<AIBrain>();
                 // An entity gets an anchor only when it has a live puppet brain. Otherwise any
@@ -193,14 +193,14 @@ namespace KratosPunchCompanion
                 var anchor = brain && brain.puppetMaster && !brain.puppetMaster.hasBeenDespawned ?
                     entity.AnchorBody : null;
                 npcAnchor = anchor?._rigidbody;
-                Rigidbody xf = null;
-                for (int index = 0; index < inventory.Length; index++)
+                Rigidbody rigidbody = null;
+                for (int index = 0; index < entityBodies.Length; index++)
                 {
-                    var marrow = inventory[index];
-                    if (!marrow || marrow.Entity != entity || !marrow.TryGetRigidbody(ref xf) || !xf ||
+                    var marrow = entityBodies[index];
+                    if (!marrow || marrow.Entity != entity || !marrow.TryGetRigidbody(ref rigidbody) || !rigidbody ||
                         !InternalJoints(marrow._inJoints, entity, anchor) ||
                         !InternalJoints(marrow._outJoints, entity, anchor)) return false;
-                    if (!bodies.Contains(xf)) bodies.Add(xf);
+                    if (!bodies.Contains(rigidbody)) bodies.Add(rigidbody);
                 }
             }
             else
@@ -216,35 +216,35 @@ namespace KratosPunchCompanion
                 }
                 // A held body can both collide with and hang from its assembly, so generic
                 // dependents must be traversed in both directions.
-                if (bodies.Count > 1) npcLinks = new List<(int Owner, int Other)>();
+                if (bodies.Count > 1) internalLinks = new List<(int Owner, int Other)>();
             }
             if (!bodies.Contains(target)) return false;
             for (int owner = 0; owner < bodies.Count; owner++)
             {
-                var xf = bodies[owner]; if (!FreeDynamicBody(xf)) return false;
-                var owned = xf.gameObject.GetComponents<Joint>();
-                for (int index = 0; index < owned.Length; index++)
+                var rigidbody = bodies[owner]; if (!FreeDynamicBody(rigidbody)) return false;
+                var joints = rigidbody.gameObject.GetComponents<Joint>();
+                for (int index = 0; index < joints.Length; index++)
                 {
-                    var fixedJoint = owned[index]; if (!fixedJoint) continue;
-                    var otherBody = fixedJoint.connectedBody;
+                    var joint = joints[index]; if (!joint) continue;
+                    var otherBody = joint.connectedBody;
                     int other = otherBody ? bodies.IndexOf(otherBody) : -1;
                     if (other >= 0)
                     {
-                        npcLinks?.Add((owner, other));
+                        internalLinks?.Add((owner, other));
                         continue;
                     }
                     // A joint to a body outside the assembly is allowed only on the anchor, and only when unconstrained.
-                    if (xf != npcAnchor || !UnconstrainedRoot(fixedJoint.TryCast<ConfigurableJoint>())) return false;
+                    if (rigidbody != npcAnchor || !UnconstrainedRoot(joint.TryCast<ConfigurableJoint>())) return false;
                 }
             }
-            if (npcLinks == null) return true;
+            if (internalLinks == null) return true;
             // Every body must be reachable from the held body through the assembly's own joints.
             var closure = new HashSet<int> { bodies.IndexOf(target) };
             bool grew;
             do
             {
                 int beforeCount = closure.Count;
-                foreach (var (owner, other) in npcLinks)
+                foreach (var (owner, other) in internalLinks)
                     if (closure.Contains(owner) || closure.Contains(other))
                     { closure.Add(owner); closure.Add(other); }
                 grew = closure.Count < bodies.Count && closure.Count > beforeCount;
@@ -379,7 +379,7 @@ namespace KratosPunchCompanion
                 // axis. ScaleAxis floors each axis at 1e-6, or at the original value if that is
                 // smaller.
                 double scale = (double)change.Carried / change.Original;
-                var applied = new Vector3((float)ScaleAxis(original.x, scale), (float)ScaleAxis(original.y, scale), (float)ScaleAxis(original.z, scale));
+                var applied = new Vector3(ScaleAxis(original.x, scale), ScaleAxis(original.y, scale), ScaleAxis(original.z, scale));
                 if (applied.Equals(original)) continue;
                 change.AppliedInertia = applied; change.Body.inertiaTensor = applied;
                 if (!change.Body.inertiaTensor.Equals(applied)) throw new InvalidOperationException("The held body did not accept its carry inertia.");
@@ -453,12 +453,12 @@ namespace KratosPunchCompanion
         {
             try
             {
-                var xf = change.Body;
+                var body = change.Body;
                 // Gravity is turned back on only for bodies that had it and still lack it.
-                if (change.HadGravity && xf && !xf.useGravity)
+                if (change.HadGravity && body && !body.useGravity)
                 {
-                    xf.useGravity = true;
-                    if (!xf.useGravity) throw new InvalidOperationException("The held body did not restore gravity.");
+                    body.useGravity = true;
+                    if (!body.useGravity) throw new InvalidOperationException("The held body did not restore gravity.");
                 }
                 return true;
             }
