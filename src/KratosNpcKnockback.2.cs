@@ -12,8 +12,7 @@ using Il2CppSLZ.VRMK;
 using Il2CppUltEvents;
 using UnityEngine;
 using UnityEngine.UI;
-using MainAvatar = Il2CppSLZ.VRMK.Avatar;
-using PhysRig = Il2CppSLZ.Marrow.PhysicsRig;
+using Avatar = Il2CppSLZ.VRMK.Avatar;
 
 namespace KratosPunchCompanion
 {
@@ -34,7 +33,7 @@ namespace KratosPunchCompanion
         private static Action<string> log;
         private static MenuBinding binding;
         private static RigManager observedRig;
-        private static MainAvatar observedAvatar;
+        private static Avatar observedAvatar;
         private static bool enabled;
         private static long nextCheck;
         private static bool reportedFailure;
@@ -117,7 +116,7 @@ namespace KratosPunchCompanion
             try
             {
                 RigManager rig = Player.RigManager;
-                MainAvatar avatar = rig ? rig.avatar : null;
+                Avatar avatar = rig ? rig.avatar : null;
                 if (rig != observedRig || avatar != observedAvatar)
                 {
                     // A new rig, a missing rig, or an unsupported avatar forces knockback OFF.
@@ -130,7 +129,7 @@ namespace KratosPunchCompanion
                 if (current != null && rig == current.Rig && avatar == current.Avatar && rig &&
                     rig.physicsRig == current.Physics && current.Label && current.Rect) return;
                 // No binding is created until the rig has a qualifying level.
-                if (!TryGetLevel(rig, out MainAvatar validated, out PhysRig physics, out int ready)) return;
+                if (!TryGetLevel(rig, out Avatar validated, out PhysicsRig physics, out _)) return;
                 current = binding;
                 if (current != null)
                 {
@@ -150,7 +149,7 @@ namespace KratosPunchCompanion
             }
         }
 
-        private static bool TryGetLevel(RigManager rig, out MainAvatar avatar, out PhysRig physics, out int level)
+        private static bool TryGetLevel(RigManager rig, out Avatar avatar, out PhysicsRig physics, out int level)
         {
             avatar = null; physics = null; level = 0;
             // Only the controlled, alive rig with a settled supported avatar, a ready and
@@ -167,10 +166,10 @@ namespace KratosPunchCompanion
                 KratosPunchMod.Flag(island, "InternalHeightTransition", false);
         }
 
-        internal static bool OwnFist(HandSFX source, UnityEngine.Collider own, out RigManager rig, out MainAvatar avatar, out int level)
+        internal static bool OwnFist(HandSFX source, UnityEngine.Collider own, out RigManager rig, out Avatar avatar, out int level)
         {
             rig = Player.RigManager; avatar = null; level = 0;
-            if (!enabled || !TryGetLevel(rig, out avatar, out PhysRig physics, out level) || !source || !own) return false;
+            if (!enabled || !TryGetLevel(rig, out avatar, out PhysicsRig physics, out level) || !source || !own) return false;
             PhysHand hand = source._physHand; Il2CppSLZ.Marrow.Hand free = hand ? hand.hand : null;
             // Only a free hand of this physics rig counts. It must hold nothing, and the colliding
             // collider must be its hand or finger collider on its own rigidbody.
@@ -192,7 +191,7 @@ namespace KratosPunchCompanion
                 // Kinematic bodies, the training dummy, and anything under a RigManager, such as
                 // player rigs, are never queued.
                 if (!target || !body || target.attachedRigidbody != body || body.isKinematic || IsTrainingTarget(target) || target.GetComponentInParent<RigManager>() || body.GetComponentInParent<RigManager>() ||
-                    !OwnFist(__instance, c.colliderSelf, out RigManager rig, out MainAvatar avatar, out int level)) return;
+                    !OwnFist(__instance, c.colliderSelf, out RigManager rig, out Avatar avatar, out int level)) return;
                 MuscleCollisionBroadcaster broadcaster = body.GetComponent<MuscleCollisionBroadcaster>(); PuppetMaster puppet = broadcaster ? broadcaster.puppetMaster : null;
                 // Require a valid muscle broadcaster whose PuppetMaster is active, not
                 // dead, and part of the current session.
@@ -273,7 +272,7 @@ namespace KratosPunchCompanion
             {
                 // Everything checked in Begin is checked again, because the rig, avatar, level or
                 // networked owner may have changed while the stock punch ran.
-                if (!OwnFist(current.Source, current.Own, out RigManager rig, out MainAvatar avatar, out int level) || rig != current.Rig || avatar != current.Avatar || level != current.Level || current.Puppet == null || current.Target == null || current.Body == null || current.Target.attachedRigidbody != current.Body || IsTrainingTarget(current.Target) || !Session(current.Puppet, out object entity) || !ReferenceEquals(entity, current.Entity)) return;
+                if (!OwnFist(current.Source, current.Own, out RigManager rig, out Avatar avatar, out int level) || rig != current.Rig || avatar != current.Avatar || level != current.Level || current.Puppet == null || current.Target == null || current.Body == null || current.Target.attachedRigidbody != current.Body || IsTrainingTarget(current.Target) || !Session(current.Puppet, out object entity) || !ReferenceEquals(entity, current.Entity)) return;
                 Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Muscle> muscles = current.Puppet.muscles;
                 // Null, empty, or oversized muscle arrays abort.
                 if (muscles == null || muscles.Length < 1 || muscles.Length > 128) return;
@@ -348,7 +347,7 @@ namespace KratosPunchCompanion
         /// </summary>
         private static bool FiniteDirection(UnityEngine.Vector3 v) => FiniteVector(v) && float.IsFinite(v.sqrMagnitude) && v.sqrMagnitude > 0.000001F && v.sqrMagnitude < 1000000F;
 
-        private static void TryBind(RigManager rig, MainAvatar avatar, PhysRig physics)
+        private static void TryBind(RigManager rig, Avatar avatar, PhysicsRig physics)
         {
             Transform menu = avatar.transform.Find(MenuPath); Transform panel = menu ? menu.Find(PanelName) : null;
             if (!panel && menu)
@@ -403,7 +402,7 @@ namespace KratosPunchCompanion
         {
             try
             {
-                MainAvatar avatar; PhysRig physics; Vector3 local; Rect rect; int level;
+                Avatar avatar; PhysicsRig physics; Vector3 local; Rect rect; int level;
                 if (!ReferenceEquals(binding, current) || !pointer.Available || !pointer.Available.activeSelf ||
                     !pointer.Valid || !pointer.Valid.activeSelf || !pointer.Point || !current.Panel ||
                     !current.Panel.gameObject.activeInHierarchy || !current.Rect ||
@@ -469,10 +468,10 @@ namespace KratosPunchCompanion
         }
 
         private sealed class MenuBinding(
-            RigManager rig, MainAvatar avatar, PhysRig physics, Transform menu, Transform panel,
+            RigManager rig, Avatar avatar, PhysicsRig physics, Transform menu, Transform panel,
             RectTransform rect, Text label, Image face, Pointer left, Pointer right)
         {
-            internal readonly RigManager Rig = rig; internal readonly MainAvatar Avatar = avatar; internal readonly PhysRig Physics = physics;
+            internal readonly RigManager Rig = rig; internal readonly Avatar Avatar = avatar; internal readonly PhysicsRig Physics = physics;
             internal readonly Transform Menu = menu, Panel = panel; internal readonly RectTransform Rect = rect;
             /// <summary>
             /// Colours are captured at bind time so ClearBinding can restore them.
@@ -483,10 +482,10 @@ namespace KratosPunchCompanion
 
         // Native fist hit queued for one stock punch; accepted by at most one matching
         // damage call and consumed once.
-        private sealed class Hit(HandSFX source, UnityEngine.Collider own, RigManager rig, MainAvatar avatar, int level, UnityEngine.Collider target, UnityEngine.Rigidbody body, MuscleCollisionBroadcaster broadcaster, PuppetMaster puppet, object entity)
+        private sealed class Hit(HandSFX source, UnityEngine.Collider own, RigManager rig, Avatar avatar, int level, UnityEngine.Collider target, UnityEngine.Rigidbody body, MuscleCollisionBroadcaster broadcaster, PuppetMaster puppet, object entity)
         {
             internal readonly HandSFX Source = source; internal readonly UnityEngine.Collider Own = own, Target = target; internal readonly RigManager Rig = rig;
-            internal readonly MainAvatar Avatar = avatar; internal readonly int Level = level;
+            internal readonly Avatar Avatar = avatar; internal readonly int Level = level;
             internal readonly UnityEngine.Rigidbody Body = body; internal readonly MuscleCollisionBroadcaster Broadcaster = broadcaster;
             internal readonly PuppetMaster Puppet = puppet; internal readonly object Entity = entity;
             internal bool Accepted, Consumed; internal UnityEngine.Vector3 Direction;

@@ -22,7 +22,6 @@ using Il2CppUltEvents; using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.UI;
-using BoneLab = global::BoneLib;
 using Avatar = Il2CppSLZ.VRMK.Avatar;
 using System.Collections.Generic;
 
@@ -232,21 +231,21 @@ internal static class KratosNpcKnockback
         nextCheck = now + Stopwatch.Frequency / 4;
         try
         {
-            RigManager current = BoneLab.Player.RigManager;
+            RigManager current = BoneLib.Player.RigManager;
             Avatar currentAvatar = current ? current.avatar : null;
             // A new rig or avatar always drops the binding. The flag is switched off too, except
             // when only the avatar changed on the same rig and the new avatar is still supported.
             if (current != observedRig || currentAvatar != observedAvatar)
             {
-                if (current != observedRig || !(bool)current || !KratosPunchMod.IsSupportedAvatar(current.AvatarCrate?.Barcode?.ID))
+                if (current != observedRig || !current || !KratosPunchMod.IsSupportedAvatar(current.AvatarCrate?.Barcode?.ID))
                     enabled = false;
                 ClearBinding(); observedRig = current; observedAvatar = currentAvatar;
             }
             // Fast path: the binding still belongs to the live rig, avatar and physics rig and its
             // label and button exist, so nothing is rebuilt and the label is not rewritten.
             MenuBinding known = binding;
-            if (known != null && current == known.Rig && currentAvatar == known.Avatar && (bool)current
-                && current.physicsRig == known.Physics && (bool)known.Label && (bool)known.Rect) return;
+            if (known != null && current == known.Rig && currentAvatar == known.Avatar && current
+                && current.physicsRig == known.Physics && known.Label && known.Rect) return;
             if (!TryGetLevel(current, out Avatar avatar, out PhysicsRig physics, out _)) return;
             // A binding that failed the fast path but matches what TryGetLevel returned is kept
             // and only its label refreshed; any other binding is cleared before TryBind tries
@@ -254,7 +253,7 @@ internal static class KratosNpcKnockback
             if (binding is { } old)
             {
                 if (old.Rig == current && old.Avatar == avatar && old.Physics == physics
-                    && (bool)old.Label && (bool)old.Rect) { PublishLabel(old); return; }
+                    && old.Label && old.Rect) { PublishLabel(old); return; }
                 ClearBinding();
             }
             TryBind(current, avatar, physics);
@@ -272,12 +271,12 @@ internal static class KratosNpcKnockback
     static bool TryGetLevel(RigManager rig, out Avatar avatar, out PhysicsRig physics, out int level)
     {
         avatar = null; physics = null; level = 0;
-        if (rig == null || rig != BoneLab.Player.RigManager || rig._avatarDirty
-            || !(bool)rig.health || !rig.health.alive || rig.health.deathIsImminent
+        if (rig == null || rig != BoneLib.Player.RigManager || rig._avatarDirty
+            || !rig.health || !rig.health.alive || rig.health.deathIsImminent
             || !KratosPunchMod.IsSupportedAvatar(rig.AvatarCrate?.Barcode?.ID)) return false;
         avatar = rig.avatar; physics = rig.physicsRig;
-        if (!(bool)avatar || !avatar.gameObject.activeInHierarchy
-            || !(bool)avatar.transform.Find("KratosNativeRelease") || !(bool)physics) return false;
+        if (!avatar || !avatar.gameObject.activeInHierarchy
+            || !avatar.transform.Find("KratosNativeRelease") || !physics) return false;
         Transform island = KratosPunchMod.FindOwnedCleanupIsland(rig, avatar, physics);
         return island && int.TryParse(KratosPunchMod.Record(island, "SelectedLevel"), NumberStyles.None,
                 CultureInfo.InvariantCulture, out level)
@@ -294,8 +293,8 @@ internal static class KratosNpcKnockback
     /// </summary>
     internal static bool OwnFist(HandSFX source, Collider own, out RigManager rig, out Avatar avatar, out int level)
     {
-        rig = BoneLab.Player.RigManager; avatar = null; level = 0;
-        if (!enabled || !TryGetLevel(rig, out avatar, out PhysicsRig physics, out level) || !(bool)source || !(bool)own) return false;
+        rig = BoneLib.Player.RigManager; avatar = null; level = 0;
+        if (!enabled || !TryGetLevel(rig, out avatar, out PhysicsRig physics, out level) || !source || !own) return false;
         PhysHand physHand = source._physHand;
         Hand hand = physHand ? physHand.hand : null;
         return physHand && physHand.physBody == physics && physHand.rbHand && hand
@@ -408,8 +407,8 @@ internal static class KratosNpcKnockback
             // can change between prefix and postfix; the session entity must be the very same
             // object.
             if (!OwnFist(current.Source, current.Own, out var rig, out var avatar, out var level)
-                || rig != current.Rig || avatar != current.Avatar || level != current.Level || !(bool)current.Puppet
-                || !(bool)current.Target || !(bool)current.Body || current.Target.attachedRigidbody != current.Body
+                || rig != current.Rig || avatar != current.Avatar || level != current.Level || !current.Puppet
+                || !current.Target || !current.Body || current.Target.attachedRigidbody != current.Body
                 || IsTrainingTarget(current.Target) || !Session(current.Puppet, out var entity) || entity != current.Entity) return;
             Il2CppReferenceArray<Muscle> muscles = current.Puppet.muscles;
             // At most 128 muscles are handled; an empty or larger array skips the launch.
@@ -422,13 +421,13 @@ internal static class KratosNpcKnockback
                 // Missing or kinematic bodies, and bodies already seen through another muscle, are
                 // skipped; the instance ID set keeps any body from receiving the change twice.
                 if (!body || body.isKinematic || !seen.Add(body.GetInstanceID())) continue;
-                var serverWound = body.GetComponent<MuscleCollisionBroadcaster>();
+                var broadcaster = body.GetComponent<MuscleCollisionBroadcaster>();
                 // Unlike the skips above, one body that is inactive, inside a rig, not
                 // broadcasting for this puppet, has an invalid mass or a squared speed above 2500
                 // (faster than 50) cancels the whole launch, so the body is never launched in
                 // part.
                 if (!body.gameObject.activeInHierarchy || body.GetComponentInParent<RigManager>()
-                    || !serverWound || serverWound.puppetMaster != current.Puppet || !FiniteVector(body.velocity)
+                    || !broadcaster || broadcaster.puppetMaster != current.Puppet || !FiniteVector(body.velocity)
                     || body.velocity.sqrMagnitude > 2500 || !float.IsFinite(body.mass) || body.mass <= 0) return;
                 apply.Add(body);
             }
@@ -468,7 +467,7 @@ internal static class KratosNpcKnockback
     /// </summary>
     internal static bool IsTrainingTarget(Component target)
     {
-        if (!(bool)target) return false;
+        if (!target) return false;
         for (var current = target.transform; current; current = current.parent)
             if (current.name == "OlympusTrainingDummy" && current.root.name == "Olympus_Map") return true;
         return false;
@@ -560,9 +559,9 @@ internal static class KratosNpcKnockback
     {
         try
         {
-            if (binding != current || !(bool)pointer.Available || !pointer.Available.activeSelf || !(bool)pointer.Valid
-                || !pointer.Valid.activeSelf || !(bool)pointer.Point || !(bool)current.Panel || !current.Panel.gameObject.activeInHierarchy
-                || !(bool)current.Rect || !TryGetLevel(current.Rig, out Avatar a, out PhysicsRig b, out _) || a != current.Avatar || b != current.Physics
+            if (binding != current || !pointer.Available || !pointer.Available.activeSelf || !pointer.Valid
+                || !pointer.Valid.activeSelf || !pointer.Point || !current.Panel || !current.Panel.gameObject.activeInHierarchy
+                || !current.Rect || !TryGetLevel(current.Rig, out Avatar liveAvatar, out PhysicsRig livePhysics, out _) || liveAvatar != current.Avatar || livePhysics != current.Physics
                 || !Active(current.Menu, "MenuOpenState") || !Active(current.Menu, "LocalOwnerAndControllerReady")
                 || !Active(current.Menu, "UNVERIFIED_SelectionPermissionForControlledGameTest")
                 || !Active(current.Menu, "NativeOwnerMenuTranslationFollow/CanonicalCurrentAvatarValidation/ExactCurrentAvatarPermitted")) return;
@@ -595,12 +594,12 @@ internal static class KratosNpcKnockback
     /// </summary>
     static void PublishLabel(MenuBinding current)
     {
-        if (!(bool)current.Label || !(bool)current.Face) return;
+        if (!current.Label || !current.Face) return;
         if (current.Label.text != OriginalLabel && current.Label.text != OffLabel && current.Label.text != OnLabel) { enabled = false; return; }
         string desired = enabled ? OnLabel : OffLabel;
         if (current.Label.text != desired) current.Label.text = desired;
         current.Label.color = enabled ? Color.white : current.OriginalLabelColor;
-        if ((bool)current.Highlight && current.Highlight.gameObject.activeSelf != enabled)
+        if (current.Highlight && current.Highlight.gameObject.activeSelf != enabled)
             current.Highlight.gameObject.SetActive(enabled);
     }
 
@@ -619,12 +618,12 @@ internal static class KratosNpcKnockback
             try { if (pointer.Callback != null) pointer.Press.DynamicCalls -= pointer.Callback; }
             catch { }
         }
-        if ((bool)old.Highlight) UnityEngine.Object.Destroy(old.Highlight.gameObject);
+        if (old.Highlight) UnityEngine.Object.Destroy(old.Highlight.gameObject);
         // Only a label showing this code's own text is restored; any other text is left untouched.
-        if ((bool)old.Label && (old.Label.text == OnLabel || old.Label.text == OffLabel))
+        if (old.Label && (old.Label.text == OnLabel || old.Label.text == OffLabel))
         {
             old.Label.text = OriginalLabel; old.Label.color = old.OriginalLabelColor;
-            if ((bool)old.Face) old.Face.color = old.OriginalColor;
+            if (old.Face) old.Face.color = old.OriginalColor;
         }
     }
 

@@ -186,11 +186,11 @@ internal static class KratosQuestPerformance
                 false);
             // If either type cannot be resolved, nothing is changed.
             if (canvasType is null || constraintType is null) return;
-            var text = readout.gameObject.GetComponent(canvasType)
+            var canvas = readout.gameObject.GetComponent(canvasType)
                 ?.TryCast<Behaviour>();
             var constraint = head!.gameObject.GetComponent(constraintType)
                 ?.TryCast<Behaviour>();
-            if (text && !text.enabled && constraint is not null && constraint
+            if (canvas && !canvas.enabled && constraint is not null && constraint
                 && constraint.enabled)
             {
                 mutedConstraint = constraint;
@@ -214,10 +214,10 @@ internal static class KratosQuestPerformance
             : null;
         var mass = island != null ? island.Find("NativeLoreStockMass") : null;
         if (mass is null || !mass) return null;
-        var lightArms = mass.Find("NativeLoreGrugLiftStrength");
+        var legacy = mass.Find("NativeLoreGrugLiftStrength");
         // Both support-removal objects must be inactive before the observer is dropped.
-        if (!lightArms || !Inactive(lightArms, "L/NeedsSupportRemoval")
-            || !Inactive(lightArms, "R/NeedsSupportRemoval")) return null;
+        if (!legacy || !Inactive(legacy, "L/NeedsSupportRemoval")
+            || !Inactive(legacy, "R/NeedsSupportRemoval")) return null;
         var publisher = mass.Find("StockMassApplied/PollLightArmsAfterNativeDistribution");
         var component = publisher != null ? publisher.GetComponent<UpdateEvents>() : null;
         var updateEvent = component ? component.LateUpdateEvent : null;
@@ -228,7 +228,7 @@ internal static class KratosQuestPerformance
             || !CallsTarget(calls[calls.Count - 2], "SetActive",
                 mass.Find("NativeLoreLightArmsMass/CheckOnlyActiveVerifiedLoreMass"))
             || !CallsTarget(calls[calls.Count - 1], "SetActive",
-                lightArms.Find("ReadStockHoldEdgesAfterMass"))) return null;
+                legacy.Find("ReadStockHoldEdgesAfterMass"))) return null;
 
         // Keeps all but the last call: with 5 calls, the first 4 stay.
         var edit = KeepPrefix(component, updateEvent, calls, calls.Count - 1);

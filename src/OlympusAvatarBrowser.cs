@@ -10,7 +10,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using BoneLib;
-using SLZCore = Il2CppSLZ.Bonelab;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -91,9 +90,9 @@ static class OlympusAvatarBrowser
                 // to bind, retries becomes 10 on a scene change or destroyed station and otherwise
                 // drops by one per attempt, so a station that never appears stops being searched
                 // after ten more tries a second apart.
-                bool active = BindStation(count);
+                bool mapSeen = BindStation(count);
                 // Retry only while the known Olympus scene/station is temporarily incomplete.
-                if (!Alive(station) && (dead || due || active)) { retries = dead || changed ? 10 : Math.Max(0, retries - 1); nextRetry = now + 1000; }
+                if (!Alive(station) && (dead || due || mapSeen)) { retries = dead || changed ? 10 : Math.Max(0, retries - 1); nextRetry = now + 1000; }
                 else retries = 0;
             }
             // Gives back the panel flags as soon as the popup this code opened is no longer
@@ -111,7 +110,7 @@ static class OlympusAvatarBrowser
                 (head.position - button.transform.position).sqrMagnitude > Reach * Reach)
             { StopRays(); ResetEdges(); SetStatus("ALL AVATARS\nApproach to browse"); return; }
 
-            var ui = SLZCore.UIRig.Instance; var popup = Alive(ui) ? ui!.popUpMenu : null;
+            var ui = Il2CppSLZ.Bonelab.UIRig.Instance; var popup = Alive(ui) ? ui!.popUpMenu : null;
             if (!Alive(ui) || !ui!.gameObject.activeInHierarchy || !Alive(popup) || !Alive(popup!.avatarsPanelView))
             { StopRays(); ResetEdges(); SetStatus("ALL AVATARS\nWaiting for the game interface"); return; }
             // While any popup is open, including one opened here, no new open is attempted.
@@ -218,13 +217,13 @@ static class OlympusAvatarBrowser
     /// Rechecks the rig, controller, UI input hand and popup, because they can change between
     /// frames, and returns quietly on any mismatch.
     /// </summary>
-    static void Open(RigManager rig, ControllerRig controllers, BaseController controller, SLZCore.UIControllerInput? input, SLZCore.PopUpMenuView popup, bool isLeft)
+    static void Open(RigManager rig, ControllerRig controllers, BaseController controller, Il2CppSLZ.Bonelab.UIControllerInput? input, Il2CppSLZ.Bonelab.PopUpMenuView popup, bool isLeft)
     {
         var skeleton = rig.virtualHeptaRig;
         if (Player.RigManager != rig || rig.controllerRig != controllers || rig._avatarDirty ||
             !Alive(controller) || controller.contRig != controllers || !Alive(skeleton) || skeleton!.manager != rig ||
             !Alive(controllers.m_head) || !Alive(skeleton.m_chest) || !Alive(input) || input!.isLeft != isLeft || !input.gameObject.activeInHierarchy ||
-            SLZCore.UIRig.Instance?.popUpMenu != popup || popup.m_IsActivated) return;
+            Il2CppSLZ.Bonelab.UIRig.Instance?.popUpMenu != popup || popup.m_IsActivated) return;
         var panel = popup.avatarsPanelView;
         if (!Alive(panel) || !Alive(panel!.canvas)) return;
         // Flags and ownership are recorded before anything is changed, so the catch here or a

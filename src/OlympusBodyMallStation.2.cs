@@ -15,7 +15,6 @@ using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Avatar = Il2CppSLZ.VRMK.Avatar;
-using BPlayer = BoneLib.Player;
 
 namespace KratosPunchCompanion;
 
@@ -82,10 +81,10 @@ internal static class OlympusBodyMallStation
             // A Hub panel skipped because its bodyLog was set is rechecked every frame. Once the
             // reference clears, capture is attempted at once instead of waiting for the retry
             // timer.
-            bool hubPanelInactive = !Alive(template) && Alive(pendingHubPanel) &&
+            bool hubLeft = !Alive(template) && Alive(pendingHubPanel) &&
                 pendingHubPanel!.gameObject.activeInHierarchy &&
                 !Alive(pendingHubPanel.bodyLog);
-            if (sceneChanged || markerLost || hubPanelInactive ||
+            if (sceneChanged || markerLost || hubLeft ||
                 (retries > 0 && now >= nextRetry))
             {
                 if (markerLost) ReleasePlacement();
@@ -93,7 +92,7 @@ internal static class OlympusBodyMallStation
                 // each timed attempt spends one.
                 retries = sceneChanged || markerLost ? 20 : retries - 1;
                 activeScene = active.handle; sceneCount = loaded; nextRetry = now + 1000;
-                if (hubPanelInactive) pendingHubPanel = null;
+                if (hubLeft) pendingHubPanel = null;
                 if (!Alive(template) && !cacheBlocked) CaptureHubBooth(loaded);
                 if (!Alive(station)) BindMarker(loaded);
                 if (Alive(station) && Alive(template) && !Alive(placed)) PlaceBooth();
@@ -109,7 +108,7 @@ internal static class OlympusBodyMallStation
                 return;
             }
             if (!Alive(placedPanel)) return;
-            RigManager rig = BPlayer.RigManager;
+            RigManager rig = BoneLib.Player.RigManager;
             if (!Alive(rig) || !rig.gameObject.activeInHierarchy || !Alive(rig.avatar))
             {
                 // This is strictly a local player's booth. When that player is
@@ -257,7 +256,7 @@ internal static class OlympusBodyMallStation
     private static bool CanRetainGeometry(Transform root, AvatarsPanelView panel)
     {
         var seen = new HashSet<int>();
-        var physical = new HashSet<int>(); var meshChannels = new Dictionary<int, MeshChannels>();
+        var batchMeshes = new HashSet<int>(); var meshChannels = new Dictionary<int, MeshChannels>();
         long retained = 0, read = 0; bool estimated = false;
         void count(Mesh? mesh)
         {
@@ -297,7 +296,7 @@ internal static class OlympusBodyMallStation
                         throw new InvalidOperationException("unreadable Hub static batch at " + renderer!.name);
                     if (Alive(renderer!.additionalVertexStreams))
                         throw new InvalidOperationException("native booth uses an unsupported extra vertex stream at " + renderer.name);
-                    int key = mesh.GetInstanceID(); physical.Add(key);
+                    int key = mesh.GetInstanceID(); batchMeshes.Add(key);
                     // Several renderers can share one combined mesh. Its channels are read, and
                     // charged against the 32 MiB temporary limit, only once.
                     if (!meshChannels.TryGetValue(key, out MeshChannels? channels))
@@ -332,7 +331,7 @@ internal static class OlympusBodyMallStation
             {
                 // A collider on a combined mesh would keep it alive through the clone just like an
                 // unconverted renderer would, so any such reference rejects the cache.
-                if (Alive(item.sharedMesh) && physical.Contains(item.sharedMesh!.GetInstanceID()))
+                if (Alive(item.sharedMesh) && batchMeshes.Contains(item.sharedMesh!.GetInstanceID()))
                     throw new InvalidOperationException("a booth collider still references the combined Hub mesh");
                 count(item.sharedMesh);
             }
@@ -396,12 +395,12 @@ internal static class OlympusBodyMallStation
         // Normals need the inverse transpose to stay perpendicular under non-uniform scale. A
         // mirrored matrix flips tangent w so the bitangent keeps its handedness.
         Matrix4x4 normal = m.inverse.transpose; float tangentFlip = m.determinant < 0 ? -1 : 1;
-        Bounds boundsAccumulator = default; bool haveBounds = true;
+        Bounds boundsAccumulator = default; bool firstVertex = true;
         foreach (var pair in map)
         {
             int o = pair.Key, id = pair.Value; v[id] = m.MultiplyPoint3x4(data.Vertices[o]);
             Vector3 world = renderer.transform.TransformPoint(v[id]);
-            if (haveBounds) { boundsAccumulator = new Bounds(world, Vector3.zero); haveBounds = false; }
+            if (firstVertex) { boundsAccumulator = new Bounds(world, Vector3.zero); firstVertex = false; }
             else boundsAccumulator.Encapsulate(world);
             if (n != null) n[id] = normal.MultiplyVector(data.Normals[o]).normalized;
             if (t != null) { Vector4 tangent = data.Tangents[o]; Vector3 tv = m.MultiplyVector(new Vector3(tangent.x, tangent.y, tangent.z)).normalized; t[id] = new Vector4(tv.x, tv.y, tv.z, tangent.w * tangentFlip); }
@@ -523,15 +522,15 @@ internal static class OlympusBodyMallStation
         // Returning true runs the native method unchanged. Only the placed panel is filtered, so
         // the Hub booth and the cached template behave natively.
         if (!installed || !Alive(placedPanel) || __instance != placedPanel) return true;
-        RigManager rig = BPlayer.RigManager;
+        RigManager rig = BoneLib.Player.RigManager;
         if (!Alive(rig) || !rig.gameObject.activeInHierarchy ||
             rig._avatarDirty) return false;
         __instance.rigManager = rig;
-        PullCordDevice? log = __instance.bodyLog;
+        PullCordDevice? bodyLog = __instance.bodyLog;
         // A body log bound to another rig is detached from this panel, and the action is skipped
         // instead of applied to that rig.
-        if (!Alive(log) || log!.rm == rig) return true;
-        if (log.apv == __instance) log.apv = null!;
+        if (!Alive(bodyLog) || bodyLog!.rm == rig) return true;
+        if (bodyLog.apv == __instance) bodyLog.apv = null!;
         __instance.bodyLog = null!;
         return false;
     }
@@ -539,7 +538,7 @@ internal static class OlympusBodyMallStation
     {
         // Only a body log held by the local rig is disconnected. A throw there is swallowed so the
         // booth is still destroyed.
-        if (Alive(placedPanel) && Alive(placedPanel!.bodyLog) && placedPanel.bodyLog!.rm == BPlayer.RigManager)
+        if (Alive(placedPanel) && Alive(placedPanel!.bodyLog) && placedPanel.bodyLog!.rm == BoneLib.Player.RigManager)
         {
             try { placedPanel.DisconnectBodyLog(false); }
             catch { }

@@ -487,26 +487,26 @@ internal static class OlympusBodyMallStation
         for (var channel = 0; channel < 8; channel++) if (data.Uv[channel] != null) uv[channel] = new Vector2[remap.Count];
         // Static batching can compose a rotated/scaled Hub bodyMall root around already parented
         // renderers. Using cached lossyScale would double BatchRoot and scale this compact mesh.
-        var rendererToBatho = renderer.transform.worldToLocalMatrix * (Alive(batchRoot) ? batchRoot.localToWorldMatrix : Matrix4x4.identity);
+        var batchToRenderer = renderer.transform.worldToLocalMatrix * (Alive(batchRoot) ? batchRoot.localToWorldMatrix : Matrix4x4.identity);
         // The inverse transpose keeps normals perpendicular under non-uniform scale.
-        var normalMatrix = rendererToBatho.inverse.transpose;
+        var normalMatrix = batchToRenderer.inverse.transpose;
         // A mirroring matrix flips the tangent w sign so the bitangent keeps its side.
-        var handedness = rendererToBatho.determinant < 0 ? -1 : 1;
+        var handedness = batchToRenderer.determinant < 0 ? -1 : 1;
         Bounds itemBounds = default;
-        var hasBounds = true;
+        var firstVertex = true;
         foreach (var pair in remap)
         {
             var sourceVertex = pair.Key;
             var vertex = pair.Value;
-            vertices[vertex] = rendererToBatho.MultiplyPoint3x4(data.Vertices[sourceVertex]);
+            vertices[vertex] = batchToRenderer.MultiplyPoint3x4(data.Vertices[sourceVertex]);
             // World positions are collected only to compare with the renderer's bounds below.
             var world = renderer.transform.TransformPoint(vertices[vertex]);
-            if (hasBounds) { itemBounds = new Bounds(world, Vector3.zero); hasBounds = false; } else itemBounds.Encapsulate(world);
+            if (firstVertex) { itemBounds = new Bounds(world, Vector3.zero); firstVertex = false; } else itemBounds.Encapsulate(world);
             if (normals != null) normals[vertex] = normalMatrix.MultiplyVector(data.Normals[sourceVertex]).normalized;
             if (tangents != null)
             {
                 var t = data.Tangents[sourceVertex];
-                var compactTangent = rendererToBatho.MultiplyVector(new Vector3(t.x, t.y, t.z)).normalized;
+                var compactTangent = batchToRenderer.MultiplyVector(new Vector3(t.x, t.y, t.z)).normalized;
                 tangents[vertex] = new Vector4(compactTangent.x, compactTangent.y, compactTangent.z, t.w * handedness);
             }
             if (colors != null) colors[vertex] = data.Colors[sourceVertex];
@@ -679,10 +679,10 @@ internal static class OlympusBodyMallStation
         var rig = BoneLib.Player.RigManager;
         if (!Alive(rig) || !rig.gameObject.activeInHierarchy || rig._avatarDirty) return false;
         __instance.rigManager = rig;
-        var log = __instance.bodyLog;
+        var bodyLog = __instance.bodyLog;
         // A body log owned by another rig is unlinked from this panel and the call is skipped.
-        if (!Alive(log) || log.rm == rig) return true;
-        if (log.apv == __instance) log.apv = null;
+        if (!Alive(bodyLog) || bodyLog.rm == rig) return true;
+        if (bodyLog.apv == __instance) bodyLog.apv = null;
         __instance.bodyLog = null;
         return false;
     }
