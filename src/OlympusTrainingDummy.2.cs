@@ -185,8 +185,8 @@ internal static class OlympusTrainingDummy
                 // NumberStyles.None rejects signs, whitespace and separators. The boxed Equals
                 // matches only when ID returns a ushort of the same value, so readings for another
                 // entity are ignored.
-                if (first <= 0 || second <= first || !ushort.TryParse(text[..first], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out ushort serialized)
-                    || !Equals(id.GetValue(entity), serialized)
+                if (first <= 0 || second <= first || !ushort.TryParse(text[..first], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out ushort propId)
+                    || !Equals(id.GetValue(entity), propId)
                     || !long.TryParse(text[(first + 1)..second], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out long serial) || serial <= 0
                     || !float.TryParse(text[(second + 1)..], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float hp) || !float.IsFinite(hp) || hp < 0) return;
                 if (request)
@@ -335,15 +335,15 @@ internal static class OlympusTrainingDummy
         if (current != null || !IsAuthoredTop(__instance)) return;
         try
         {
-            Transform? possible = __instance.transform.parent;
-            if (Alive(possible) && possible.name == Marker && possible.root.name == MapRoot) Bind(possible);
+            Transform? marker = __instance.transform.parent;
+            if (Alive(marker) && marker.name == Marker && marker.root.name == MapRoot) Bind(marker);
         }
         catch (Exception exception) { Report("early binding deferred after " + exception.GetType().Name); }
     }
 
     private static bool BindScenes(int count)
     {
-        bool replacement = false;
+        bool sawMap = false;
         for (int index = 0; index < count; index++)
         {
             Scene scene = SceneManager.GetSceneAt(index);
@@ -351,12 +351,12 @@ internal static class OlympusTrainingDummy
             foreach (GameObject root in scene.GetRootGameObjects())
             {
                 if (!Alive(root) || root.name != MapRoot) continue;
-                replacement = true;
+                sawMap = true;
                 Transform? marker = root.transform.Find(Marker);
                 if (Alive(marker) && Bind(marker)) return true;
             }
         }
-        return replacement;
+        return sawMap;
     }
 
     private static bool Bind(Transform? marker)
@@ -380,26 +380,26 @@ internal static class OlympusTrainingDummy
         if (joints.Length != 1 || colliders.Length == 0 || top.GetComponentsInChildren<Rigidbody>(true).Length != 1 || top.GetComponent<ObjectDestructible>() || top.GetComponent<ImpactSFX>()) return false;
         foreach (Collider collider in colliders) if (!Alive(collider) || !collider.enabled || collider.isTrigger || collider.attachedRigidbody != body) return false;
         GameObject bag = top.gameObject; bool wasActive = bag.activeSelf;
-        ImpactSFX? cloneImpact = null; ObjectDestructible? receiver = null;
+        ImpactSFX? sfx = null; ObjectDestructible? receiver = null;
         // While the object is inactive, added components do not wake, so every field is set before
         // Awake or OnEnable.
         bag.SetActive(false);
         try
         {
-            cloneImpact = bag.AddComponent<ImpactSFX>(); cloneImpact.enabled = false; cloneImpact.altImpactColliders = new Il2CppReferenceArray<Collider>(0); cloneImpact.bluntAttack = false;
+            sfx = bag.AddComponent<ImpactSFX>(); sfx.enabled = false; sfx.altImpactColliders = new Il2CppReferenceArray<Collider>(0); sfx.bluntAttack = false;
             receiver = bag.AddComponent<ObjectDestructible>();
-            receiver._rb = body; receiver._impactSfx = cloneImpact; receiver.damageFromAttack = true; receiver.damageFromImpact = false; receiver.attackMod = 1;
+            receiver._rb = body; receiver._impactSfx = sfx; receiver.damageFromAttack = true; receiver.damageFromImpact = false; receiver.attackMod = 1;
             receiver.attackType = (AttackType)64; receiver.modTypeDamage = 1; receiver.colCrit = new Il2CppReferenceArray<Collider>(0); receiver.modCrit = 0;
             // Damage never reaches these fields, but the huge health and hit count keep the
             // receiver from counting toward death.
             receiver.OnDestruct = new UnityEngine.Events.UnityEvent(); receiver.maxHealth = 1e30f; receiver._health = receiver.maxHealth; receiver.reqHitCount = int.MaxValue; receiver._isDead = false; receiver._hits = 0; receiver.enabled = true;
-            current = new Binding(marker, top, body!, entity!, texts[0], receiver, cloneImpact);
+            current = new Binding(marker, top, body!, entity!, texts[0], receiver, sfx);
         }
         catch
         {
             // Partly added components are removed before rethrowing. The finally block still
             // restores the original active state.
-            if (Alive(receiver)) UnityEngine.Object.Destroy(receiver); if (Alive(cloneImpact)) UnityEngine.Object.Destroy(cloneImpact); throw;
+            if (Alive(receiver)) UnityEngine.Object.Destroy(receiver); if (Alive(sfx)) UnityEngine.Object.Destroy(sfx); throw;
         }
         finally { if (Alive(bag)) bag.SetActive(wasActive); }
         // This also sets Last, so Release restores the original text only while the label still

@@ -660,18 +660,18 @@ internal static class OlympusTrainingDummy
             if (!HasServer()) return true;
             var propObject = Entity(bound);
             if (propObject is null) return bound.NetworkAttempts >= 10;
-            object? wrapper = local.GetValue(null);
-            if (wrapper is null) return false;
+            object? localId = local.GetValue(null);
+            if (localId is null) return false;
             // The owner writes Key; anyone else writes RequestKey for the owner to relay.
             var key = owner.GetValue(propObject) is bool author && author ? Key : RequestKey;
-            if (key == Key && ownerID.GetValue(propObject) != wrapper) return false;
-            var value = metadata.GetValue(playerMetadata.GetValue(wrapper));
+            if (key == Key && ownerID.GetValue(propObject) != localId) return false;
+            var value = metadata.GetValue(playerMetadata.GetValue(localId));
             if (value is null) return false;
             // Value is "propID:serial:hp", e.g. "12:3:37.5". sequence grows on every write,
             // including failed ones.
-            string ordered = Convert.ToString(id.GetValue(propObject), CultureInfo.InvariantCulture) +
+            string payload = Convert.ToString(id.GetValue(propObject), CultureInfo.InvariantCulture) +
                 ":" + (++sequence).ToString(CultureInfo.InvariantCulture) + ":" + hp.ToString("G9", CultureInfo.InvariantCulture);
-            return set.Invoke(value, new object?[] { key, ordered }) is bool ok && ok;
+            return set.Invoke(value, new object?[] { key, payload }) is bool ok && ok;
         }
 
         /// <summary>
@@ -697,13 +697,13 @@ internal static class OlympusTrainingDummy
                 // HP. NumberStyles.None rejects signs and spaces; the ID must match this prop, the
                 // serial must be positive and the HP finite and non-negative.
                 ReadOnlySpan<char> text = value.AsSpan();
-                int markerA = text.IndexOf(':');
-                int markerB = text.LastIndexOf(':');
-                if (markerA <= 0 || markerB <= markerA || !ushort.TryParse(text[..markerA], NumberStyles.None,
-                    CultureInfo.InvariantCulture, out var senderID) || !Equals(id.GetValue(propObject), senderID) ||
-                    !long.TryParse(text.Slice(markerA + 1, markerB - markerA - 1), NumberStyles.None,
+                int firstColon = text.IndexOf(':');
+                int lastColon = text.LastIndexOf(':');
+                if (firstColon <= 0 || lastColon <= firstColon || !ushort.TryParse(text[..firstColon], NumberStyles.None,
+                    CultureInfo.InvariantCulture, out var propId) || !Equals(id.GetValue(propObject), propId) ||
+                    !long.TryParse(text.Slice(firstColon + 1, lastColon - firstColon - 1), NumberStyles.None,
                     CultureInfo.InvariantCulture, out var serial) || serial <= 0 ||
-                    !float.TryParse(text[(markerB + 1)..], NumberStyles.Float, CultureInfo.InvariantCulture, out var hp) ||
+                    !float.TryParse(text[(lastColon + 1)..], NumberStyles.Float, CultureInfo.InvariantCulture, out var hp) ||
                     !float.IsFinite(hp) || hp < 0) return;
                 if (request)
                 {

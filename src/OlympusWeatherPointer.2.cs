@@ -224,13 +224,13 @@ namespace KratosPunchCompanion
                     for (int i = 0; i < Names.Length; i++)
                     {
                         Transform pad = controls.Find(Names[i]);
-                        BoxCollider physical = Alive(pad) ?
+                        BoxCollider padCollider = Alive(pad) ?
                             pad.GetComponent<BoxCollider>() : null;
                         Transform pulse = Alive(pad) ?
                             pad.Find("HandTouch") : null;
-                        if (!Alive(physical) || !Alive(pulse))
+                        if (!Alive(padCollider) || !Alive(pulse))
                             throw new InvalidOperationException("Missing native weather control " + Names[i]);
-                        foundPads[i] = physical;
+                        foundPads[i] = padCollider;
                         foundPulses[i] = pulse.gameObject;
                     }
                     station = localConsole; weather = weatherRoot;
@@ -274,13 +274,13 @@ namespace KratosPunchCompanion
                 Hide(line);
                 return false;
             }
-            int remote = controller.GetInstanceID();
+            int controllerId = controller.GetInstanceID();
             bool held = controller.GetPrimaryInteractionButton();
             // A click fires only on the trigger's rising edge, with the same controller instance
             // as the previous frame. After a controller swap or reset, a trigger already held
             // never counts as a click.
-            bool clicked = edge.Controller == remote && held && !edge.Held;
-            edge.Controller = remote; edge.Held = held;
+            bool clicked = edge.Controller == controllerId && held && !edge.Held;
+            edge.Controller = controllerId; edge.Held = held;
             Vector3 start = controller.transform.position;
             Vector3 direction = controller.transform.forward;
             // A forward vector shorter than about 0.71 units is treated as degenerate and shows no
@@ -292,11 +292,10 @@ namespace KratosPunchCompanion
             }
             // Layer 0 plus the pads' layer lets default-layer geometry block the ray. All pads are
             // taken to share pads[0]'s layer.
-            int layer = (1 << 0) | (1 << pads[0].gameObject.layer);
-            Ray ray = new Ray(start, direction);
+            int mask = (1 << 0) | (1 << pads[0].gameObject.layer);
             // Collide lets trigger colliders be hit. The dot test accepts only surfaces whose
             // normal faces back along the ray, so a pad cannot be pressed from behind.
-            if (Physics.Raycast(ray, out RaycastHit hit, Reach, layer,
+            if (Physics.Raycast(new Ray(start, direction), out RaycastHit hit, Reach, mask,
                 QueryTriggerInteraction.Collide) &&
                 Vector3.Dot(hit.normal, direction) < -.05f)
             {

@@ -118,8 +118,8 @@ namespace KratosPunchCompanion
                 // Only true once a bind has succeeded, because station is set only at the end of a
                 // complete bind.
                 bool stationLost = station is not null && !BindingsAlive();
-                long sceneTicks = Environment.TickCount64;
-                bool retry = retries > 0 && sceneTicks >= nextRetry;
+                long now = Environment.TickCount64;
+                bool retry = retries > 0 && now >= nextRetry;
                 if (sceneChanged || stationLost || retry)
                 {
                     // Always released first, so native pointers and status text are restored
@@ -133,7 +133,7 @@ namespace KratosPunchCompanion
                         // Trace: binding lost with no map found sets 10 attempts one second apart;
                         // each later failed retry drops 10, 9, … to 0, then retrying stops.
                         retries = stationLost || sceneChanged ? 10 : Math.Max(0, retries - 1);
-                        nextRetry = sceneTicks + 1000L;
+                        nextRetry = now + 1000L;
                     }
                     else retries = 0;
                 }

@@ -284,15 +284,15 @@ internal static class OlympusWeatherSync
             if (!rain || !lightning || !haze || !float.TryParse(haze.name,
                 System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var density))
                 return false;
-            int preset = Selected(presets), safetyLevel = Selected(quality), activeRain = Selected(rainLight), balancedRain = Selected(rainBalanced);
+            int preset = Selected(presets), qualityLevel = Selected(quality), lightweightRain = Selected(rainLight), balancedRain = Selected(rainBalanced);
             // Haze density is read from the selected child's name. 0.22, 0.9625 and 1.87 map to 0,
             // 1 and 2 within 0.0001. Any other value gives -1 and makes the state invalid.
             int amount = Mathf.Abs(density - .22f) < .0001f ? 0 : Mathf.Abs(density - .9625f) < .0001f ? 1 :
                 Mathf.Abs(density - 1.87f) < .0001f ? 2 : -1;
-            state = new OlympusWeatherState(preset, rain.activeSelf, lightning.activeSelf, safetyLevel, activeRain, amount);
+            state = new OlympusWeatherState(preset, rain.activeSelf, lightning.activeSelf, qualityLevel, lightweightRain, amount);
             // The lightweight and balanced rain groups must select the same level for a read to
             // count.
-            return state.Valid && activeRain == balancedRain;
+            return state.Valid && lightweightRain == balancedRain;
         }
 
         internal void Apply(OlympusWeatherState target)
@@ -330,7 +330,7 @@ internal static class OlympusWeatherSync
         private readonly System.Reflection.PropertyInfo lobby, lobbyId, lobbyCode, local, valid, platform, small;
         private readonly System.Reflection.PropertyInfo playerId, hasRig, entity, registered, queued, destroyed;
         private readonly System.Reflection.PropertyInfo playerMetadata, metadata, localMetadata;
-        private readonly System.Reflection.MethodInfo hostId, byId, getMetadata, setMetadata, removeCache;
+        private readonly System.Reflection.MethodInfo hostId, byId, getMetadata, setMetadata, removeLocalMetadata;
         private readonly List<(System.Reflection.EventInfo Event, Delegate Handler)> events = [];
         private Connection cached;
         private string cachedLobbyId = "", cachedLobbyCode = "";
@@ -341,20 +341,20 @@ internal static class OlympusWeatherSync
             // reported once through Warn.
             if (assembly.GetName().Name != "LabFusion" || assembly.GetName().Version != new Version(1, 14, 2, 0))
                 throw new NotSupportedException("Expected Fusion 1.14.2.");
-            Type Asm(string name) => assembly.GetType("LabFusion." + name, true);
+            Type FusionType(string name) => assembly.GetType("LabFusion." + name, true);
             System.Reflection.PropertyInfo P(Type type, string name) =>
                 type.GetProperty(name) ?? throw new MissingMemberException(type.FullName, name);
             System.Reflection.MethodInfo M(Type type, string name, Type[] signature) =>
                 type.GetMethod(name, signature) ?? throw new MissingMethodException(type.FullName, name);
             Func<bool> Bool(Type type, string name) => P(type, name).GetMethod.CreateDelegate<Func<bool>>();
-            var playerType = Asm("Player.PlayerID");
-            var idManager = Asm("Player.PlayerIDManager");
-            var playerManager = Asm("Entities.NetworkPlayer");
-            hasServer = Bool(Asm("Network.NetworkInfo"), "HasServer");
-            isHost = Bool(Asm("Network.NetworkInfo"), "IsHost");
-            networked = Bool(Asm("Scene.NetworkSceneManager"), "IsLevelNetworked");
-            loading = M(Asm("Scene.FusionSceneManager"), "IsLoading", Type.EmptyTypes).CreateDelegate<Func<bool>>();
-            lobby = P(Asm("Network.LobbyInfoManager"), "LobbyInfo");
+            var playerType = FusionType("Player.PlayerID");
+            var idManager = FusionType("Player.PlayerIDManager");
+            var networkPlayer = FusionType("Entities.NetworkPlayer");
+            hasServer = Bool(FusionType("Network.NetworkInfo"), "HasServer");
+            isHost = Bool(FusionType("Network.NetworkInfo"), "IsHost");
+            networked = Bool(FusionType("Scene.NetworkSceneManager"), "IsLevelNetworked");
+            loading = M(FusionType("Scene.FusionSceneManager"), "IsLoading", Type.EmptyTypes).CreateDelegate<Func<bool>>();
+            lobby = P(FusionType("Network.LobbyInfoManager"), "LobbyInfo");
             lobbyId = P(lobby.PropertyType, "LobbyID");
             lobbyCode = P(lobby.PropertyType, "LobbyCode");
             local = P(idManager, "LocalID");
@@ -362,25 +362,25 @@ internal static class OlympusWeatherSync
             valid = P(playerType, "IsValid");
             platform = P(playerType, "PlatformID");
             small = P(playerType, "SmallID");
-            byId = M(Asm("Entities.NetworkPlayerManager"), "TryGetPlayer", [typeof(byte), playerManager.MakeByRefType()]);
-            playerId = P(playerManager, "PlayerID");
-            hasRig = P(playerManager, "HasRig");
-            entity = P(playerManager, "NetworkEntity");
+            byId = M(FusionType("Entities.NetworkPlayerManager"), "TryGetPlayer", [typeof(byte), networkPlayer.MakeByRefType()]);
+            playerId = P(networkPlayer, "PlayerID");
+            hasRig = P(networkPlayer, "HasRig");
+            entity = P(networkPlayer, "NetworkEntity");
             registered = P(entity.PropertyType, "IsRegistered");
             queued = P(entity.PropertyType, "IsQueued");
             destroyed = P(entity.PropertyType, "IsDestroyed");
             playerMetadata = P(playerType, "Metadata");
             metadata = P(playerMetadata.PropertyType, "Metadata");
-            localMetadata = P(Asm("Player.LocalPlayer"), "Metadata");
+            localMetadata = P(FusionType("Player.LocalPlayer"), "Metadata");
             getMetadata = M(metadata.PropertyType, "GetMetadata", [typeof(string)]);
             setMetadata = M(metadata.PropertyType, "TrySetMetadata", [typeof(string), typeof(string)]);
-            removeCache = M(metadata.PropertyType, "ForceRemoveLocalMetadata", [typeof(string)]);
+            removeLocalMetadata = M(metadata.PropertyType, "ForceRemoveLocalMetadata", [typeof(string)]);
             try
             {
                 Attach(playerType, "OnMetadataChangedEvent", nameof(OnMetadata), playerType);
-                Attach(Asm("Utilities.MultiplayerHooking"), "OnDisconnected", nameof(OnDisconnect));
+                Attach(FusionType("Utilities.MultiplayerHooking"), "OnDisconnected", nameof(OnDisconnect));
                 // Initial metadata being applied also schedules a reset, the same as a disconnect.
-                Attach(Asm("Player.LocalPlayer"), "OnApplyInitialMetadata", nameof(OnDisconnect));
+                Attach(FusionType("Player.LocalPlayer"), "OnApplyInitialMetadata", nameof(OnDisconnect));
             }
             catch { Detach(); throw; }
         }
@@ -411,10 +411,10 @@ internal static class OlympusWeatherSync
         internal bool ValidRemote(object id)
         {
             // Rejects invalid IDs, the local player, and IDs without a byte small ID.
-            if (valid.GetValue(id) is not true || local.GetValue(null) == id || small.GetValue(id) is not byte player)
+            if (valid.GetValue(id) is not true || local.GetValue(null) == id || small.GetValue(id) is not byte smallId)
                 return false;
             // The second slot receives TryGetPlayer's out parameter.
-            var args = new object[] { player, null };
+            var args = new object[] { smallId, null };
             // The sender must map back to the same ID and have a rig whose network entity is
             // registered, not queued and not destroyed.
             return byId.Invoke(null, args) is true && args[1] is { } found &&
@@ -443,7 +443,7 @@ internal static class OlympusWeatherSync
         internal void ClearLocal(string key)
         {
             if (localMetadata.GetValue(null) is { } source && metadata.GetValue(source) is { } holder)
-                removeCache.Invoke(holder, [key]);
+                removeLocalMetadata.Invoke(holder, [key]);
         }
 
         private void Attach(Type type, string name, string methodName, Type generic = null)

@@ -96,10 +96,10 @@ internal static class OlympusWeatherSync
             // and logs once, and nothing further runs until the assembly changes.
             if (attempted != assembly) { Reset(); api?.Detach(); api = null; attempted = assembly; try { api = new(assembly); } catch (Exception error) { Warn(error); } }
             if (api is null) return;
-            Connection? now2 = api.ReadConnection();
+            Connection? current = api.ReadConnection();
             // Same compares object references, so a new host, local id, lobby or role counts as a
             // new session and gets new 32-hex-digit GUID epoch and nonce strings.
-            if (!Same(connection, now2)) { Reset(); connection = now2; epoch = Guid.NewGuid().ToString("N"); nonce = Guid.NewGuid().ToString("N"); }
+            if (!Same(connection, current)) { Reset(); connection = current; epoch = Guid.NewGuid().ToString("N"); nonce = Guid.NewGuid().ToString("N"); }
             if (connection is null || !api.Ready()) return;
             if (bindingVersion != OlympusWeatherPointer.BindingVersion)
             { bindingVersion = OlympusWeatherPointer.BindingVersion; native = NativeBindings.Bind(OlympusWeatherPointer.WeatherRoot); published = null; lastHostValue = ""; }
@@ -240,7 +240,7 @@ internal static class OlympusWeatherSync
             if (!root) return null;
             // The haze value is read from the name of HazeState's only child, so any other child
             // count cannot be bound.
-            Transform? h = root.Find("HazeState"); if (!h || h.childCount != 1) throw new InvalidOperationException("Missing single native haze selection.");
+            Transform? hazeSelection = root.Find("HazeState"); if (!hazeSelection || hazeSelection.childCount != 1) throw new InvalidOperationException("Missing single native haze selection.");
             // Missing paths throw, which makes Update reset and log once instead of binding only
             // part of the objects.
             GameObject Object(string path) => root.Find(path)?.gameObject ?? throw new InvalidOperationException("Missing native weather state " + path);
@@ -248,7 +248,7 @@ internal static class OlympusWeatherSync
             return new NativeBindings(Group("PresetStates", ["Clear", "Overcast", "Storm", "Mist"]),
                 Object("LocalRain"), Object("PresetStates/Storm/LocalLightning"),
                 Group("LocalRain", ["Lightweight", "Balanced"]), Group("LocalRain/Lightweight", ["Low", "Medium", "High"]),
-                Group("LocalRain/Balanced", ["Low", "Medium", "High"]), h.GetChild(0));
+                Group("LocalRain/Balanced", ["Low", "Medium", "High"]), hazeSelection.GetChild(0));
         }
         /// <summary>
         /// Fails when objects are destroyed or the haze name is not a float. The haze value maps to
@@ -259,10 +259,10 @@ internal static class OlympusWeatherSync
         {
             state = default;
             if (!rain || !lightning || !haze || !float.TryParse(haze.name, NumberStyles.Float, CultureInfo.InvariantCulture, out float value)) return false;
-            int preset = Selected(presets), detail = Selected(quality), rainFall = Selected(rainLight), alt = Selected(rainBalanced);
+            int preset = Selected(presets), detail = Selected(quality), rainFall = Selected(rainLight), balancedRainfall = Selected(rainBalanced);
             int hazeState = Math.Abs(value - .22f) < .0001f ? 0 : Math.Abs(value - .9625f) < .0001f ? 1 : Math.Abs(value - 1.87f) < .0001f ? 2 : -1;
             state = new(preset, rain.activeSelf, lightning.activeSelf, detail, rainFall, hazeState);
-            return state.Valid && rainFall == alt;
+            return state.Valid && rainFall == balancedRainfall;
         }
         internal void Apply(OlympusWeatherState target)
         {
@@ -301,7 +301,7 @@ internal static class OlympusWeatherSync
     {
         private readonly Func<bool> hasServer, isHost, networked, loading;
         private readonly PropertyInfo lobby, lobbyId, lobbyCode, local, valid, platform, small, playerId, hasRig, entity, registered, queued, destroyed, playerMetadata, metadata, localMetadata;
-        private readonly MethodInfo hostId, byId, getMetadata, setMetadata, removeCache;
+        private readonly MethodInfo hostId, byId, getMetadata, setMetadata, removeLocalMetadata;
         private readonly List<(EventInfo Event, Delegate Handler)> events = [];
         private Connection? cached;
         private string cachedLobbyId = "", cachedLobbyCode = "";
@@ -316,24 +316,24 @@ internal static class OlympusWeatherSync
             // looked up by string.
             if (assembly.GetName().Name != "LabFusion" || assembly.GetName().Version != new Version(1, 14, 2, 0)) throw new NotSupportedException("Expected Fusion 1.14.2.");
             Type Type(string name) => assembly.GetType("LabFusion." + name, true)!;
-            Type playerId = Type("Player.PlayerID"), idManager = Type("Player.PlayerIDManager"), netPlayer = Type("Entities.NetworkPlayer");
+            Type playerIdType = Type("Player.PlayerID"), idManager = Type("Player.PlayerIDManager"), netPlayer = Type("Entities.NetworkPlayer");
             hasServer = Bool(Type("Network.NetworkInfo"), "HasServer");
             isHost = Bool(Type("Network.NetworkInfo"), "IsHost");
             networked = Bool(Type("Scene.NetworkSceneManager"), "IsLevelNetworked");
             loading = M(Type("Scene.FusionSceneManager"), "IsLoading", []).CreateDelegate<Func<bool>>();
             lobby = P(Type("Network.LobbyInfoManager"), "LobbyInfo"); lobbyId = P(lobby.PropertyType, "LobbyID"); lobbyCode = P(lobby.PropertyType, "LobbyCode");
             local = P(idManager, "LocalID"); hostId = M(idManager, "GetHostID", []);
-            valid = P(playerId, "IsValid"); platform = P(playerId, "PlatformID"); small = P(playerId, "SmallID");
+            valid = P(playerIdType, "IsValid"); platform = P(playerIdType, "PlatformID"); small = P(playerIdType, "SmallID");
             byId = M(Type("Entities.NetworkPlayerManager"), "TryGetPlayer", [typeof(byte), netPlayer.MakeByRefType()]);
-            this.playerId = P(netPlayer, "PlayerID"); hasRig = P(netPlayer, "HasRig"); entity = P(netPlayer, "NetworkEntity");
+            playerId = P(netPlayer, "PlayerID"); hasRig = P(netPlayer, "HasRig"); entity = P(netPlayer, "NetworkEntity");
             registered = P(entity.PropertyType, "IsRegistered"); queued = P(entity.PropertyType, "IsQueued"); destroyed = P(entity.PropertyType, "IsDestroyed");
-            playerMetadata = P(playerId, "Metadata"); metadata = P(playerMetadata.PropertyType, "Metadata"); localMetadata = P(Type("Player.LocalPlayer"), "Metadata");
+            playerMetadata = P(playerIdType, "Metadata"); metadata = P(playerMetadata.PropertyType, "Metadata"); localMetadata = P(Type("Player.LocalPlayer"), "Metadata");
             getMetadata = M(metadata.PropertyType, "GetMetadata", [typeof(string)]);
             setMetadata = M(metadata.PropertyType, "TrySetMetadata", [typeof(string), typeof(string)]);
-            removeCache = M(metadata.PropertyType, "ForceRemoveLocalMetadata", [typeof(string)]);
+            removeLocalMetadata = M(metadata.PropertyType, "ForceRemoveLocalMetadata", [typeof(string)]);
             try
             {
-                Attach(playerId, "OnMetadataChangedEvent", "OnMetadata", playerId);
+                Attach(playerIdType, "OnMetadataChangedEvent", "OnMetadata", playerIdType);
                 Attach(Type("Utilities.MultiplayerHooking"), "OnDisconnected", "OnDisconnect");
                 Attach(Type("Player.LocalPlayer"), "OnApplyInitialMetadata", "OnDisconnect");
             }
@@ -346,27 +346,27 @@ internal static class OlympusWeatherSync
             // Each failed check clears the cache, so the next successful read builds a new
             // Connection object.
             if (!hasServer()) { cached = null; return null; }
-            object? l = lobby.GetValue(null);
+            object? lobbyInfo = lobby.GetValue(null);
             object? me = local.GetValue(null), host = hostId.Invoke(null, []);
-            if (l is null || me is null || host is null || valid.GetValue(me) is not true || valid.GetValue(host) is not true
-                || lobbyId.GetValue(l) is not string id || string.IsNullOrWhiteSpace(id)
-                || lobbyCode.GetValue(l) is not string code || string.IsNullOrWhiteSpace(code)) { cached = null; return null; }
+            if (lobbyInfo is null || me is null || host is null || valid.GetValue(me) is not true || valid.GetValue(host) is not true
+                || lobbyId.GetValue(lobbyInfo) is not string id || string.IsNullOrWhiteSpace(id)
+                || lobbyCode.GetValue(lobbyInfo) is not string code || string.IsNullOrWhiteSpace(code)) { cached = null; return null; }
             // The host flag must agree with whether the local id is the host id object. A mismatch
             // is treated as having no connection.
-            bool host2 = isHost(); if (host2 != (me == host)) { cached = null; return null; }
+            bool localIsHost = isHost(); if (localIsHost != (me == host)) { cached = null; return null; }
             // Returning the cached object while nothing changed keeps repeated reads cheap and the
             // Connection identity stable.
-            Connection? current = cached; if (current is not null && current.Local == me && current.Host == host && current.IsHost == host2 && cachedLobbyId == id && cachedLobbyCode == code) return current;
+            Connection? current = cached; if (current is not null && current.Local == me && current.Host == host && current.IsHost == localIsHost && cachedLobbyId == id && cachedLobbyCode == code) return current;
             string myTag = Tag(me), hostTag = Tag(host); if (myTag.Length == 0 || hostTag.Length == 0) { cached = null; return null; }
             cachedLobbyId = id; cachedLobbyCode = code;
             // The lobby is reduced to a hash of id and code joined by a newline.
-            return cached = new(me, host, OlympusWeatherSync.Hash(id + "\n" + code), myTag, hostTag, host2);
+            return cached = new(me, host, OlympusWeatherSync.Hash(id + "\n" + code), myTag, hostTag, localIsHost);
         }
         /// <summary>
         /// A peer's tag is the hash of its platform id. An empty platform id gives an empty tag,
         /// which ReadConnection rejects.
         /// </summary>
-        internal string Tag(object id) { string? platform0 = platform.GetValue(id) as string; return string.IsNullOrWhiteSpace(platform0) ? "" : OlympusWeatherSync.Hash(platform0!); }
+        internal string Tag(object id) { string? platformId = platform.GetValue(id) as string; return string.IsNullOrWhiteSpace(platformId) ? "" : OlympusWeatherSync.Hash(platformId!); }
         internal bool ValidRemote(object id)
         {
             // The sender must be a valid id other than the local one and must have a byte small
@@ -385,7 +385,7 @@ internal static class OlympusWeatherSync
         /// </summary>
         internal bool Write(Connection expected, string key, string value)
             => Same(expected, ReadConnection()) && localMetadata.GetValue(null) is { } lm && metadata.GetValue(lm) is { } m && setMetadata.Invoke(m, [key, value]) is true;
-        internal void ClearLocal(string key) { if (localMetadata.GetValue(null) is { } lm && metadata.GetValue(lm) is { } m) removeCache.Invoke(m, [key]); }
+        internal void ClearLocal(string key) { if (localMetadata.GetValue(null) is { } lm && metadata.GetValue(lm) is { } m) removeLocalMetadata.Invoke(m, [key]); }
         private void Attach(Type type, string name, string methodName, Type? generic = null)
         {
             EventInfo e = type.GetEvent(name, BindingFlags.Static | BindingFlags.Public) ?? throw new MissingMemberException(type.FullName, name);
