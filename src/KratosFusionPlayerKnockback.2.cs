@@ -880,7 +880,7 @@ internal static class KratosFusionPlayerKnockback
         private readonly PropertyInfo owner, rigRefs, rigManager, playerMetadata;
         private readonly PropertyInfo metadata, localMetadata;
         private readonly MethodInfo byRig, byId, canAttack, getMetadata;
-        private readonly MethodInfo setMetadata, removeCache;
+        private readonly MethodInfo setMetadata, removeLocalMetadata;
         private readonly List<(EventInfo E, Delegate H)> events = new();
 
         internal FusionApi(Assembly assembly)
@@ -934,7 +934,7 @@ internal static class KratosFusionPlayerKnockback
             getMetadata = M(metadata.PropertyType, "GetMetadata", new[] { typeof(string) });
             setMetadata = M(metadata.PropertyType, "TrySetMetadata",
                 new[] { typeof(string), typeof(string) });
-            removeCache = M(metadata.PropertyType, "ForceRemoveLocalMetadata",
+            removeLocalMetadata = M(metadata.PropertyType, "ForceRemoveLocalMetadata",
                 new[] { typeof(string) });
             try
             {
@@ -1097,7 +1097,7 @@ internal static class KratosFusionPlayerKnockback
             finally
             {
                 // The cache removal runs even when the set fails or throws.
-                removeCache.Invoke(data, new object[] { key });
+                removeLocalMetadata.Invoke(data, new object[] { key });
             }
         }
 

@@ -187,7 +187,7 @@ internal static class KratosFusionPlayerKnockback
         private readonly PropertyInfo local, valid, platform, small;
         private readonly PropertyInfo playerId, hasRig, pose, entity, registered, queued, destroyed, owner;
         private readonly PropertyInfo rigRefs, rigManager, playerMetadata, metadata, localMetadata;
-        private readonly MethodInfo byRig, byId, canAttack, getMetadata, setMetadata, removeCache;
+        private readonly MethodInfo byRig, byId, canAttack, getMetadata, setMetadata, removeLocalMetadata;
         private readonly List<(EventInfo Event, Delegate Handler)> events = new();
 
         internal FusionApi(Assembly assembly)
@@ -226,7 +226,7 @@ internal static class KratosFusionPlayerKnockback
             localMetadata = P(Type(assembly, "Player.LocalPlayer"), "Metadata");
             getMetadata = M(metadata.PropertyType, "GetMetadata", new[] { typeof(string) });
             setMetadata = M(metadata.PropertyType, "TrySetMetadata", new[] { typeof(string), typeof(string) });
-            removeCache = M(metadata.PropertyType, "ForceRemoveLocalMetadata", new[] { typeof(string) });
+            removeLocalMetadata = M(metadata.PropertyType, "ForceRemoveLocalMetadata", new[] { typeof(string) });
             // If any event cannot be attached, handlers already added are removed before the
             // exception is rethrown, so a failed construction leaves no live subscriptions.
             try
@@ -347,7 +347,7 @@ internal static class KratosFusionPlayerKnockback
             if (!SameConnection(expected, ReadConnection()) || localMetadata.GetValue(null) is not { } container ||
                 metadata.GetValue(container) is not { } table) return false;
             try { return setMetadata.Invoke(table, new object[] { key, value }) is true; }
-            finally { removeCache.Invoke(table, new object[] { key }); }
+            finally { removeLocalMetadata.Invoke(table, new object[] { key }); }
         }
 
         /// <summary>
